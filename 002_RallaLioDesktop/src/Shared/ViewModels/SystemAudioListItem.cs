@@ -1,0 +1,12 @@
+namespace RallaLio.Desktop.Shared.ViewModels;
+
+/// <summary>
+/// Exists as its own type so system audio devices are distinguishable from microphones.
+/// </summary>
+public sealed class SystemAudioListItem : AudioDeviceListItem
+{
+    public SystemAudioListItem(string Id, string DisplayName, bool isDefault = false, bool isFallbackName = false)
+        : base(Id, DisplayName, isDefault, isFallbackName)
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace RallaLio.Desktop.Shared.ViewModels;
+
+/// <summary>
+/// Voice input goes idle, recording, transcribing; only these three states exist.
+/// </summary>
+public enum VoiceInputState
+{
+    Idle,
+    Recording,
+    Transcribing
+}
