@@ -13,6 +13,9 @@ public enum AudioCaptureFailureReason
     PermissionDenied,
     DeviceUnavailable,
     NoOutputDevice,
+    UnsupportedSource,
+    CaptureFailed,
+    Unknown,
 }
 
 public enum AudioCaptureStopReason

@@ -9,6 +9,6 @@ public interface IAutomaticAudioCaptureService
     /// The outputDeviceId is an AudioOutputDevice.Id chosen for system audio capture.
     /// </summary>
     Task<IAutomaticAudioCaptureSession> StartAsync(
-        string outputDeviceId,
+        string? outputDeviceId,
         CancellationToken cancellationToken);
 }

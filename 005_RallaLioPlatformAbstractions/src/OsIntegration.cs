@@ -28,4 +28,5 @@ public enum AuthProtocolRegistrationResult
     Registered,
     OwnedByAnotherApplication,
     Unavailable,
+    Failed,
 }
