@@ -93,53 +93,6 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
     /// formats the message even when the level is off. The same holds for every logger method
     /// below.
     /// </summary>
-    [LoggerMessage(3008, LogLevel.Warning,
-        "Chat view preference operation failed. Operation={Operation}; ErrorType={ErrorType}",
-        SkipEnabledCheck = true)]
-    private static partial void LogChatPreferenceFailure(
-        Microsoft.Extensions.Logging.ILogger logger,
-        string operation,
-        string errorType,
-        Exception? exception);
-
-    [LoggerMessage(3001, LogLevel.Warning,
-        "Operation {Operation} failed. SessionId={SessionId}; ChatId={ChatId}",
-        SkipEnabledCheck = true)]
-    private static partial void LogOperationFailure(
-        Microsoft.Extensions.Logging.ILogger logger,
-        string operation,
-        string? sessionId,
-        string? chatId,
-        Exception? exception);
-    [LoggerMessage(3005, LogLevel.Information,
-        "Screenshot thumbnail ready. Width={Width}; Height={Height}; Bytes={Bytes}; ThumbnailMs={ThumbnailMs}",
-        SkipEnabledCheck = true)]
-    private static partial void LogScreenshotThumbnailReady(
-        Microsoft.Extensions.Logging.ILogger logger,
-        int width,
-        int height,
-        int bytes,
-        long thumbnailMs,
-        Exception? exception);
-
-    [LoggerMessage(3006, LogLevel.Information,
-        "Screenshot upload task finished. Ready={Ready}; UploadMs={UploadMs}",
-        SkipEnabledCheck = true)]
-    private static partial void LogScreenshotUploadFinished(
-        Microsoft.Extensions.Logging.ILogger logger,
-        bool ready,
-        long uploadMs,
-        Exception? exception);
-
-    [LoggerMessage(3007, LogLevel.Warning,
-        "Local media archive failed. Kind={Kind}; Bytes={Bytes}; ErrorType={ErrorType}",
-        SkipEnabledCheck = true)]
-    private static partial void LogMediaArchiveFailure(
-        Microsoft.Extensions.Logging.ILogger logger,
-        ArchivedMediaKind kind,
-        int bytes,
-        string errorType,
-        Exception? exception);
     [LoggerMessage(3002, LogLevel.Information,
         "Chat stream started. SessionId={SessionId}; ChatId={ChatId}; AttachmentCount={AttachmentCount}",
         SkipEnabledCheck = true)]
@@ -147,8 +100,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
         Microsoft.Extensions.Logging.ILogger logger,
         string sessionId,
         string chatId,
-        int attachmentCount,
-        Exception? exception);
+        int attachmentCount);
 
     [LoggerMessage(3003, LogLevel.Information,
         "Chat stream finished. SessionId={SessionId}; ChatId={ChatId}; Completed={Completed}; ElapsedMs={ElapsedMs}",
@@ -158,8 +110,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
         string sessionId,
         string chatId,
         bool completed,
-        long elapsedMs,
-        Exception? exception);
+        long elapsedMs);
 
     [LoggerMessage(3004, LogLevel.Information,
         "Screenshot flow finished. Kind={Kind}; Outcome={Outcome}; ElapsedMs={ElapsedMs}",
@@ -168,6 +119,5 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
         Microsoft.Extensions.Logging.ILogger logger,
         string kind,
         string outcome,
-        long elapsedMs,
-        Exception? exception);
+        long elapsedMs);
 }

@@ -291,7 +291,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
         }
         catch (Exception error) when (error is ApiException or HttpRequestException or OperationCanceledException)
         {
-            LogOperationFailure(logger, error, "delete-abandoned-screenshot");
+            LogOperationFailure(logger, error, "delete-abandoned-screenshot", null, null);
         }
     }
     private RallaLio.Application.Contracts.RequestOperationContext CreateAiOperation(
