@@ -508,7 +508,7 @@ public partial class InterviewWindow : Window
         if (modifiers.HasFlag(KeyModifiers.Shift))
             modifierFlags |= GlobalHotkeyModifiers.Shift;
         if (modifiers.HasFlag(KeyModifiers.Meta))
-            modifierFlags |= GlobalHotkeyModifiers.Meta;
+            modifierFlags |= GlobalHotkeyModifiers.Command;
         gesture = new GlobalHotkeyGesture(key.ToString(), modifierFlags);
         return true;
     }

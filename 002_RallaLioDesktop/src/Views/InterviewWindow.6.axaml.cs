@@ -46,7 +46,7 @@ public partial class InterviewWindow : Window
     private Control BuildAttachmentPreview(INameScope nameScope)
     {
         var image = new Image { Stretch = Stretch.UniformToFill };
-        image.Bind(Image.SourceProperty, new Binding("Thumbnail"));
+        image.Bind(Image.SourceProperty, new Binding("Image"));
 
         var captionText = new TextBlock
         {
@@ -94,7 +94,7 @@ public partial class InterviewWindow : Window
         AttachHint(retryButton);
         // The command lives on the window's view model, not on the attachment item, so the binding
         // climbs to the owning Window and reads its DataContext.
-        retryButton.Bind(Button.CommandProperty, FromWindow("DataContext.Chat.RetryScreenshotUploadCommand"));
+        retryButton.Bind(Button.CommandProperty, FromWindow("DataContext.Chat.RetryAttachmentUploadCommand"));
         // An empty binding passes the attachment item itself, so the retry command knows which
         // screenshot to upload again.
         retryButton.Bind(Button.CommandParameterProperty, new Binding());
@@ -114,7 +114,7 @@ public partial class InterviewWindow : Window
         AttachHint(removeButton);
         // Same pattern as retry: the window-level command receives the attachment item as its
         // parameter and removes that one.
-        removeButton.Bind(Button.CommandProperty, FromWindow("DataContext.RemoveScreenshotCommand"));
+        removeButton.Bind(Button.CommandProperty, FromWindow("DataContext.RemoveAttachmentCommand"));
         removeButton.Bind(Button.CommandParameterProperty, new Binding());
 
         // Grid children stack in this order, so the buttons draw above the image and caption and

@@ -114,7 +114,8 @@ internal sealed class StreamingTextBlock : SelectableTextBlock
     }
 }
 
-internal sealed class MessageTextPaintedEventArgs(StreamingTextBlock text, Rect inkBounds) : RoutedEventArgs
+internal sealed class MessageTextPaintedEventArgs(StreamingTextBlock text, Rect inkBounds)
+    : RoutedEventArgs(MarkdownMessageView.TextPaintedEvent)
 {
     public StreamingTextBlock Text { get; } = text;
     public Rect InkBounds { get; } = inkBounds;

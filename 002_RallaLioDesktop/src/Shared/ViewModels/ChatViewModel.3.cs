@@ -39,7 +39,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
                     : settings.PreferredRecordingSource switch
                     {
                         AudioCaptureSource.SystemAudio => UiText.Get("Записать системный звук"),
-                        AudioCaptureSource.MicrophoneAndSystem => UiText.Get("Записать микрофон и системный звук"),
+                        AudioCaptureSource.MicrophoneAndSystemAudio => UiText.Get("Записать микрофон и системный звук"),
                         _ => UiText.Get("Записать голосовой вопрос"),
                     };
     [RelayCommand]

@@ -14,6 +14,7 @@ using RallaLio.Application.Contracts;
 using RallaLio.Application.Health;
 using RallaLio.Desktop.Shared.Models;
 using RallaLio.Desktop.Shared.Localization;
+using RallaLio.Desktop.Shared.Markdown;
 using RallaLio.Desktop.Shared.Options;
 using Microsoft.Extensions.Options;
 using RallaLio.Platform.Abstractions;
@@ -33,8 +34,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
         bool automaticVoice = false,
         CancellationToken cancellationToken = default)
     {
-        var chatOwner = CaptureActiveChatOwner();
-        if (chatOwner is null || !string.Equals(chatOwner.SessionId, sessionId, StringComparison.Ordinal) || !string.Equals(chatOwner.ChatId, chatId, StringComparison.Ordinal))
+        if (CaptureActiveChatOwner() is not { } chatOwner || !string.Equals(chatOwner.SessionId, sessionId, StringComparison.Ordinal) || !string.Equals(chatOwner.ChatId, chatId, StringComparison.Ordinal))
             return false;
         // System design mode has its own send path. Automatic voice still goes through the regular
         // chat stream.
@@ -226,7 +226,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
             {
                 requestFingerprint = CreateRequestFingerprint(content, attachmentIds);
                 requestOperation = automaticVoice
-                    ? new(Guid.NewGuid(), InputOrigin.Microphone)
+                    ? new(Guid.NewGuid(), InputOrigin.Automatic)
                     : CreateAiOperation(chatId, requestFingerprint, inputMode);
                 requestOperation = ObservePerformanceOperation(requestOperation, performance, sessionId, chatId);
                 if (ActivationV2Enabled)
@@ -545,13 +545,13 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
         chatStateRevision++;
     }
 
-    internal void CancelVoiceInput(bool back = false)
+    internal void CancelVoiceInput(bool userCanceled = false)
     {
         CancelAutomaticListening();
         FailVoiceTelemetry(
             activeVoiceTelemetry,
             "voice_input_cancelled",
-            back ? "user_back" : "user_closed",
+            userCanceled ? "user_back" : "user_closed",
             "user_cancelled");
         // Telemetry is always failed above, but state is only reset when something is actually
         // capturing.

@@ -29,7 +29,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
     /// Keyed by an ordinal string, holding the attempt id and prompt of each failed AI request.
     /// Reset clears it, so a retry cannot outlive the session state.
     /// </summary>
-    private readonly Dictionary<string, (Guid AttemptId, string Prompt)> failedAiAttempts = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (Guid OperationId, string Fingerprint)> failedAiAttempts = new(StringComparer.Ordinal);
     private AutomaticTranscriptionRateLimiter automaticTranscriptionRateLimiter = new();
     private string automaticListeningStatusText = string.Empty;
     public ObservableCollection<ChatMessage> Messages { get; } = new();
@@ -117,7 +117,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
 
     public bool IsBusy => sessionContext.IsBusy;
 
-    public string ErrorMessage
+    public string? ErrorMessage
     {
         get => sessionContext.ErrorMessage;
         set => sessionContext.ErrorMessage = value;
@@ -363,7 +363,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
         // The consent epoch is taken at start; TrackPerformance later receives it so a measurement
         // is tied to the consent in force when it began.
         var attempt = new PerformanceAttempt(kind, performanceTelemetry.Epoch, inputKind,
-            recordingMilliseconds: recordingMs, stoppedAtMilliseconds: stoppedAt);
+            recordingMilliseconds: recordingMs, recordingStoppedTimestamp: stoppedAt);
         attempt.MarkVisible(performanceWindowVisible);
         performanceAttempts.Add(attempt);
         return attempt;
@@ -504,7 +504,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
         // Voice telemetry is created only with the analytics flag on; a null attempt makes Finish
         // and Complete no-ops.
         if (analytics?.ActivationV2Enabled != true) return null;
-        var attempt = new VoiceTelemetryAttempt(new(Guid.NewGuid(), InputOrigin.Voice), revision, sessionId, chatId,
+        var attempt = new VoiceTelemetryAttempt(new(Guid.NewGuid(), InputOrigin.User), revision, sessionId, chatId,
             authenticationOwner, source);
         activeVoiceTelemetry = attempt;
         analytics.Track(AnalyticsEventFactory.VoiceStarted(attempt.Operation, sessionId, chatId));

@@ -22,7 +22,7 @@ public sealed partial class ChatViewModel
         // The authentication revision is captured before any await so every later step can drop
         // its result if the user signed out or switched accounts meanwhile.
         var authenticationOwner = sessionContext.AuthenticationRevision;
-        CancelVoiceInput(reportCancellation: false);
+        CancelVoiceInput(userCanceled: false);
         // Pending chat operations are cancelled and settled before a new chat is created, so a
         // late reply from the old chat cannot land in the new one.
         await CancelSettleAndInvalidateChatOperationsAsync();
@@ -204,7 +204,7 @@ public sealed partial class ChatViewModel
             ChatStatus = recordingOptions.Source switch
             {
                 AudioCaptureSource.SystemAudio => UiText.Get("Записываем системный звук…"),
-                AudioCaptureSource.Both => UiText.Get("Записываем микрофон и системный звук…"),
+                AudioCaptureSource.MicrophoneAndSystemAudio => UiText.Get("Записываем микрофон и системный звук…"),
                 _ => UiText.Get("Записываем голосовой вопрос…")
             };
             var recording = await captureSession.Completion;
@@ -391,10 +391,10 @@ public sealed partial class ChatViewModel
                     sessionId,
                     chatId,
                     recognizedContent,
-                    clearComposer: false,
-                    analyticsSource: "voice",
-                    completeVoiceInput: () => CompleteVoiceTelemetry(telemetry),
-                    performance: voicePerformance);
+                    clearTypedDraft: false,
+                    inputMode: "voice",
+                    onContentPresented: () => CompleteVoiceTelemetry(telemetry),
+                    voicePerformance: voicePerformance);
                 // Voice telemetry is completed if the transcript either ended up in the draft or
                 // appeared as a new user message.
                 if (IsCurrentVoiceInput(revision, sessionId, chatId, authenticationOwner)
@@ -484,7 +484,7 @@ public sealed partial class ChatViewModel
             content = DefaultImagePrompt;
             MessageText = string.Empty;
         }
-        await SendMessageContentAsync(sessionId, chatId, content);
+        await SendMessageContentAsync(sessionId, chatId, content, true);
     }
 
 }

@@ -307,7 +307,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
             : new Guid?();
         return new RallaLio.Application.Contracts.RequestOperationContext(
             Guid.NewGuid(),
-            RallaLio.Application.Contracts.InputOrigin.UserAction,
+            RallaLio.Application.Contracts.InputOrigin.User,
             operationId,
             inputMode);
     }
