@@ -5,6 +5,6 @@ namespace RallaLio.Application.Analytics;
 /// </summary>
 public enum PerformanceAttemptKind
 {
-    Ai,
+    AiResponse,
     Voice
 }
