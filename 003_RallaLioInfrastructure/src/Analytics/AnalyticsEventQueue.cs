@@ -188,7 +188,7 @@ public sealed class AnalyticsEventQueue(string? filePath = null, TimeProvider? c
         return now - enqueuedAt >= PerformanceRetention || now - item.OccurredAt >= retention;
     }
     private static bool ValidAnswer(CompletedAnswerMetadata answer)
-        => answer.InputOrigin == InputOrigin.SpecificClientSelection &&
+        => answer.InputOrigin == InputOrigin.User &&
            answer.OperationId != Guid.Empty &&
            answer.PreviousOperationId != Guid.Empty &&
            AnalyticsEventFactory.SafeId(answer.ChatId) is not null &&

@@ -5,9 +5,9 @@ using RallaLio.Infrastructure.Http;
 
 public sealed class BackendAnalyticsTransport : IAnalyticsTransport
 {
-    private BackendApiClient _api;
-    private IPerformanceTelemetryPolicy _performance;
-    public BackendAnalyticsTransport(BackendApiClient api, IPerformanceTelemetryPolicy performance = null)
+    private readonly BackendApiClient _api;
+    private readonly IPerformanceTelemetryPolicy? _performance;
+    public BackendAnalyticsTransport(BackendApiClient api, IPerformanceTelemetryPolicy? performance = null)
     {
         _api = api;
         _performance = performance;
@@ -27,7 +27,7 @@ public sealed class BackendAnalyticsTransport : IAnalyticsTransport
     {
         var hasPerformance = events.Any(item => item.IsPerformance);
         using var requestCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        void OnPerformanceChanged(object sender, EventArgs args)
+        void OnPerformanceChanged(object? sender, EventArgs args)
         {
             var current = _performance;
             // Cancels when the policy epoch no longer matches consentEpoch, or when the policy is

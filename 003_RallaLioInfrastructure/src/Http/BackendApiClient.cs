@@ -32,9 +32,9 @@ public sealed class BackendApiClient : IBackendApiClient, ISocialAuthApi, IPerfo
         _httpClient = httpClient;
         _tokenProvider = tokenProvider;
         _sseParser = sseParser;
-        // Without options, the ApiOptions defaults set the streaming timeout.
+        // Without options, the ApiOptions default of 300 seconds sets the streaming timeout.
         _streamingTimeout = TimeSpan.FromSeconds(
-            (apiOptions?.Value ?? new ApiOptions()).StreamingTimeoutSeconds);
+            apiOptions?.Value.StreamingTimeoutSeconds ?? 300);
         // Without options, activation and performance telemetry stay off.
         _activationTelemetryEnabled =
             activationTelemetryOptions?.Enabled ?? false;
@@ -707,7 +707,7 @@ public sealed class BackendApiClient : IBackendApiClient, ISocialAuthApi, IPerfo
     /// </summary>
     public IAsyncEnumerable<SseEvent> StreamMessageAsync(
         string chatId,
-        string content,
+        string? content,
         IReadOnlyList<string> attachmentIds,
         CancellationToken cancellationToken) =>
         StreamMessageAsync(
@@ -719,7 +719,7 @@ public sealed class BackendApiClient : IBackendApiClient, ISocialAuthApi, IPerfo
 
     public async IAsyncEnumerable<SseEvent> StreamMessageAsync(
         string chatId,
-        string content,
+        string? content,
         IReadOnlyList<string> attachmentIds,
         RequestOperationContext operation,
         [EnumeratorCancellation] CancellationToken cancellationToken)
@@ -1194,6 +1194,9 @@ public sealed class BackendApiClient : IBackendApiClient, ISocialAuthApi, IPerfo
         {
             return;
         }
+        // Buffered once, so the expiry check and the exception can both read the error body, even
+        // of a streamed response.
+        await response.Content.LoadIntoBufferAsync(cancellationToken);
         // A 401 always counts as expiry, and the error body is not read for it. Any other failure
         // status counts as expiry only if its headers or a small JSON body say so.
         var tokenExpired = response.StatusCode == HttpStatusCode.Unauthorized
@@ -1204,9 +1207,12 @@ public sealed class BackendApiClient : IBackendApiClient, ISocialAuthApi, IPerfo
         // still the stored one. A 401 for an older token therefore never signs out a newer
         // session. CancellationToken.None lets the clearing finish even if the caller has already
         // cancelled.
+        // An anonymous request sent no token, so there is nothing to clear.
         if (tokenExpired
+            && response.RequestMessage?.Headers.Authorization?.Parameter is { } sentToken
+            && !string.IsNullOrWhiteSpace(sentToken)
             && await _tokenProvider.ClearAccessTokenIfMatchesAsync(
-                response.RequestMessage?.Headers.Authorization?.Parameter,
+                sentToken,
                 CancellationToken.None) == true)
         {
             SessionExpired?.Invoke(this, EventArgs.Empty);

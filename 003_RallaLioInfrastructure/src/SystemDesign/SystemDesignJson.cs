@@ -29,6 +29,8 @@ internal static class SystemDesignJson
 
 internal sealed class OptionalDesignGenerationProgressConverter : JsonConverter<DesignGenerationProgress>
 {
+    public override bool HandleNull => true;
+
     /// <summary>
     /// Progress is read through the protocol reader, which gets to decide what a missing or null
     /// value turns into.
