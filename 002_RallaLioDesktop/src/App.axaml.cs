@@ -16,7 +16,7 @@ namespace RallaLio.Desktop;
 /// Starts the UI from the host's services. Without services (the previewer) only the XAML loads.
 /// The activation coordinator is owned by Program and is not disposed here.
 /// </summary>
-public partial class App : Avalonia.Application
+public partial class App : global::Avalonia.Application
 {
     private readonly IServiceProvider? services;
     private readonly IApplicationActivationCoordinator? activationCoordinator;

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
+using RallaLio.Desktop.Views;
 
 namespace RallaLio.Desktop.Avalonia;
 

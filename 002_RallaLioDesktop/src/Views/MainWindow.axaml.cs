@@ -169,7 +169,7 @@ public partial class MainWindow : Window
     {
         if (isToggleHotkeyRegistered && args.WindowHandle == windowHandle && args.Id == toggleHotkeyId)
         {
-            Avalonia.Threading.Dispatcher.UIThread.Post(ToggleVisibility);
+            global::Avalonia.Threading.Dispatcher.UIThread.Post(ToggleVisibility);
         }
     }
 

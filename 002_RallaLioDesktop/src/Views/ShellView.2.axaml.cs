@@ -6,7 +6,7 @@ using global::Avalonia.Markup.Xaml.MarkupExtensions;
 using global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using global::Avalonia.Media;
 using global::RallaLio.Desktop.Shared.Localization;
-using global::RallaLio.Desktop.ViewModels;
+using global::RallaLio.Desktop.Shared.ViewModels;
 namespace RallaLio.Desktop.Views
 {
     public partial class ShellView : UserControl

@@ -6,8 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Avalonia.VisualTree;
-using RallaLio.Desktop.ViewModels;
-using RallaLio.Platform.Abstractions.Services;
 
 namespace RallaLio.Desktop.Views;
 
@@ -36,7 +34,7 @@ ShellHeader = this.FindNameScope()?.Find<Border>("ShellHeader");
     AdvancedSettingsPanel = this.FindNameScope()?.Find<StackPanel>("AdvancedSettingsPanel");
     AnswerLanguageComboBox = this.FindNameScope()?.Find<ComboBox>("AnswerLanguageComboBox");
     SkillHelpButton = this.FindNameScope()?.Find<Border>("SkillHelpButton");
-    SkillHelpPopup = this.FindNameScope()?.Find<Avalonia.Controls.Primitives.Popup>("SkillHelpPopup");
+    SkillHelpPopup = this.FindNameScope()?.Find<global::Avalonia.Controls.Primitives.Popup>("SkillHelpPopup");
     SkillHelpHint = this.FindNameScope()?.Find<Border>("SkillHelpHint");
     SkillPackComboBox = this.FindNameScope()?.Find<ComboBox>("SkillPackComboBox");
     ResumeTextBox = this.FindNameScope()?.Find<TextBox>("ResumeTextBox");

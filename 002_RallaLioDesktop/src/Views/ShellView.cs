@@ -19,7 +19,7 @@ public partial class ShellView : UserControl
     {
         /// <summary>
         /// Builds one row of the session list. The row's DataContext is the session item, which
-        /// supplies Title, Subtitle and DateText.
+        /// supplies Title, Vacancy and DateText.
         /// </summary>
         public static object Build_3(IServiceProvider e)
         {
@@ -79,7 +79,7 @@ public partial class ShellView : UserControl
             {
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Vacancy"));
             subtitle.Classes.Add("secondary");
             texts.Children.Add(subtitle);
 

@@ -4,7 +4,7 @@ namespace RallaLio.Desktop.Shared.Navigation;
 
 public interface IWindowCoordinator
 {
-    Avalonia.Controls.Window CreateMainWindow();
+    global::Avalonia.Controls.Window CreateMainWindow();
     void OpenInterviewWindow();
     void CloseInterviewWindow();
     void ShutdownApplication();

@@ -251,7 +251,7 @@ internal sealed class WindowCoordinator : IWindowCoordinator
         interviewWindow?.Close();
         // With a classic desktop lifetime the app shuts down. Otherwise only the main window is
         // closed.
-        if (Avalonia.Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
+        if (global::Avalonia.Application.Current?.ApplicationLifetime is global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.Shutdown();
         }
@@ -280,7 +280,7 @@ internal sealed class WindowCoordinator : IWindowCoordinator
             {
                 var left = screens.Min(screen => screen.Bounds.X);
                 var top = screens.Min(screen => screen.Bounds.Y);
-                overlay.Position = new Avalonia.PixelPoint(left, top);
+                overlay.Position = new global::Avalonia.PixelPoint(left, top);
                 overlay.Width = screens.Max(screen => screen.Bounds.Right) - left;
                 overlay.Height = screens.Max(screen => screen.Bounds.Bottom) - top;
             }

@@ -38,5 +38,5 @@ internal sealed class StorageProviderLocalFileInteraction : ILocalFileInteractio
     }
 
     private static Window? MainWindow =>
-        (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+        (global::Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
 }

@@ -69,7 +69,7 @@ public sealed partial class AuthenticationViewModel : LocalizedObservableObject,
         IExternalBrowserService browser,
         ClientErrorPresenter errors,
         ILogger logger,
-        ISocialAuthService socialAuth,
+        ISocialAuthService? socialAuth,
         string currentVersion,
         TimeProvider? timeProvider = null,
         IPlatformCapabilities? platformCapabilities = null)
@@ -464,6 +464,8 @@ public sealed partial class AuthenticationViewModel : LocalizedObservableObject,
 
     public bool CanUsePasswordLogin => IsLogin && !IsBusy && !IsSocialAuthPending;
 
+    public bool CanCancelSocialAuth => IsSocialAuthPending && !isDisposed;
+
     /// <summary>
     /// Unlike CanUsePasswordLogin, this does not check IsBusy, so submitting is also allowed during
     /// a session restore, which the new revision then supersedes.
@@ -500,8 +502,8 @@ public sealed partial class AuthenticationViewModel : LocalizedObservableObject,
         IsBrowserReturnConfigured = socialAuth.IsBrowserReturnConfigured;
         ErrorMessage = registration switch
         {
-            AuthProtocolRegistrationResult.Succeeded => null,
-            AuthProtocolRegistrationResult.AlreadyConfiguredByAnotherProcess =>
+            AuthProtocolRegistrationResult.Registered => null,
+            AuthProtocolRegistrationResult.OwnedByAnotherApplication =>
                 UiText.Get("Возврат из браузера настроен для другой копии приложения. Откройте её или войдите по email и паролю."),
             _ => UiText.Get("Не удалось разрешить возврат из браузера. Попробуйте снова или войдите по email и паролю.")
         };

@@ -323,13 +323,13 @@ public partial class ShellViewModel : LocalizedObservableObject, IAuthentication
         set => Authentication!.IsSocialAuthRateLimited = value;
     }
 
-    public string SocialAuthMessage
+    public string? SocialAuthMessage
     {
         get => Authentication!.SocialAuthMessage;
         set => Authentication!.SocialAuthMessage = value;
     }
 
-    public string SocialAuthRetryMessage
+    public string? SocialAuthRetryMessage
     {
         get => Authentication!.SocialAuthRetryMessage;
         set => Authentication!.SocialAuthRetryMessage = value;
@@ -463,7 +463,7 @@ public partial class ShellViewModel : LocalizedObservableObject, IAuthentication
 
     internal void CancelVoiceInput()
     {
-        Chat.CancelVoiceInput(userCanceled: false);
+        Chat.CancelVoiceInput(back: false);
     }
 
     private Task CancelSettleAndInvalidateChatOperationsAsync()
@@ -749,6 +749,13 @@ public partial class ShellViewModel : LocalizedObservableObject, IAuthentication
     public bool IsProfile => Page == "Profile";
     public bool IsSettings => Page == "Settings";
     public bool ShowShell => !IsLogin;
+
+    // Single-line texts for compact cards: the open session, the analytics state, a build trace
+    // and the signed-in account.
+    public string CurrentCardText => ActiveSessionTitle;
+    public string TelemetryText => UiText.Get(analytics is null ? "Аналитика отключена" : "Аналитика включена");
+    public string DevelopmentTraceText => $"{ProductName} {CurrentVersion} · {Platform}";
+    public string AccountText => Email;
 
     /// <summary>
     /// Every Is* page flag is derived from Page, so each one is re-raised here. Leaving any page
@@ -1058,7 +1065,7 @@ public partial class ShellViewModel : LocalizedObservableObject, IAuthentication
     [RelayCommand]
     private async Task ReturnToSessionsAsync(CancellationToken cancellationToken)
     {
-        Chat.CancelVoiceInput(userCanceled: true);
+        Chat.CancelVoiceInput(back: true);
         ErrorMessage = null;
         try
         {
@@ -1434,7 +1441,7 @@ public partial class ShellViewModel : LocalizedObservableObject, IAuthentication
         }
         Chat.RefreshModelOptions(models.Value ?? [], models.Error is null);
 
-        SelectedModel = "auto";
+        SelectedModel = Settings.DefaultModel;
         if (subscriptionResult.Value is { } subscription)
         {
             ApplySubscription(subscription);
