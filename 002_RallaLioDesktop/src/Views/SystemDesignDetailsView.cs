@@ -28,14 +28,14 @@ public sealed class SystemDesignDetailsView : UserControl
         DataContextChanged += (_, _) => AttachModel();
     }
 
-    protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    protected override void OnAttachedToVisualTree(global::Avalonia.VisualTreeAttachmentEventArgs e)
     {
         base.OnAttachedToVisualTree(e);
         UiText.Current.PropertyChanged += HandleLanguageChanged;
         AttachModel();
     }
 
-    protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    protected override void OnDetachedFromVisualTree(global::Avalonia.VisualTreeAttachmentEventArgs e)
     {
         // Detaching drops both subscriptions and the cache so a long-lived UiText.Current does not
         // keep this control alive. The view is rebuilt on the next attach.
@@ -115,8 +115,8 @@ public sealed class SystemDesignDetailsView : UserControl
         return new ScrollViewer
         {
             Name = "DetailsScrollViewer",
-            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
-            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = global::Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+            VerticalScrollBarVisibility = global::Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
             Content = panel
         };
     }
@@ -162,7 +162,7 @@ public sealed class SystemDesignDetailsView : UserControl
         var expander = new Expander { Header = header, Content = body, IsExpanded = isExpanded, HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch, HorizontalContentAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch };
         // The header is a panel, so the accessible name is set explicitly from the card header
         // text.
-        Avalonia.Automation.AutomationProperties.SetName(expander, card.Header);
+        global::Avalonia.Automation.AutomationProperties.SetName(expander, card.Header);
         return expander;
     }
 

@@ -76,7 +76,7 @@ public partial class SystemDesignWindow : Window
                 || args.Property == Window.WindowStateProperty)
             {
                 // A minimized window counts as hidden even while IsVisible is true.
-                viewModel?.SetVisible(IsVisible && WindowState != Avalonia.Controls.WindowState.Minimized);
+                viewModel?.SetVisible(IsVisible && WindowState != global::Avalonia.Controls.WindowState.Minimized);
             }
         };
         DesignCanvas.SelectionChanged += (_, _) => viewModel?.Select(
@@ -193,11 +193,11 @@ public partial class SystemDesignWindow : Window
             dialogPrivacyRegistered = false;
         };
         // Rebuilds every visible string when the UI language changes while the dialog is open;
-        // "Item[]" is the indexer change notification.
+        // SetLanguage raises a change with no property name.
         void HandleText(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
         {
-            if (args.PropertyName is nameof(RallaLio.Desktop.Shared.Localization.UiText.Item)
-                or "Item[]")
+            if (args.PropertyName is null or ""
+                or nameof(RallaLio.Desktop.Shared.Localization.UiText.LanguageCode))
             {
                 dialog.Title = RallaLio.Desktop.Shared.Localization.UiText.Get("Удалить документ?");
                 explanation.Text = RallaLio.Desktop.Shared.Localization.UiText.Get(
