@@ -30,7 +30,7 @@ public partial class ShellView
     internal StackPanel? AdvancedSettingsPanel;
     internal ComboBox? AnswerLanguageComboBox;
     internal Border? SkillHelpButton;
-    internal Avalonia.Controls.Primitives.Popup? SkillHelpPopup;
+    internal global::Avalonia.Controls.Primitives.Popup? SkillHelpPopup;
     internal Border? SkillHelpHint;
     internal ComboBox? SkillPackComboBox;
     internal TextBox? ResumeTextBox;
