@@ -9,6 +9,7 @@ using RallaLio.Application.Settings;
 using RallaLio.Desktop.Shared.Input;
 using RallaLio.Desktop.Shared.Localization;
 using RallaLio.Desktop.Shared.Settings;
+using RallaLio.Infrastructure.LocalFiles;
 using RallaLio.Platform.Abstractions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -449,7 +450,12 @@ public sealed partial class SettingsViewModel : LocalizedObservableObject, IReco
 
     // --- Local files ---
 
-    public string LocalFilesDirectory => localFiles?.ActiveDirectory ?? string.Empty;
+    /// <summary>
+    /// The folder chosen in the settings, or the one in use when none was chosen. A new choice is
+    /// recorded by LocalFileStorage and becomes active at the next start.
+    /// </summary>
+    public string LocalFilesDirectory => (localFiles as LocalFileStorage)?.ConfiguredDirectory
+        ?? localFiles?.ActiveDirectory ?? string.Empty;
 
     public bool HasLocalFiles => localFiles is not null;
 
@@ -464,10 +470,10 @@ public sealed partial class SettingsViewModel : LocalizedObservableObject, IReco
     [NotifyCanExecuteChangedFor(nameof(ChooseFilesDirectoryCommand), nameof(ClearLocalFilesCommand), nameof(ConfirmClearLocalFilesCommand))]
     public partial bool IsWorkingWithLocalFiles { get; set; }
 
-    private bool CanChooseFilesDirectory() => localFiles is not null && fileInteraction is not null && !IsWorkingWithLocalFiles;
+    private bool CanChooseFilesDirectory() => localFiles is LocalFileStorage && fileInteraction is not null && !IsWorkingWithLocalFiles;
 
     /// <summary>
-    /// The chosen folder becomes the place for screenshots, recordings and logs from now on.
+    /// The chosen folder becomes the place for screenshots, recordings and logs from the next start.
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanChooseFilesDirectory))]
     private async Task ChooseFilesDirectoryAsync()
@@ -481,9 +487,9 @@ public sealed partial class SettingsViewModel : LocalizedObservableObject, IReco
         IsWorkingWithLocalFiles = true;
         try
         {
-            await localFiles!.ChangeDirectoryAsync(directory, CancellationToken.None);
+            await ((LocalFileStorage)localFiles!).SetConfiguredDirectoryAsync(directory, CancellationToken.None);
             OnPropertyChanged(nameof(LocalFilesDirectory));
-            await RefreshLocalFilesAsync(CancellationToken.None);
+            LocalFilesStatus = UiText.Get("Новая папка будет использоваться после перезапуска приложения.");
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException)
         {

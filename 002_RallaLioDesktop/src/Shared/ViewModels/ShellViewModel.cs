@@ -463,7 +463,7 @@ public partial class ShellViewModel : LocalizedObservableObject, IAuthentication
 
     internal void CancelVoiceInput()
     {
-        Chat.CancelVoiceInput(back: false);
+        Chat.CancelVoiceInput(userCanceled: false);
     }
 
     private Task CancelSettleAndInvalidateChatOperationsAsync()
@@ -1065,7 +1065,7 @@ public partial class ShellViewModel : LocalizedObservableObject, IAuthentication
     [RelayCommand]
     private async Task ReturnToSessionsAsync(CancellationToken cancellationToken)
     {
-        Chat.CancelVoiceInput(back: true);
+        Chat.CancelVoiceInput(userCanceled: true);
         ErrorMessage = null;
         try
         {
@@ -1790,7 +1790,7 @@ public partial class ShellViewModel : LocalizedObservableObject, IAuthentication
             if (analytics?.ActivationV2Enabled == true)
             {
                 sessionCreationOperation = new RequestOperationContext(
-                    Guid.NewGuid(), InputOrigin.Button);
+                    Guid.NewGuid(), InputOrigin.User);
                 analytics.Track(AnalyticsEventFactory.SessionCreationOpened(sessionCreationOperation));
             }
             else
