@@ -1,4 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using RallaLio.Application.SystemDesign;
 using RallaLio.Desktop.Shared.Navigation;
 using RallaLio.Desktop.Shared.Settings;
 using RallaLio.Desktop.Shared.ViewModels;
@@ -14,6 +16,8 @@ public static class PresentationServiceCollectionExtensions
     /// </summary>
     public static IServiceCollection AddRallaLioPresentation(this IServiceCollection services)
     {
+        // One design store is shared by the shell, the chat and the design window.
+        services.TryAddSingleton<ISystemDesignStore, SystemDesignStore>();
         return services
             .AddSingleton<IWindowCoordinator, WindowCoordinator>()
             .AddSingleton(_ => new LocalUiSettingsStore())
