@@ -14,6 +14,13 @@ public interface ILocalFileStorage
 {
     string ActiveDirectory { get; }
 
+    /// <summary>
+    /// The folder chosen in the settings, used from the next start; null for the default folder.
+    /// </summary>
+    string? ConfiguredDirectory { get; }
+
+    Task SetConfiguredDirectoryAsync(string? directory, CancellationToken cancellationToken);
+
     Task SaveMediaAsync(ArchivedMediaKind kind, ReadOnlyMemory<byte> bytes, CancellationToken cancellationToken);
 
     Task<LocalFilesUsage> GetUsageAsync(CancellationToken cancellationToken);
