@@ -9,7 +9,6 @@ using Avalonia.Threading;
 using RallaLio.Desktop.Shared.Branding;
 using RallaLio.Desktop.Shared.Controls;
 using RallaLio.Desktop.Shared.Input;
-using RallaLio.Desktop.Shared.Ui;
 using RallaLio.Desktop.Shared.ViewModels;
 using RallaLio.Platform.Abstractions;
 using System;
@@ -545,7 +544,7 @@ namespace RallaLio.Desktop.Views {
                 {
                     Header = new StackPanel
                     {
-                        Orientation = Avalonia.Layout.Orientation.Horizontal,
+                        Orientation = global::Avalonia.Layout.Orientation.Horizontal,
                         Spacing = 9,
                         Children =
                         {
@@ -561,7 +560,7 @@ namespace RallaLio.Desktop.Views {
                             new TextBlock
                             {
                                 Text = label,
-                                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
+                                VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
                             }
                         }
                     }
@@ -598,7 +597,7 @@ namespace RallaLio.Desktop.Views {
             {
                 menuItem.Header = new StackPanel
                 {
-                    Orientation = Avalonia.Layout.Orientation.Horizontal,
+                    Orientation = global::Avalonia.Layout.Orientation.Horizontal,
                     Spacing = 9,
                     Children =
                     {
@@ -610,7 +609,7 @@ namespace RallaLio.Desktop.Views {
                         new TextBlock
                         {
                             Text = option.DisplayName,
-                            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
+                            VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
                         }
                     }
                 };

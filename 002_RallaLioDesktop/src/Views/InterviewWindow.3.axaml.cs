@@ -351,7 +351,7 @@ public partial class InterviewWindow : Window
             CloseVoiceModeMenu();
     }
 
-    private void HandleVoiceModeSelection(object? sender, Avalonia.Interactivity.RoutedEventArgs args)
+    private void HandleVoiceModeSelection(object? sender, global::Avalonia.Interactivity.RoutedEventArgs args)
     {
         // Only modes 0 and 1 are accepted as indexes. Any other tag just closes the menu.
         if (sender is Button { Tag: VoiceRecordingMode mode }

@@ -10,9 +10,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using RallaLio.Desktop.Platform;
 using RallaLio.Desktop.Shared.Localization;
-using RallaLio.Desktop.ViewModels;
 using ShapePath = Avalonia.Controls.Shapes.Path;
 
 namespace RallaLio.Desktop.Views;

@@ -11,11 +11,8 @@ using CommunityToolkit.Mvvm.Input;
 using RallaLio.Application.Common;
 using RallaLio.Application.Analytics;
 using RallaLio.Application.Contracts;
-using RallaLio.Application.Health;
-using RallaLio.Desktop.Shared.Models;
 using RallaLio.Desktop.Shared.Localization;
 using RallaLio.Desktop.Shared.Markdown;
-using RallaLio.Desktop.Shared.Options;
 using Microsoft.Extensions.Options;
 using RallaLio.Platform.Abstractions;
 
