@@ -39,7 +39,7 @@ internal sealed class UnavailableMacOSServices : IAudioCaptureService,
         throw Unavailable();
     }
 
-    public Task<IAutomaticAudioCaptureSession> StartAsync(string outputDeviceId, CancellationToken cancellationToken)
+    public Task<IAutomaticAudioCaptureSession> StartAsync(string? outputDeviceId, CancellationToken cancellationToken)
     {
         // Returns a cancelled or faulted task and does not throw synchronously, so the failure
         // shows up when the task is awaited.
@@ -122,9 +122,9 @@ internal sealed class UnavailableMacOSServices : IAudioCaptureService,
 
     public AuthProtocolRegistrationResult TryRegisterForCurrentApplication()
     {
-        // UnsupportedPlatform lets callers tell this case apart from a failed registration
+        // Unavailable lets callers tell this case apart from a failed registration
         // attempt.
-        return AuthProtocolRegistrationResult.UnsupportedPlatform;
+        return AuthProtocolRegistrationResult.Unavailable;
     }
 
     public bool IsTrustedPublisherKey(string publisherPublicKeySha256)

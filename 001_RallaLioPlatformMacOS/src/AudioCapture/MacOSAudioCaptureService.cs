@@ -30,8 +30,8 @@ internal sealed class MacOSAudioCaptureService(
     public IAudioCaptureSession StartMicrophone(CancellationToken cancellationToken)
         => Start(new AudioCaptureOptions(AudioCaptureSource.Microphone), cancellationToken);
 
-    public IAudioCaptureSession StartMicrophone(string inputDeviceId, CancellationToken cancellationToken)
-        => Start(new AudioCaptureOptions(AudioCaptureSource.Microphone, InputDeviceId: inputDeviceId), cancellationToken);
+    public IAudioCaptureSession StartMicrophone(string? inputDeviceId, CancellationToken cancellationToken)
+        => Start(new AudioCaptureOptions(AudioCaptureSource.Microphone, MicrophoneDeviceId: inputDeviceId), cancellationToken);
 
     public IAudioCaptureSession Start(AudioCaptureOptions options, CancellationToken cancellationToken)
     {
@@ -101,7 +101,7 @@ internal sealed class MacOSAudioCaptureService(
         {
             ObjectDisposedException.ThrowIf(disposed, this);
             outputMonitor?.Stop();
-            return outputMonitor = new(native, new AudioCaptureOptions(AudioCaptureSource.SystemAudio, OutputDeviceId: outputDeviceId), cancellationToken);
+            return outputMonitor = new(native, new AudioCaptureOptions(AudioCaptureSource.SystemAudio, SystemAudioDeviceId: outputDeviceId), cancellationToken);
         }
     }
 

@@ -96,7 +96,7 @@ internal sealed class MacOSAudioNative : IMacOSAudioNative
             1 => AudioCaptureFailureReason.PermissionDenied,
             2 => AudioCaptureFailureReason.NoInputDevice,
             4 => AudioCaptureFailureReason.UnsupportedSource,
-            _ => AudioCaptureFailureReason.UnavailableSource
+            _ => AudioCaptureFailureReason.DeviceUnavailable
         },
         "Audio capture is unavailable. Check the selected source and macOS privacy permissions.",
         null);

@@ -16,7 +16,7 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
     private const int SampleRate = 16000;
     private readonly IMacOSAudioNative native;
     private readonly ISpeechProbabilityDetector detector;
-    private readonly string outputDeviceId;
+    private readonly string? outputDeviceId;
     private readonly TimeProvider clock;
     private readonly SpeechSegmenter segmenter;
     private readonly CancellationTokenSource stop = new();
@@ -52,7 +52,7 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
     internal MacOSAutomaticAudioCaptureSession(
         IMacOSAudioNative native,
         ISpeechProbabilityDetector detector,
-        string outputDeviceId,
+        string? outputDeviceId,
         TimeProvider clock)
     {
         this.native = native;
@@ -78,7 +78,7 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
         {
             cancellationToken.ThrowIfCancellationRequested();
             stop.Token.ThrowIfCancellationRequested();
-            stream = native.Start(new AudioCaptureOptions(AudioCaptureSource.Search, OutputDeviceId: outputDeviceId), Observe, stop.Token);
+            stream = native.Start(new AudioCaptureOptions(AudioCaptureSource.SystemAudio, SystemAudioDeviceId: outputDeviceId), Observe, stop.Token);
             await stream.Ready.WaitAsync(cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             stop.Token.ThrowIfCancellationRequested();
@@ -100,7 +100,7 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
         if (IsStopping) return;
         // A packet longer than one second of samples, or one with a negative or non-finite end
         // time, is rejected as a native fault.
-        if (packet.Source != AudioCaptureSource.Search || packet.Samples.Length > SampleRate || !double.IsFinite(packet.EndSeconds) || packet.EndSeconds < 0)
+        if (packet.Source != AudioCaptureSource.SystemAudio || packet.Samples.Length > SampleRate || !double.IsFinite(packet.EndSeconds) || packet.EndSeconds < 0)
         {
             Fail(MacOSAudioNative.Failure(MACOS_AUDIO_RESULT.SYSTEM_FAILED));
             return;

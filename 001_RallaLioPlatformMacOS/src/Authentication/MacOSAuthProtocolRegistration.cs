@@ -47,7 +47,7 @@ public sealed class MacOSAuthProtocolRegistration : IAuthProtocolRegistration
             return registration switch
             {
                 MacOSAuthRegistration.CurrentApplication => AuthProtocolRegistrationResult.Registered,
-                MacOSAuthRegistration.OtherApplication => AuthProtocolRegistrationResult.OtherApplicationActive,
+                MacOSAuthRegistration.OtherApplication => AuthProtocolRegistrationResult.OwnedByAnotherApplication,
                 _ => AuthProtocolRegistrationResult.Failed
             };
         }

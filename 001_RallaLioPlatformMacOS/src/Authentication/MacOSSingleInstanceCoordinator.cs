@@ -29,7 +29,7 @@ public sealed class MacOSSingleInstanceCoordinator : IApplicationActivationCoord
     {
         this.lease = lease;
         pipeName = CreatePipeName(name);
-        pending.Enqueue(initialActivation);
+        if (initialActivation is not null) pending.Enqueue(initialActivation);
         listener = ListenAsync();
     }
 
@@ -54,7 +54,8 @@ public sealed class MacOSSingleInstanceCoordinator : IApplicationActivationCoord
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException)
         {
-            throw new InvalidOperationException("Не удалось открыть уже запущенное приложение. Откройте его через Dock.");
+            // The forward failed; this launch still ends, leaving the running copy as it is.
+            Console.Error.WriteLine("Не удалось открыть уже запущенное приложение. Откройте его через Dock.");
         }
         return false;
     }
@@ -99,8 +100,7 @@ public sealed class MacOSSingleInstanceCoordinator : IApplicationActivationCoord
         var mutex = new Mutex(false, name, options, out var created);
         if (created)
         {
-            // The initial activation may be null; it is queued as is and passed to the first
-            // subscriber.
+            // A null initial activation (a launch without a link) is not queued.
             coordinator = new MacOSSingleInstanceCoordinator(mutex, name, initialActivation!);
             return true;
         }
@@ -124,7 +124,7 @@ public sealed class MacOSSingleInstanceCoordinator : IApplicationActivationCoord
 
     public void ReceiveActivation(string activation)
     {
-        if (!IsValidActivation(activation)) return;
+        if (!IsValidCallback(activation)) return;
         lock (gate)
         {
             if (disposed) return;

@@ -8,6 +8,6 @@ internal interface IMacOSScreenCaptureBridge
     /// The id pairs a later Cancel with this request; the callback receives either a capture or an
     /// exception.
     /// </summary>
-    void Begin(ulong id, Abstractions.ScreenRegion region, Action<Abstractions.ScreenCapture?, Exception?> completed);
+    void Begin(ulong id, Abstractions.ScreenRegion? region, Action<Abstractions.ScreenCapture?, Exception?> completed);
     void Cancel(ulong id);
 }

@@ -7,5 +7,5 @@ internal interface IMacOSScreenCaptureNative
     /// <summary>
     /// Captures the given screen region asynchronously.
     /// </summary>
-    Task<Abstractions.ScreenCapture> CaptureAsync(Abstractions.ScreenRegion region, CancellationToken cancellationToken);
+    Task<Abstractions.ScreenCapture> CaptureAsync(Abstractions.ScreenRegion? region, CancellationToken cancellationToken);
 }

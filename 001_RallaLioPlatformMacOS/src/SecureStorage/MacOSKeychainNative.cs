@@ -41,7 +41,7 @@ internal sealed class MacOSKeychainNative : IMacOSKeychainNative
         // Update first so an existing item keeps its keychain attributes; only a not-found status
         // falls through to an add.
         var status = SecItemUpdate(query.Value, values.Value);
-        if (status != MacOSSecureStorageStatus.ItemNotFound)
+        if (status != KeychainStatus.ItemNotFound)
         {
             return status;
         }
@@ -52,7 +52,7 @@ internal sealed class MacOSKeychainNative : IMacOSKeychainNative
         status = SecItemAdd(query.Value, IntPtr.Zero);
         // A duplicate here means another writer added the item between the update and the add, so
         // one more update settles the race.
-        if (status != MacOSSecureStorageStatus.DuplicateItem)
+        if (status != KeychainStatus.DuplicateItem)
         {
             return status;
         }
@@ -74,7 +74,7 @@ internal sealed class MacOSKeychainNative : IMacOSKeychainNative
         // Wrapped before the status check so any returned object is released on every path,
         // including failures.
         using var storedData = new CFHandle(result);
-        if (status != MacOSSecureStorageStatus.Success)
+        if (status != KeychainStatus.Success)
         {
             return status;
         }

@@ -62,7 +62,7 @@ internal sealed class MacOSKeychainStorageService : ISecureStorageService
             {
                 var status = native.Retrieve(ServiceName, key, out data);
                 // A missing item is the normal "no value" result, not an error.
-                if (status == MacOSSecureStorageStatus.ItemNotFound)
+                if (status == KeychainStatus.ItemNotFound)
                 {
                     return null;
                 }
@@ -94,7 +94,7 @@ internal sealed class MacOSKeychainStorageService : ISecureStorageService
             cancellationToken.ThrowIfCancellationRequested();
             var status = native.Remove(ServiceName, key);
             // Removing a key that does not exist counts as success, so removal can be repeated.
-            if (status != MacOSSecureStorageStatus.ItemNotFound)
+            if (status != KeychainStatus.ItemNotFound)
             {
                 CheckStatus(status);
             }
@@ -103,7 +103,7 @@ internal sealed class MacOSKeychainStorageService : ISecureStorageService
 
     private static void CheckStatus(int status)
     {
-        if (status != MacOSSecureStorageStatus.Success)
+        if (status != KeychainStatus.Success)
         {
             throw new InvalidOperationException($"Secure storage operation failed (OSStatus {status}).");
         }

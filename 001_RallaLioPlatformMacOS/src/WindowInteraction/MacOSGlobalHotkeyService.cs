@@ -110,7 +110,7 @@ public sealed class MacOSGlobalHotkeyService : IGlobalHotkeyService, IDisposable
     {
         nativeModifiers = 0;
         const GlobalHotkeyModifiers supported = GlobalHotkeyModifiers.Alt | GlobalHotkeyModifiers.Control |
-            GlobalHotkeyModifiers.Shift | GlobalHotkeyModifiers.Windows;
+            GlobalHotkeyModifiers.Shift | GlobalHotkeyModifiers.Command;
         // At least one modifier is required, and any bit outside the supported set rejects the
         // whole gesture.
         if ((modifiers & ~supported) != 0 || modifiers == GlobalHotkeyModifiers.None)
@@ -119,7 +119,7 @@ public sealed class MacOSGlobalHotkeyService : IGlobalHotkeyService, IDisposable
         }
 
         // Example: Control | Shift gives 0x1000 | 0x0200 = 0x1200.
-        if (modifiers.HasFlag(GlobalHotkeyModifiers.Windows))
+        if (modifiers.HasFlag(GlobalHotkeyModifiers.Command))
         {
             nativeModifiers |= 0x0100u; // cmdKey
         }
