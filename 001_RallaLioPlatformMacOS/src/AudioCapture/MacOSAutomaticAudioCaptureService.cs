@@ -4,7 +4,7 @@ using RallaLio.Platform.Abstractions;
 
 namespace RallaLio.Platform.MacOS.AudioCapture;
 
-internal sealed class MacOSAutomaticAudioCaptureService : IAutomaticAudioCaptureService
+internal sealed class MacOSAutomaticAudioCaptureService : IAutomaticAudioCaptureService, IDisposable
 {
     private readonly IMacOSAudioNative native;
     private readonly Func<ISpeechProbabilityDetector> detectors;
