@@ -8,7 +8,7 @@ namespace RallaLio.Platform.StandIn;
 internal sealed class StandInAuthProtocolNative(string? recordPath = null, string? application = null) : IMacOSAuthProtocolNative
 {
     private readonly string recordPath = recordPath ?? Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RallaLioAI", "standin-rallalio-scheme.txt");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "RallaLioAI", "standin-rallalio-scheme.txt");
     private readonly string application = Path.GetFullPath(application ?? Environment.ProcessPath ?? AppContext.BaseDirectory);
 
     public MacOSAuthRegistration GetRegistration()

@@ -57,8 +57,8 @@ internal sealed class MacOSAudioRecordingSession : IAudioCaptureSession
         catch (Exception exception)
         {
             // A start that fails still finishes the session, so the service clears it.
-            completion.TrySetException(exception);
             finished(this);
+            completion.TrySetException(exception);
             throw;
         }
         timer = clock.CreateTimer(_ => RequestStop(AudioCaptureStopReason.MaximumDuration), null, maximumDuration, Timeout.InfiniteTimeSpan);
@@ -110,27 +110,23 @@ internal sealed class MacOSAudioRecordingSession : IAudioCaptureSession
             failure = exception;
         }
         timer?.Dispose();
-        try
+        // The service is freed before Completion is set, so a caller awaiting it can start the
+        // next recording at once.
+        finished(this);
+        if (cancellationToken.IsCancellationRequested) completion.TrySetCanceled(cancellationToken);
+        else if (failure is not null)
+            completion.TrySetException(failure as AudioCaptureException ?? new AudioCaptureException(
+                AudioCaptureFailureReason.CaptureFailed, "Audio capture stopped unexpectedly.", failure));
+        else
         {
-            if (cancellationToken.IsCancellationRequested) completion.TrySetCanceled(cancellationToken);
-            else if (failure is not null)
-                completion.TrySetException(failure as AudioCaptureException ?? new AudioCaptureException(
-                    AudioCaptureFailureReason.CaptureFailed, "Audio capture stopped unexpectedly.", failure));
-            else
-            {
-                byte[] wav;
-                lock (gate) wav = CreateWav();
-                int reason = Volatile.Read(ref stopReason);
-                completion.TrySetResult(new AudioCaptureResult(
-                    wav,
-                    TimeSpan.FromSeconds((double)lastSample / SampleRate),
-                    reason < 0 ? AudioCaptureStopReason.Manual : (AudioCaptureStopReason)reason,
-                    hasSpeech));
-            }
-        }
-        finally
-        {
-            finished(this);
+            byte[] wav;
+            lock (gate) wav = CreateWav();
+            int reason = Volatile.Read(ref stopReason);
+            completion.TrySetResult(new AudioCaptureResult(
+                wav,
+                TimeSpan.FromSeconds((double)lastSample / SampleRate),
+                reason < 0 ? AudioCaptureStopReason.Manual : (AudioCaptureStopReason)reason,
+                hasSpeech));
         }
     }
 

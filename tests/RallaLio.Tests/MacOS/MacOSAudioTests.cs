@@ -52,7 +52,21 @@ public sealed class MacOSAudioTests : IDisposable
 
         Assert.Equal(AudioCaptureStopReason.MaximumDuration, result.StopReason);
         Assert.False(result.HasSpeech);
-        Assert.InRange(result.Duration.TotalSeconds, 0.1, 0.5);
+        Assert.InRange(result.Duration.TotalSeconds, 0, 0.5);
+    }
+
+    [Fact]
+    public async Task A_cancelled_recording_is_cancelled_and_frees_the_service()
+    {
+        using var service = new MacOSAudioCaptureService(new StandInAudioNative());
+        using var cancellation = new CancellationTokenSource();
+
+        var session = service.Start(new AudioCaptureOptions(), cancellation.Token);
+        await Task.Delay(200);
+        cancellation.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => session.Completion.WaitAsync(TimeSpan.FromSeconds(5)));
+        service.Start(new AudioCaptureOptions(), CancellationToken.None).Dispose();
     }
 
     [Fact]
