@@ -82,12 +82,14 @@ internal sealed class MacOSAudioRecordingSession : IAudioCaptureSession
         {
             // Packets may come from several native threads; each is summed in at its own position
             // and samples past the maximum duration are dropped.
-            int end = (int)Math.Min(sums.Length, Math.Round(packet.EndSeconds * SampleRate));
-            int start = Math.Max(0, (int)Math.Round(packet.EndSeconds * SampleRate) - packet.Samples.Length);
+            long packetEnd = (long)Math.Round(packet.EndSeconds * SampleRate);
+            long packetStart = packetEnd - packet.Samples.Length;
+            int start = (int)Math.Clamp(packetStart, 0, sums.Length);
+            int end = (int)Math.Clamp(packetEnd, start, sums.Length);
             double energy = 0;
             for (int index = start; index < end; index++)
             {
-                short sample = packet.Samples[index - start];
+                short sample = packet.Samples[index - packetStart];
                 sums[index] += sample;
                 energy += (double)sample * sample;
             }
