@@ -13,9 +13,11 @@ namespace RallaLio.Tests.MacOS;
 /// Screen capture, keychain, hotkeys, browser and sign-in link registration of the macOS platform,
 /// each through its native seam. Screen capture and hotkeys need the X display of DISPLAY.
 /// </summary>
-public sealed class MacOSServiceTests
+public sealed class MacOSServiceTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("rallalio-macos-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
 
     [Fact]
     public async Task Screen_capture_returns_the_region_as_png()
