@@ -43,7 +43,14 @@ internal sealed partial class StandInBrowserLauncher(ILogger<StandInBrowserLaunc
             }
             if (uri.Scheme.Equals("rallalio", StringComparison.OrdinalIgnoreCase))
             {
-                LaunchApplication(uri.OriginalString);
+                try
+                {
+                    LaunchApplication(uri.OriginalString);
+                }
+                catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception)
+                {
+                    LogLaunchFailed(exception.Message);
+                }
                 return;
             }
             if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
@@ -80,6 +87,9 @@ internal sealed partial class StandInBrowserLauncher(ILogger<StandInBrowserLaunc
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Stand-in browser stopped after too many redirects at {Uri}")]
     private partial void LogTooManyRedirects(Uri uri);
+
+    [LoggerMessage(Level = LogLevel.Warning, Message = "Stand-in browser could not start the application again: {Reason}")]
+    private partial void LogLaunchFailed(string reason);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Stand-in browser hands the sign-in link to a new launch of {Executable}")]
     private partial void LogLaunching(string executable);
