@@ -78,7 +78,7 @@ public partial class InterviewWindow : Window
             return false;
         var visibleArea = new Rect(
             new(origin.Value.X, origin.Value.Y),
-            new(textBounds.Width, textBounds.Height))
+            new Size(textBounds.Width, textBounds.Height))
             .Intersect(new(viewport.Bounds.Size));
         if (visibleArea.Width <= 0 || visibleArea.Height <= 0)
             return false;
@@ -95,7 +95,7 @@ public partial class InterviewWindow : Window
                 return false;
             visibleArea = visibleArea.Intersect(new Rect(
                 new(ancestorOrigin.Value.X, ancestorOrigin.Value.Y),
-                new(ancestor.Bounds.Width, ancestor.Bounds.Height)));
+                new Size(ancestor.Bounds.Width, ancestor.Bounds.Height)));
             if (visibleArea.Width <= 0 || visibleArea.Height <= 0)
                 return false;
         }

@@ -28,8 +28,8 @@ internal static class PassiveMousePressForwarder
             WindowMouseButton.Left => RawPointerEventType.LeftButtonDown,
             WindowMouseButton.Right => RawPointerEventType.RightButtonDown,
             WindowMouseButton.Middle => RawPointerEventType.MiddleButtonDown,
-            WindowMouseButton.X1 => RawPointerEventType.XButton1Down,
-            WindowMouseButton.X2 => RawPointerEventType.XButton2Down,
+            WindowMouseButton.XButton1 => RawPointerEventType.XButton1Down,
+            WindowMouseButton.XButton2 => RawPointerEventType.XButton2Down,
             _ => throw new ArgumentOutOfRangeException(nameof(button))
         };
         var forwarded = false;

@@ -159,9 +159,9 @@ internal sealed partial class WindowFocusDiagnostics
     /// </summary>
     private static WindowFocusTargetCategory Normalize(WindowFocusTargetCategory value)
     {
-        return value is WindowFocusTargetCategory.Mainline
-            or WindowFocusTargetCategory.Complement
-            or WindowFocusTargetCategory.Other
+        return value is WindowFocusTargetCategory.Editable
+            or WindowFocusTargetCategory.Passive
+            or WindowFocusTargetCategory.Outside
             ? value
             : WindowFocusTargetCategory.Unavailable;
     }
@@ -171,8 +171,8 @@ internal sealed partial class WindowFocusDiagnostics
     /// </summary>
     private static WindowFocusNavigation Normalize(WindowFocusNavigation value)
     {
-        return value is WindowFocusNavigation.None
-            or WindowFocusNavigation.Programmatic
+        return value is WindowFocusNavigation.Unspecified
+            or WindowFocusNavigation.Directional
             or WindowFocusNavigation.Tab
             or WindowFocusNavigation.Pointer
             ? value

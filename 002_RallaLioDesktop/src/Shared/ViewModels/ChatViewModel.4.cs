@@ -44,7 +44,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
         if (IsDesignGenerating || IsDesignLoading) return false;
 
         var performance = BeginPerformanceAttempt(
-            PerformanceAttemptKind.Chat,
+            PerformanceAttemptKind.AiResponse,
             !automaticVoice && PendingAttachments.Count > 0 ? "screenshot" : inputMode == "voice" ? "voice" : "text");
         // Each send takes a new generation revision, so an older send still streaming fails
         // IsCurrentGenerationOwner and stops touching the UI at its next
