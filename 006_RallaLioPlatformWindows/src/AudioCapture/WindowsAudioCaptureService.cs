@@ -177,7 +177,7 @@ internal sealed class WindowsAudioCaptureService : IAudioCaptureService, IAudioI
         var captures = new List<IWaveIn>();
         try
         {
-            if (options.Source == AudioCaptureSource.Both)
+            if (options.Source == AudioCaptureSource.MicrophoneAndSystemAudio)
             {
                 captures.Add(endpointProvider.CreateCapture(options.MicrophoneDeviceId));
             }
@@ -317,7 +317,7 @@ internal sealed class WindowsAudioCaptureService : IAudioCaptureService, IAudioI
     /// <summary>
     /// Existing AudioCaptureException values pass through unchanged, so mapping twice is harmless.
     /// 0x80070005 is access denied and 0x80070490 is element not found; anything else becomes
-    /// Unavailable.
+    /// DeviceUnavailable.
     /// </summary>
     internal static AudioCaptureException MapException(Exception exception)
     {
@@ -330,8 +330,8 @@ internal sealed class WindowsAudioCaptureService : IAudioCaptureService, IAudioI
         {
             UnauthorizedAccessException => AudioCaptureFailureReason.PermissionDenied,
             COMException { HResult: unchecked((int)0x80070005) } => AudioCaptureFailureReason.PermissionDenied,
-            COMException { HResult: unchecked((int)0x80070490) } => AudioCaptureFailureReason.DeviceNotFound,
-            _ => AudioCaptureFailureReason.Unavailable
+            COMException { HResult: unchecked((int)0x80070490) } => AudioCaptureFailureReason.NoInputDevice,
+            _ => AudioCaptureFailureReason.DeviceUnavailable
         };
         return new AudioCaptureException(reason, "Microphone capture failed.", exception);
     }

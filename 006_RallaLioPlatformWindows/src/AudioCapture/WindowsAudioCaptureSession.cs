@@ -109,7 +109,7 @@ internal sealed class WindowsAudioCaptureSession : IAudioCaptureSession
         completion.TrySetCanceled();
     }
 
-    public void Stop() => RequestStop(AudioCaptureStopReason.UserStopped);
+    public void Stop() => RequestStop(AudioCaptureStopReason.Manual);
 
     public void Dispose()
     {
@@ -122,7 +122,7 @@ internal sealed class WindowsAudioCaptureSession : IAudioCaptureSession
         // capture reports it stopped.
         if (Volatile.Read(ref isCompleted) == 0)
         {
-            RequestStop(AudioCaptureStopReason.UserStopped);
+            RequestStop(AudioCaptureStopReason.Manual);
         }
     }
 
@@ -151,7 +151,7 @@ internal sealed class WindowsAudioCaptureSession : IAudioCaptureSession
             if (writtenPcmBytes >= maximumPcmBytes)
             {
                 // Reaching the byte cap overrides any reason the activity detector returned.
-                stopReason = AudioCaptureStopReason.MaximumDurationReached;
+                stopReason = AudioCaptureStopReason.MaximumDuration;
             }
         }
 
@@ -169,7 +169,7 @@ internal sealed class WindowsAudioCaptureSession : IAudioCaptureSession
     private void Cancel()
     {
         Interlocked.Exchange(ref cancellationRequested, 1);
-        RequestStop(AudioCaptureStopReason.UserStopped);
+        RequestStop(AudioCaptureStopReason.Manual);
     }
 
     private void RequestStop(AudioCaptureStopReason reason)
@@ -255,7 +255,7 @@ internal sealed class WindowsAudioCaptureSession : IAudioCaptureSession
         completion.TrySetResult(new AudioCaptureResult(
             bytes,
             duration,
-            reason < 0 ? AudioCaptureStopReason.UserStopped : reason,
+            reason < 0 ? AudioCaptureStopReason.Manual : reason,
             hasSpeech));
     }
 
@@ -270,7 +270,7 @@ internal sealed class WindowsAudioCaptureSession : IAudioCaptureSession
 
             maximumDurationTimer = new Timer(
                 static state => ((WindowsAudioCaptureSession)state!).RequestStop(
-                    AudioCaptureStopReason.MaximumDurationReached),
+                    AudioCaptureStopReason.MaximumDuration),
                 this,
                 maximumDuration,
                 Timeout.InfiniteTimeSpan);

@@ -47,13 +47,13 @@ public sealed class WindowsAuthProtocolRegistration : IAuthProtocolRegistration
             // Any existing key, even a partial or foreign one, counts as someone else's handler
             // and is left untouched.
             if (snapshot.Exists)
-                return AuthProtocolRegistrationResult.Conflict;
+                return AuthProtocolRegistrationResult.OwnedByAnotherApplication;
             // The return value is ignored on purpose; the re-read decides the outcome, so losing a
-            // creation race to another writer yields Conflict, and a key that never appeared
+            // creation race to another writer yields OwnedByAnotherApplication, and a key that never appeared
             // yields Failed.
             registry.TryCreateCurrentUserRegistration(executablePath);
             snapshot = registry.ReadEffective();
-            return IsOwned(snapshot) ? AuthProtocolRegistrationResult.Registered : snapshot.Exists ? AuthProtocolRegistrationResult.Conflict : AuthProtocolRegistrationResult.Failed;
+            return IsOwned(snapshot) ? AuthProtocolRegistrationResult.Registered : snapshot.Exists ? AuthProtocolRegistrationResult.OwnedByAnotherApplication : AuthProtocolRegistrationResult.Failed;
         }
         catch (Exception exception) when (IsRegistrationFailure(exception))
         {
