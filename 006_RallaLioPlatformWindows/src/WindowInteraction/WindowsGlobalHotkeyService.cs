@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using RallaLio.Platform.Abstractions;
 
 namespace RallaLio.Platform.Windows.WindowInteraction;
@@ -13,8 +14,8 @@ internal sealed class WindowsGlobalHotkeyService : IGlobalHotkeyService
     private readonly IWindowsHotkeyNative native;
     private readonly HashSet<(nint Window, int Id)> registrations = [];
 
-    public WindowsGlobalHotkeyService()
-        : this(new WindowsHotkeyNative())
+    public WindowsGlobalHotkeyService(ILogger<WindowsGlobalHotkeyService> logger)
+        : this(new WindowsHotkeyNative(logger))
     {
     }
 
