@@ -1,0 +1,114 @@
+using System.Runtime.InteropServices;
+using NAudio.Wave;
+using RallaLio.Platform.Abstractions;
+using RallaLio.Platform.Windows.AudioCapture;
+
+namespace RallaLio.Tests.Windows;
+
+public sealed class WindowsAudioCaptureTests
+{
+    /// <summary>An IWaveIn the test drives: data is raised by hand, and stopping reports at once.</summary>
+    internal sealed class FakeWaveIn : IWaveIn
+    {
+        public WaveFormat WaveFormat { get; set; } = new(44_100, 16, 2);
+        public bool Started { get; private set; }
+        public event EventHandler<WaveInEventArgs>? DataAvailable;
+        public event EventHandler<StoppedEventArgs>? RecordingStopped;
+        public void StartRecording() => Started = true;
+        public void StopRecording() => RecordingStopped?.Invoke(this, new StoppedEventArgs());
+        public void Raise(byte[] pcm) => DataAvailable?.Invoke(this, new WaveInEventArgs(pcm, pcm.Length));
+        public void Dispose() { }
+    }
+
+    internal static byte[] Tone(int samples, short amplitude)
+    {
+        var pcm = new byte[samples * 2];
+        for (var index = 0; index < samples; index++)
+            BitConverter.TryWriteBytes(pcm.AsSpan(index * 2), (short)(index % 2 == 0 ? amplitude : -amplitude));
+        return pcm;
+    }
+
+    [Fact]
+    public async Task Microphone_recording_stopped_by_the_user_yields_a_16k_wav_with_speech()
+    {
+        var capture = new FakeWaveIn();
+        var service = new WindowsAudioCaptureService(() => capture, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(2));
+
+        using var session = service.StartMicrophone(null, CancellationToken.None);
+        capture.Raise(Tone(8_000, 3_000));
+        session.Stop();
+        var result = await session.Completion.WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.True(capture.Started);
+        Assert.Equal(new WaveFormat(16_000, 16, 1), capture.WaveFormat);
+        Assert.Equal(AudioCaptureStopReason.Manual, result.StopReason);
+        Assert.Equal(TimeSpan.FromMilliseconds(500), result.Duration);
+        Assert.True(result.HasSpeech);
+        var data = result.WavBytes.AsSpan().IndexOf("data"u8);
+        Assert.Equal(16_000, BitConverter.ToInt32(result.WavBytes, data + 4));
+        // The slot is released, so a second recording can start.
+        using var next = service.StartMicrophone(null, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task Recording_stops_itself_at_the_maximum_and_quiet_audio_is_not_speech()
+    {
+        var capture = new FakeWaveIn();
+        var service = new WindowsAudioCaptureService(() => capture, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2));
+
+        using var session = service.StartMicrophone(null, CancellationToken.None);
+        capture.Raise(Tone(20_000, 100));
+        var result = await session.Completion.WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal(AudioCaptureStopReason.MaximumDuration, result.StopReason);
+        Assert.Equal(TimeSpan.FromSeconds(1), result.Duration);
+        Assert.False(result.HasSpeech);
+    }
+
+    [Fact]
+    public void A_second_recording_while_one_runs_is_refused()
+    {
+        var service = new WindowsAudioCaptureService(() => new FakeWaveIn(), TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(2));
+        using var session = service.StartMicrophone(null, CancellationToken.None);
+
+        Assert.Throws<InvalidOperationException>(() => service.StartMicrophone(null, CancellationToken.None));
+    }
+
+    [Fact]
+    public void Endpoint_errors_map_to_failure_reasons()
+    {
+        Assert.Equal(AudioCaptureFailureReason.PermissionDenied,
+            WindowsAudioCaptureService.MapException(new COMException("denied", unchecked((int)0x80070005))).Reason);
+        Assert.Equal(AudioCaptureFailureReason.NoInputDevice,
+            WindowsAudioCaptureService.MapException(new COMException("missing", unchecked((int)0x80070490))).Reason);
+        Assert.Equal(AudioCaptureFailureReason.DeviceUnavailable,
+            WindowsAudioCaptureService.MapException(new NotSupportedException()).Reason);
+    }
+
+    [Fact]
+    public void Timeline_mixes_sources_by_arrival_and_scales_only_on_overflow()
+    {
+        var timeline = new PcmAudioTimeline(2, TimeSpan.FromSeconds(1));
+        var loud = new byte[3_200];
+        for (var index = 0; index < loud.Length; index += 2)
+            BitConverter.TryWriteBytes(loud.AsSpan(index), (short)30_000);
+
+        // Both 100 ms buffers arrive at 100 ms, so both start at frame 0 and sum past 16 bits.
+        timeline.Add(0, loud, TimeSpan.FromMilliseconds(100));
+        timeline.Add(1, loud, TimeSpan.FromMilliseconds(100));
+        var output = timeline.Finish(TimeSpan.FromMilliseconds(200));
+
+        Assert.Equal(3_200 * 2, output.Length);
+        Assert.Equal(short.MaxValue, BitConverter.ToInt16(output, 0));
+        Assert.Equal(0, BitConverter.ToInt16(output, 3_200));
+    }
+
+    [Fact]
+    public void Packaged_silero_model_loads_and_scores_silence_low()
+    {
+        using var detector = new SileroSpeechProbabilityDetector();
+
+        Assert.InRange(detector.Predict(new short[512]), 0f, 0.5f);
+        Assert.Throws<InvalidOperationException>(() => SileroSpeechProbabilityDetector.VerifyModel([1, 2, 3]));
+    }
+}
