@@ -24,6 +24,7 @@ public static class DependencyInjection
             .AddSingleton<WindowsAudioCaptureService>()
             .AddSingleton<IAudioCaptureService>(static provider =>
                 provider.GetRequiredService<WindowsAudioCaptureService>())
+            .AddSingleton<IAutomaticAudioCaptureService, WindowsAutomaticAudioCaptureService>()
             .AddSingleton<IAudioInputDeviceService>(static provider =>
                 provider.GetRequiredService<WindowsAudioCaptureService>())
             .AddSingleton<IAudioOutputDeviceService>(static provider =>

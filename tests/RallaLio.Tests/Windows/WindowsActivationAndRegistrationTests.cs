@@ -86,7 +86,8 @@ public sealed class WindowsActivationAndRegistrationTests
         [
             typeof(IPlatformInformationService), typeof(IPlatformCapabilities), typeof(ISecureStorageService),
             typeof(IExternalBrowserService), typeof(IAudioCaptureService), typeof(IAudioInputDeviceService),
-            typeof(IAudioOutputDeviceService), typeof(IScreenCaptureService), typeof(IWindowPrivacyService),
+            typeof(IAudioOutputDeviceService), typeof(IAutomaticAudioCaptureService), typeof(IScreenCaptureService),
+            typeof(IWindowPrivacyService),
             typeof(ICursorPrivacyService), typeof(IWindowCursorService), typeof(IWindowTaskSwitcherService),
             typeof(IWindowActivationService), typeof(IGlobalHotkeyService), typeof(IAuthProtocolRegistration),
             typeof(IAppInstallerLauncher), typeof(IAppInstallerTrustVerifier),

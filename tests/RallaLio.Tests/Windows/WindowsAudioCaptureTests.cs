@@ -111,4 +111,34 @@ public sealed class WindowsAudioCaptureTests
         Assert.InRange(detector.Predict(new short[512]), 0f, 0.5f);
         Assert.Throws<InvalidOperationException>(() => SileroSpeechProbabilityDetector.VerifyModel([1, 2, 3]));
     }
+
+    private sealed class EnergyDetector : ISpeechProbabilityDetector
+    {
+        public bool Disposed { get; private set; }
+        public float Predict(ReadOnlySpan<short> samples) => samples.ContainsAnyExcept((short)0) ? 0.9f : 0f;
+        public void Reset() { }
+        public void Dispose() => Disposed = true;
+    }
+
+    [Fact]
+    public async Task Automatic_listening_cuts_system_audio_into_speech_segments()
+    {
+        var capture = new FakeWaveIn();
+        var detector = new EnergyDetector();
+        var service = new WindowsAutomaticAudioCaptureService(new DelegateWindowsAudioEndpointProvider(() => capture), () => detector);
+
+        await using var session = await service.StartAsync(null, CancellationToken.None);
+        // One second of speech, then two of silence, arriving together: they are laid end to end.
+        capture.Raise(Tone(16_000, 3_000));
+        capture.Raise(new byte[64_000]);
+        await using var segments = session.ReadSegmentsAsync(CancellationToken.None).GetAsyncEnumerator();
+        Assert.True(await segments.MoveNextAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
+
+        Assert.True(capture.Started);
+        Assert.False(segments.Current.ContinuesUtterance);
+        // 1 s of speech (rounded up to whole 512-sample frames) and the 160 ms tail.
+        Assert.Equal(TimeSpan.FromSeconds((16_384 + 2_560) / 16_000.0), segments.Current.Duration);
+        await session.DisposeAsync();
+        Assert.True(detector.Disposed);
+    }
 }
