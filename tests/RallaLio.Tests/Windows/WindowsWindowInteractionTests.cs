@@ -148,4 +148,16 @@ public sealed class WindowsWindowInteractionTests
         Assert.False(service.IsCaptureProtectionEnabled);
         Assert.Equal(0u, affinity[1]);
     }
+
+    [Theory]
+    [InlineData(4000, 3000, 2309, 1732)]
+    [InlineData(6000, 1000, 3072, 512)]
+    [InlineData(1200, 800, 1200, 800)]
+    [InlineData(100_000, 1, 3072, 1)]
+    public void Screenshots_shrink_to_the_edge_and_pixel_limits_but_never_grow(int width, int height, int expectedWidth, int expectedHeight)
+    {
+        var size = RallaLio.Platform.Windows.ScreenCapture.ScreenshotImageProcessor.CalculateOutputSize(width, height);
+
+        Assert.Equal((expectedWidth, expectedHeight), (size.Width, size.Height));
+    }
 }
