@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using RallaLio.Platform.Abstractions;
@@ -78,18 +77,15 @@ internal sealed class WindowsAudioEndpointProvider : IWindowsAudioEndpointProvid
         /// <summary>The endpoint's linear peak, 0..1, since the previous read.</summary>
         public double ReadLevel() => device.AudioMeterInformation.MasterPeakValue;
 
+        /// <summary>Disposing the capture stops it and waits for its thread.</summary>
         public void Dispose()
         {
             try
             {
-                capture?.StopRecording();
-            }
-            catch (COMException)
-            {
+                capture?.Dispose();
             }
             finally
             {
-                capture?.Dispose();
                 device.Dispose();
             }
         }
