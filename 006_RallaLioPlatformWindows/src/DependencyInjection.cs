@@ -10,7 +10,7 @@ using RallaLio.Platform.Windows.WindowInteraction;
 
 namespace RallaLio.Platform.Windows;
 
-[System.Runtime.Versioning.SupportedOSPlatform("windows6.1")]
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public static class DependencyInjection
 {
     public static IServiceCollection AddRallaLioWindowsPlatform(this IServiceCollection services)
