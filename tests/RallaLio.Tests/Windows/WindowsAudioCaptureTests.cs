@@ -51,6 +51,28 @@ public sealed class WindowsAudioCaptureTests
     }
 
     [Fact]
+    public async Task Microphone_and_system_audio_are_mixed_into_one_clip()
+    {
+        var captures = new List<FakeWaveIn>();
+        var service = new WindowsAudioCaptureService(() => { var capture = new FakeWaveIn(); captures.Add(capture); return capture; },
+            TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(2));
+
+        using var session = service.Start(new AudioCaptureOptions(AudioCaptureSource.MicrophoneAndSystemAudio, null, null), CancellationToken.None);
+        Assert.Equal(2, captures.Count);
+        Assert.All(captures, capture => Assert.True(capture.Started));
+        // Two seconds each, so the clip length is set by the audio, not by how soon Stop comes.
+        captures[0].Raise(Tone(32_000, 3_000));
+        captures[1].Raise(Tone(32_000, 3_000));
+        session.Stop();
+        var result = await session.Completion.WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal(AudioCaptureStopReason.Manual, result.StopReason);
+        Assert.Equal(TimeSpan.FromSeconds(2), result.Duration);
+        var data = result.WavBytes.AsSpan().IndexOf("data"u8);
+        Assert.Equal(6_000, BitConverter.ToInt16(result.WavBytes, data + 8));
+    }
+
+    [Fact]
     public async Task Recording_stops_itself_at_the_maximum_and_quiet_audio_is_not_speech()
     {
         var capture = new FakeWaveIn();
