@@ -158,8 +158,9 @@ public sealed class WindowsAudioCaptureTests
 
         Assert.True(capture.Started);
         Assert.False(segments.Current.ContinuesUtterance);
-        // 1 s of speech (rounded up to whole 512-sample frames) and the 160 ms tail.
-        Assert.Equal(TimeSpan.FromSeconds((16_384 + 2_560) / 16_000.0), segments.Current.Duration);
+        // 1 s of speech (rounded up to whole 512-sample frames) and the 160 ms tail, plus at most
+        // 300 ms of lead-in should the wall clock have padded silence before the buffers arrived.
+        Assert.InRange(segments.Current.Duration.TotalSeconds, (16_384 + 2_560) / 16_000.0, (16_384 + 2_560 + 4_800) / 16_000.0);
         await session.DisposeAsync();
         Assert.True(detector.Disposed);
     }
