@@ -158,9 +158,9 @@ public sealed class WindowsAudioCaptureTests
 
         Assert.True(capture.Started);
         Assert.False(segments.Current.ContinuesUtterance);
-        // 1 s of speech (rounded up to whole 512-sample frames) and the 160 ms tail, plus at most
-        // 300 ms of lead-in should the wall clock have padded silence before the buffers arrived.
-        Assert.InRange(segments.Current.Duration.TotalSeconds, (16_384 + 2_560) / 16_000.0, (16_384 + 2_560 + 4_800) / 16_000.0);
+        // 1 s of speech (rounded up to whole 512-sample frames) and the 160 ms tail, plus some
+        // lead-in (under 300 ms and a frame) should the wall clock have padded silence first.
+        Assert.InRange(segments.Current.Duration.TotalSeconds, (16_384 + 2_560) / 16_000.0, (16_384 + 512 + 2_560 + 4_800) / 16_000.0);
         await session.DisposeAsync();
         Assert.True(detector.Disposed);
     }
