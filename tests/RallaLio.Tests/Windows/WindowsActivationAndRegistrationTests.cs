@@ -79,22 +79,23 @@ public sealed class WindowsActivationAndRegistrationTests
     }
 
     [Fact]
-    public void Windows_registration_covers_every_platform_service_the_desktop_resolves()
+    public void Windows_registration_builds_every_platform_service_the_desktop_resolves()
     {
-        var services = new ServiceCollection().AddRallaLioWindowsPlatform();
+        using var provider = new ServiceCollection().AddLogging().AddRallaLioWindowsPlatform().BuildServiceProvider();
         Type[] resolved =
         [
-            typeof(IPlatformInformationService), typeof(IPlatformCapabilities), typeof(ISecureStorageService),
-            typeof(IExternalBrowserService), typeof(IAudioCaptureService), typeof(IAudioInputDeviceService),
-            typeof(IAudioOutputDeviceService), typeof(IAutomaticAudioCaptureService), typeof(IScreenCaptureService),
-            typeof(IWindowPrivacyService),
+            typeof(IPlatformInformationService), typeof(ISecureStorageService), typeof(IExternalBrowserService),
+            typeof(IAudioCaptureService), typeof(IAudioInputDeviceService), typeof(IAudioOutputDeviceService),
+            typeof(IAutomaticAudioCaptureService), typeof(IScreenCaptureService), typeof(IWindowPrivacyService),
             typeof(ICursorPrivacyService), typeof(IWindowCursorService), typeof(IWindowTaskSwitcherService),
-            typeof(IWindowActivationService), typeof(IGlobalHotkeyService), typeof(IAuthProtocolRegistration),
-            typeof(IAppInstallerLauncher), typeof(IAppInstallerTrustVerifier),
+            typeof(IWindowActivationService), typeof(IGlobalHotkeyService), typeof(IApplicationDockService),
+            typeof(IAuthProtocolRegistration), typeof(IAppInstallerLauncher), typeof(IAppInstallerTrustVerifier),
         ];
 
-        Assert.All(resolved, type => Assert.Contains(services, descriptor => descriptor.ServiceType == type));
-        Assert.Same(PlatformCapabilities.Windows,
-            services.Single(descriptor => descriptor.ServiceType == typeof(IPlatformCapabilities)).ImplementationInstance);
+        Assert.All(resolved, type => Assert.NotNull(provider.GetRequiredService(type)));
+        Assert.Same(PlatformCapabilities.Windows, provider.GetRequiredService<IPlatformCapabilities>());
+        // One audio service and one privacy service stand behind their several interfaces.
+        Assert.Same(provider.GetRequiredService<IAudioCaptureService>(), provider.GetRequiredService<IAudioOutputDeviceService>());
+        Assert.Same(provider.GetRequiredService<IWindowPrivacyService>(), provider.GetRequiredService<ICursorPrivacyService>());
     }
 }
