@@ -32,7 +32,7 @@ public sealed class WindowsSingleInstanceCoordinator : IApplicationActivationCoo
     {
         this.lease = lease;
         pipeName = CreatePipeName(name);
-        pending.Enqueue(initialActivation);
+        if (initialActivation is not null) pending.Enqueue(initialActivation);
         listener = ListenAsync();
     }
 
@@ -100,10 +100,10 @@ public sealed class WindowsSingleInstanceCoordinator : IApplicationActivationCoo
         }
     }
 
-    /// <summary>A null activation is a launch without a link.</summary>
+    /// <summary>A null activation (a launch without a link) is not delivered.</summary>
     internal void ReceiveActivation(string? activation)
     {
-        if (!IsValidActivation(activation)) return;
+        if (activation is null || !IsValidActivation(activation)) return;
         lock (gate)
         {
             if (disposed) return;
