@@ -1,0 +1,153 @@
+using Microsoft.Extensions.DependencyInjection;
+using RallaLio.Desktop.Shared.Settings;
+using RallaLio.Desktop.Shared.ViewModels;
+
+namespace RallaLio.Tests.Desktop.Shell;
+
+/// <summary>
+/// The shell's jobs through ShellViewModel as the program's host joins it, against the backend
+/// stand-in.
+/// </summary>
+[Collection("Desktop shell")]
+public sealed class ShellJobTests
+{
+    private const string Password = "correct-horse-1";
+
+    private static async Task<ShellViewModel> SignInAsync(IServiceProvider services, string email, string password = Password)
+    {
+        var shell = services.GetRequiredService<ShellViewModel>();
+        shell.Email = email;
+        shell.Password = password;
+        await shell.SubmitAuthCommand.ExecuteAsync(null);
+        return shell;
+    }
+
+    [Fact]
+    public Task Signing_in_with_email_and_password_opens_the_sessions_page()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            await test.RegisterAsync("anna@example.com", Password);
+            using var host = test.CreateProgramHost();
+
+            var shell = await SignInAsync(host.Services, "anna@example.com");
+
+            Assert.Equal("Sessions", shell.Page);
+            Assert.Equal(string.Empty, shell.Password);
+            // The stand-in answers unpaid: the profile shows what the code gives for no subscription.
+            Assert.Equal("Нет подписки", shell.SubscriptionStatus);
+            Assert.False(shell.CanUseAi);
+        });
+    }
+
+    [Fact]
+    public Task A_wrong_password_stays_on_the_login_page_with_the_credentials_message()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            await test.RegisterAsync("anna@example.com", Password);
+            using var host = test.CreateProgramHost();
+
+            var shell = await SignInAsync(host.Services, "anna@example.com", "wrong-password");
+
+            Assert.Equal("Login", shell.Page);
+            Assert.Equal("Неверный email или пароль.", shell.ErrorMessage);
+        });
+    }
+
+    [Fact]
+    public Task The_sign_in_is_restored_at_the_next_start_and_logout_ends_it()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            await test.RegisterAsync("anna@example.com", Password);
+            using (var first = test.CreateProgramHost())
+            {
+                await SignInAsync(first.Services, "anna@example.com");
+            }
+
+            using var second = test.CreateProgramHost();
+            var shell = second.Services.GetRequiredService<ShellViewModel>();
+            await shell.RestoreSessionAsync();
+            Assert.Equal("Sessions", shell.Page);
+            Assert.Equal("anna@example.com", shell.Email);
+
+            await shell.LogoutCommand.ExecuteAsync(null);
+            Assert.Equal("Login", shell.Page);
+            Assert.Equal(string.Empty, shell.Email);
+        });
+    }
+
+    [Fact]
+    public Task A_session_is_created_found_by_search_and_deleted()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            await test.RegisterAsync("anna@example.com", Password);
+            using var host = test.CreateProgramHost();
+            var shell = await SignInAsync(host.Services, "anna@example.com");
+
+            // A vacancy that is not a web link is refused before any request.
+            shell.Vacancy = "not a link";
+            await shell.CreateSessionCommand.ExecuteAsync(null);
+            Assert.Equal("Проверьте название сессии и ссылку на вакансию.", shell.ErrorMessage);
+            Assert.Empty(shell.Sessions);
+
+            shell.SessionTitle = "Backend";
+            shell.Vacancy = "https://jobs.example.com/42";
+            shell.Technologies = " C#, ,SQL ";
+            shell.SelectedLanguage = "English";
+            await shell.CreateSessionCommand.ExecuteAsync(null);
+            var created = Assert.Single(shell.Sessions);
+            Assert.Equal("Backend", created.Title);
+            Assert.Equal("C#, SQL", created.Vacancy);
+            Assert.Equal("en", created.AnswerLanguage);
+
+            shell.SearchQuery = "sql";
+            Assert.Single(shell.FilteredSessions);
+            shell.SearchQuery = "frontend";
+            Assert.Empty(shell.FilteredSessions);
+
+            await shell.DeleteSessionCommand.ExecuteAsync(created);
+            Assert.Empty(shell.Sessions);
+        });
+    }
+
+    [Fact]
+    public Task Settings_are_saved_and_read_back_at_the_next_start()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            await test.RegisterAsync("anna@example.com", Password);
+            using (var first = test.CreateProgramHost())
+            {
+                var shell = first.Services.GetRequiredService<ShellViewModel>();
+                shell.NavigateCommand.Execute("Settings");
+                shell.SelectedLanguage = "English";
+                shell.Settings.DefaultModel = "claude-sonnet-5";
+                shell.SessionOpacity = 0.5;
+                shell.MessageFontSize = 18;
+                shell.ToggleWindowShortcut = "Ctrl+Shift+K";
+                // A shortcut already used by another action is refused and the old one kept.
+                var captureScreen = shell.CaptureScreenShortcut;
+                shell.CaptureScreenShortcut = "Ctrl+Shift+K";
+                Assert.Equal(captureScreen, shell.CaptureScreenShortcut);
+            }
+
+            var saved = new LocalUiSettingsStore().Load();
+            Assert.Equal(("en", "claude-sonnet-5", 0.5, 18d, "Ctrl+Shift+K"),
+                (saved.AnswerLanguage, saved.DefaultModel, saved.SessionOpacity, saved.MessageFontSize, saved.ToggleWindowShortcut));
+
+            // The saved default model survives the workspace load of the next sign-in.
+            using var second = test.CreateProgramHost();
+            var next = await SignInAsync(second.Services, "anna@example.com");
+            Assert.Equal("claude-sonnet-5", next.SelectedModel);
+            Assert.Equal(0.5, next.SessionOpacity);
+        });
+    }
+}

@@ -1,0 +1,43 @@
+using Microsoft.Extensions.DependencyInjection;
+using RallaLio.Desktop;
+using RallaLio.Desktop.Shared.ViewModels;
+
+namespace RallaLio.Tests.Desktop.Shell;
+
+[Collection("Desktop shell")]
+public sealed class ShellStartTests
+{
+    [Fact]
+    public Task The_host_resolves_every_registered_view_and_view_model()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+
+            foreach (var descriptor in new ServiceCollection().AddRallaLioPresentation())
+            {
+                Assert.NotNull(host.Services.GetRequiredService(descriptor.ServiceType));
+            }
+
+            // One shell view model serves every window.
+            Assert.Same(host.Services.GetRequiredService<ShellViewModel>(), host.Services.GetRequiredService<ShellViewModel>());
+        });
+    }
+
+    [Fact]
+    public async Task A_second_launch_hands_its_link_to_the_running_copy()
+    {
+        const string link = "rallalio://auth/callback?code=abc&state=xyz";
+        Assert.True(PlatformRegistration.TryStartInstance([], out var first));
+        using (first)
+        {
+            var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            first!.Subscribe(activation => received.TrySetResult(activation));
+
+            Assert.False(PlatformRegistration.TryStartInstance([link], out var second));
+            Assert.Null(second);
+            Assert.Equal(link, await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+    }
+}
