@@ -53,9 +53,19 @@ public sealed class SocialAuthService(
             pending = attempt;
         }
 
-        var result = await api.StartSocialAuthAsync(providerId,
-            new SocialAuthStartRequest(challenge, "S256", state, RedirectUri, appVersion),
-            cancellationToken).ConfigureAwait(false);
+        SocialAuthStartResult result;
+        try
+        {
+            result = await api.StartSocialAuthAsync(providerId,
+                new SocialAuthStartRequest(challenge, "S256", state, RedirectUri, appVersion),
+                cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            Clear(attempt);
+            throw;
+        }
+
         if ((result.State is not null && result.State != state) ||
             result.AuthorizationUrl is not { IsAbsoluteUri: true } url || url.Scheme is not ("https" or "http"))
         {
