@@ -26,7 +26,7 @@ internal static partial class StandInAi
     public static string Answer(Session session, string? content, int attachmentCount, IReadOnlyList<Message> context)
     {
         var ru = IsRussian(content, session.AnswerLanguage);
-        var terms = Words(content).Where(w => w.Length > 3).Distinct(StringComparer.OrdinalIgnoreCase)
+        var terms = Words(content).Where(w => w.Length > 3 && !StopWords.Contains(w)).Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderByDescending(w => w.Length).Take(4).ToList();
         var asked = content is null ? null : (content.Length > 120 ? content[..120].TrimEnd() + "…" : content);
         var earlier = context.Count(m => m.Role == "user");
@@ -127,7 +127,7 @@ internal static partial class StandInAi
         {
             (At: 300, Phase: "analyzing", Preview: (ru ? "Разбираю запрос: " : "Reading the request: ") + string.Join(' ', Words(g.Prompt).Take(6))),
             (At: 800, Phase: "designing", Preview: (ru ? "Подбираю компоненты: " : "Choosing components: ") + string.Join(", ", Plan(g.Prompt).Select(p => p.Label).Take(4))),
-            (At: 1300, Phase: "reviewing", Preview: ru ? $"Проверяю связи схемы ({g.Document.Content["edges"]?.AsArray().Count ?? 0})" : $"Checking the connections ({g.Document.Content["edges"]?.AsArray().Count ?? 0})")
+            (At: 1300, Phase: "reviewing", Preview: ru ? $"Проверяю связи: компонентов в запросе {Plan(g.Prompt).Count}" : $"Checking how the {Plan(g.Prompt).Count} requested components connect")
         };
         foreach (var step in steps.Where(s => elapsed >= s.At && g.ProgressSequence < Array.IndexOf(steps, s) + 1))
         {
@@ -217,7 +217,8 @@ internal static partial class StandInAi
     {
         "design", "system", "service", "services", "please", "should", "would", "which", "with", "about", "there", "their", "build",
         "create", "make", "scalable", "simple", "using", "architecture", "component", "components", "where", "every", "users",
-        "спроектируй", "спроектировать", "система", "систему", "системы", "схема", "схему", "сервис", "сервиса", "сервисы", "нужно",
+        "does", "what", "when", "which", "that", "this", "from", "have", "your", "explain", "describe",
+        "какой", "какая", "какие", "когда", "почему", "зачем", "объясни", "расскажи", "спроектируй", "спроектировать", "система", "систему", "системы", "схема", "схему", "сервис", "сервиса", "сервисы", "нужно",
         "добавь", "сделай", "пожалуйста", "который", "которая", "должен", "должна", "чтобы", "архитектуру", "архитектура", "пользователей"
     };
 
@@ -235,7 +236,7 @@ internal static partial class StandInAi
                 var tech = word is "redis" or "memcached" or "kafka" or "rabbitmq" or "postgres" or "postgresql" or "mysql" or "mongodb" or "stripe" ? raw : null;
                 if (plan.All(p => p.Type != kind.Type)) plan.Add(("n-" + kind.Type.Replace('_', '-'), kind.Type, ru ? kind.Ru : kind.En, tech, word));
             }
-            else if (word.Length >= 5 && !StopWords.Contains(word) && word.Any(char.IsLetter) && plan.Count(p => p.Type == "service") < 4
+            else if (word.Length >= 4 && !StopWords.Contains(word) && word.Any(char.IsLetter) && plan.Count(p => p.Type == "service") < 4
                      && plan.All(p => p.Word != word))
             {
                 var name = word.Length > 30 ? word[..30] : word;
@@ -255,7 +256,7 @@ internal static partial class StandInAi
         var plan = Plan(prompt);
         if (plan.All(p => p.Type != "service") && Node("service") is null)
         {
-            plan.Add(("n-svc-core", "service", ru ? "Основной сервис" : "Core service", null, "core"));
+            plan.Add(("n-svc-core", "service", ru ? "Основной сервис" : "Core service", null, "service"));
         }
         foreach (var type in new[] { "client", "api_gateway", "database" })
         {
@@ -264,7 +265,9 @@ internal static partial class StandInAi
         }
         foreach (var p in plan.Where(p => nodes.All(n => (string?)n!["id"] != p.Id)))
         {
-            var description = ru ? $"Добавлен по словам запроса «{p.Word}»." : $"Added for \"{p.Word}\" in the request.";
+            var description = p.Word == p.Type
+                ? (ru ? "Добавлен, чтобы схема была полной." : "Added to complete the design.")
+                : (ru ? $"Добавлен по словам запроса «{p.Word}»." : $"Added for \"{p.Word}\" in the request.");
             nodes.Add(new JsonObject
             {
                 ["id"] = p.Id, ["type"] = p.Type, ["label"] = p.Label, ["description"] = description,
