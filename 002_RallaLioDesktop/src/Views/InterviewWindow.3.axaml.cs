@@ -351,7 +351,7 @@ public partial class InterviewWindow : Window
             CloseVoiceModeMenu();
     }
 
-    private void HandleVoiceModeSelection(object? sender, Avalonia.Interactivity.RoutedEventArgs args)
+    private void HandleVoiceModeSelection(object? sender, global::Avalonia.Interactivity.RoutedEventArgs args)
     {
         // Only modes 0 and 1 are accepted as indexes. Any other tag just closes the menu.
         if (sender is Button { Tag: VoiceRecordingMode mode }
@@ -508,7 +508,7 @@ public partial class InterviewWindow : Window
         if (modifiers.HasFlag(KeyModifiers.Shift))
             modifierFlags |= GlobalHotkeyModifiers.Shift;
         if (modifiers.HasFlag(KeyModifiers.Meta))
-            modifierFlags |= GlobalHotkeyModifiers.Meta;
+            modifierFlags |= GlobalHotkeyModifiers.Command;
         gesture = new GlobalHotkeyGesture(key.ToString(), modifierFlags);
         return true;
     }

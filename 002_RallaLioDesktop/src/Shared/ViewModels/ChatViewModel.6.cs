@@ -5,18 +5,8 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RallaLio.Application.Analytics;
-using RallaLio.Application.Chats;
 using RallaLio.Application.Common;
-using RallaLio.Application.Models;
-using RallaLio.Application.Platform;
-using RallaLio.Application.Sessions;
-using RallaLio.Application.Uploads;
 using RallaLio.Desktop.Shared.Localization;
-using RallaLio.Desktop.Shared.Models;
-using RallaLio.Desktop.Shared.Services;
-using RallaLio.Desktop.Shared.ViewModelServices;
-using RallaLio.Domain.Chats;
-using RallaLio.Domain.Models;
 using RallaLio.Platform.Abstractions;
 using Microsoft.Extensions.Logging;
 
