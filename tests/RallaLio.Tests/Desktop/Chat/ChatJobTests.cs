@@ -1,0 +1,215 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using RallaLio.Desktop.Shared.ViewModels;
+using RallaLio.Tests.Desktop.Shell;
+
+namespace RallaLio.Tests.Desktop.Chat;
+
+/// <summary>
+/// The interview window's jobs through ShellViewModel and its ChatViewModel as the program's host
+/// joins them, against the backend stand-in (unpaid unless the test itself marks the account paid).
+/// </summary>
+[Collection("Desktop shell")]
+public sealed class ChatJobTests
+{
+    private const string Password = "correct-horse-1";
+
+    private static async Task<ShellViewModel> OpenSessionAsync(ShellTestHost test, IHost host, string email, bool paid)
+    {
+        await test.RegisterAsync(email, Password);
+        if (paid)
+        {
+            test.Backend.Store.SetPaid(email);
+        }
+
+        var shell = host.Services.GetRequiredService<ShellViewModel>();
+        shell.Email = email;
+        shell.Password = Password;
+        await shell.SubmitAuthCommand.ExecuteAsync(null);
+        shell.SessionTitle = "Backend";
+        shell.Technologies = "C#";
+        await shell.CreateSessionCommand.ExecuteAsync(null);
+        await shell.OpenSessionCommand.ExecuteAsync(Assert.Single(shell.Sessions));
+        return shell;
+    }
+
+    /// <summary>Types and sends once the window would let the user send (the chat's design check runs on opening).</summary>
+    private static async Task SendAsync(ShellViewModel shell, string text)
+    {
+        shell.MessageText = text;
+        await WaitUntilAsync(() => shell.SendMessageCommand.CanExecute(null));
+        await shell.SendMessageCommand.ExecuteAsync(null);
+    }
+
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The window never reached the awaited state.");
+            await Task.Delay(5);
+        }
+    }
+
+    [Fact]
+    public Task An_unpaid_send_shows_the_subscription_message_and_keeps_the_draft()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+            var shell = await OpenSessionAsync(test, host, "unpaid@example.com", paid: false);
+
+            await SendAsync(shell, "Как работает сборка мусора?");
+
+            Assert.Equal(ClientErrorPresenter.SubscriptionRequiredMessage, shell.ErrorMessage);
+            Assert.True(shell.IsSubscriptionRequired);
+            Assert.Empty(shell.Messages);
+            Assert.Equal("Как работает сборка мусора?", shell.MessageText);
+            // The first message still names the chat.
+            Assert.Equal("Как работает сборка мусора?", Assert.Single(shell.Chats).Title);
+        });
+    }
+
+    [Fact]
+    public Task A_paid_answer_streams_in_and_matches_the_server_history()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+            var shell = await OpenSessionAsync(test, host, "paid@example.com", paid: true);
+
+            await SendAsync(shell, "Что такое dependency injection?");
+
+            Assert.Null(shell.ErrorMessage);
+            Assert.Equal("Ответ получен", shell.ChatStatus);
+            Assert.Equal(string.Empty, shell.MessageText);
+            Assert.Collection(shell.Messages,
+                question => Assert.Equal("Что такое dependency injection?", question.Text),
+                answer =>
+                {
+                    Assert.True(answer.IsAssistant);
+                    Assert.Contains("«Что такое dependency injection?»", answer.Text);
+                });
+            var streamed = shell.Messages[1].Text;
+
+            // Leaving the chat for a new one and coming back loads the same text from the server.
+            await shell.CreateChatCommand.ExecuteAsync(null);
+            Assert.Empty(shell.Messages);
+            await shell.SelectChatCommand.ExecuteAsync(shell.Chats[0]);
+            Assert.Equal(streamed, shell.Messages[1].Text);
+            // The empty chat created meanwhile was deleted when it was left.
+            Assert.Single(shell.Chats);
+        });
+    }
+
+    [Fact]
+    public Task Stop_ends_a_streaming_answer_and_keeps_what_arrived()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+            var shell = await OpenSessionAsync(test, host, "stop@example.com", paid: true);
+
+            var sending = SendAsync(shell, "Explain the actor model with Akka and Orleans examples in detail");
+            await WaitUntilAsync(() => shell.Messages.Count == 2 && shell.Messages[1].Text.Length > 0);
+
+            shell.StopGenerationCommand.Execute(null);
+            await sending;
+
+            Assert.Equal("Генерация остановлена", shell.ChatStatus);
+            Assert.Null(shell.ErrorMessage);
+            Assert.False(shell.IsGenerating);
+            Assert.DoesNotContain("first question", shell.Messages[^1].Text);
+        });
+    }
+
+    [Fact]
+    public Task Drafts_follow_their_chat_and_model_and_context_changes_reach_the_server()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+            var shell = await OpenSessionAsync(test, host, "chats@example.com", paid: true);
+            var first = shell.Chats[0];
+
+            await SendAsync(shell, "Вопрос про индексы");
+            shell.MessageText = "черновик первого чата";
+            await shell.CreateChatCommand.ExecuteAsync(null);
+            Assert.Equal(string.Empty, shell.MessageText);
+            shell.MessageText = "черновик второго чата";
+            // A chat with a typed draft but no message is still empty and goes when it is left.
+            await shell.SelectChatCommand.ExecuteAsync(shell.Chats[0]);
+            Assert.Equal("черновик первого чата", shell.MessageText);
+            Assert.Single(shell.Chats);
+
+            await shell.SelectModelCommand.ExecuteAsync("claude-sonnet-5");
+            Assert.Equal("claude-sonnet-5", shell.SelectedModel);
+            Assert.Equal("claude-sonnet-5", shell.Chats[0].Model);
+
+            await shell.ClearContextCommand.ExecuteAsync(null);
+            Assert.Equal("Контекст очищен", shell.ChatStatus);
+            Assert.Equal(first.ContextVersion + 1, shell.ActiveContextVersion);
+            Assert.Equal(shell.ActiveContextVersion, shell.Chats[0].ContextVersion);
+        });
+    }
+
+    [Fact]
+    public Task A_recorded_question_is_transcribed_and_answered()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            // The default recording source is system audio.
+            var wav = MakeSpeech("What is the difference between a process and a thread?");
+            var previous = Environment.GetEnvironmentVariable("RALLALIO_STANDIN_SYSTEM_AUDIO");
+            Environment.SetEnvironmentVariable("RALLALIO_STANDIN_SYSTEM_AUDIO", wav);
+            try
+            {
+                await using var test = await ShellTestHost.StartAsync();
+                using var host = test.CreateProgramHost();
+                var shell = await OpenSessionAsync(test, host, "voice@example.com", paid: true);
+
+                await WaitUntilAsync(() => shell.ToggleVoiceRecordingCommand.CanExecute(null));
+                var recording = shell.ToggleVoiceRecordingCommand.ExecuteAsync(null);
+                await WaitUntilAsync(() => shell.IsVoiceRecording);
+
+                await Task.Delay(3500);
+                await shell.ToggleVoiceRecordingCommand.ExecuteAsync(null);
+                await recording;
+                await WaitUntilAsync(() => shell.ErrorMessage is not null || (!shell.IsGenerating && shell.Messages.Count == 2));
+
+                Assert.Null(shell.ErrorMessage);
+                Assert.Equal(VoiceInputState.Idle, shell.CurrentVoiceInputState);
+                Assert.False(string.IsNullOrWhiteSpace(shell.Messages[0].Text));
+                Assert.True(shell.Messages[1].IsAssistant);
+                Assert.Equal(string.Empty, shell.MessageText);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("RALLALIO_STANDIN_SYSTEM_AUDIO", previous);
+                Directory.Delete(Path.GetDirectoryName(wav)!, recursive: true);
+            }
+        });
+    }
+
+    /// <summary>A spoken question as 16 kHz mono 16-bit PCM, made with espeak-ng and sox.</summary>
+    private static string MakeSpeech(string text)
+    {
+        var directory = Directory.CreateTempSubdirectory("rallalio-chat-").FullName;
+        var raw = Path.Combine(directory, "raw.wav");
+        var speech = Path.Combine(directory, "speech.wav");
+        Run("espeak-ng", "-w", raw, text);
+        Run("sox", raw, "-r", "16000", "-c", "1", "-b", "16", speech);
+        return speech;
+    }
+
+    private static void Run(string tool, params string[] arguments)
+    {
+        using var process = System.Diagnostics.Process.Start(tool, arguments);
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+    }
+}
