@@ -195,6 +195,46 @@ public sealed class ChatJobTests
         });
     }
 
+    [Fact]
+    public Task Automatic_listening_answers_a_question_heard_in_system_audio()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            var wav = MakeSpeech("Tell me how garbage collection works in dot net");
+            var previous = Environment.GetEnvironmentVariable("RALLALIO_STANDIN_SYSTEM_AUDIO");
+            Environment.SetEnvironmentVariable("RALLALIO_STANDIN_SYSTEM_AUDIO", wav);
+            try
+            {
+                await using var test = await ShellTestHost.StartAsync();
+                using var host = test.CreateProgramHost();
+                var shell = await OpenSessionAsync(test, host, "listen@example.com", paid: true);
+
+                await WaitUntilAsync(() => shell.CanChangeVoiceRecordingMode
+                    && shell.ToggleVoiceRecordingCommand.CanExecute(null));
+                shell.VoiceRecordingModeIndex = 1;
+                var listening = shell.ToggleVoiceRecordingCommand.ExecuteAsync(null);
+                await WaitUntilAsync(() => shell.IsAutomaticListening || shell.ErrorMessage is not null);
+                Assert.Null(shell.ErrorMessage);
+                await WaitUntilAsync(() => shell.ErrorMessage is not null
+                    || (shell.Messages.Count == 2 && !shell.IsGenerating));
+                await shell.ToggleVoiceRecordingCommand.ExecuteAsync(null);
+                await listening;
+
+                Assert.Null(shell.ErrorMessage);
+                Assert.False(shell.IsAutomaticListening);
+                Assert.Equal("Автоматический режим остановлен", shell.ChatStatus);
+                Assert.False(shell.Messages[0].IsAssistant);
+                Assert.True(shell.Messages[1].IsAssistant);
+                Assert.False(shell.HasAutomaticListeningUnansweredQuestion);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("RALLALIO_STANDIN_SYSTEM_AUDIO", previous);
+                Directory.Delete(Path.GetDirectoryName(wav)!, recursive: true);
+            }
+        });
+    }
+
     /// <summary>A spoken question as 16 kHz mono 16-bit PCM, made with espeak-ng and sox.</summary>
     private static string MakeSpeech(string text)
     {
