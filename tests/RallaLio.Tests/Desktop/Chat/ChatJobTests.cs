@@ -158,6 +158,31 @@ public sealed class ChatJobTests
     }
 
     [Fact]
+    public Task A_screenshot_uploads_and_goes_with_the_next_message()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+            var shell = await OpenSessionAsync(test, host, "shots@example.com", paid: true);
+
+            // The platform stand-in grabs the X display.
+            await WaitUntilAsync(() => shell.CaptureScreenCommand.CanExecute(null));
+            await shell.CaptureScreenCommand.ExecuteAsync(null);
+            var shot = Assert.Single(shell.PendingAttachments);
+            await WaitUntilAsync(() => shot.IsReady);
+            Assert.StartsWith("att_", shot.Id);
+
+            // Sent without text, the screenshot goes with the default image prompt.
+            await SendAsync(shell, string.Empty);
+
+            Assert.Empty(shell.PendingAttachments);
+            Assert.Equal("Реши задачу или ответь на вопрос, содержащийся на изображении.", shell.Messages[0].Text);
+            Assert.Contains("вложения: 1", shell.Messages[1].Text);
+        });
+    }
+
+    [Fact]
     public Task A_recorded_question_is_transcribed_and_answered()
     {
         return ShellTestHost.OnUiThreadAsync(async () =>
