@@ -60,8 +60,8 @@ public sealed class WindowsActivationAndRegistrationTests
             Assert.Equal(link, await linkArrived.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         }
 
-        // The plain first launch is delivered as null, then the forwarded link.
-        Assert.Equal([null, link], received);
+        // The plain first launch delivers nothing; only the forwarded link arrives.
+        Assert.Equal([link], received);
         Assert.True(WindowsSingleInstanceCoordinator.TryAcquire(name, null, out var again));
         again!.Dispose();
     }
