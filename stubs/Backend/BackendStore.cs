@@ -6,23 +6,23 @@ using System.Text.Json.Nodes;
 namespace RallaLio.Backend;
 
 /// <summary>
-/// Everything the stand-in keeps, guarded by <see cref="Gate"/>. Every account answers unpaid
-/// unless a test marks it paid through <see cref="SetPaid"/>.
+/// Everything the stand-in keeps, guarded by Gate. Every account answers unpaid unless a test
+/// marks it paid through <see cref="SetPaid"/>.
 /// </summary>
 public sealed class BackendStore
 {
     internal readonly object Gate = new();
     internal readonly Dictionary<string, Account> Accounts = new(StringComparer.OrdinalIgnoreCase);
-    internal readonly Dictionary<string, Account> Tokens = new(StringComparer.Ordinal);
-    internal readonly Dictionary<string, Session> Sessions = new(StringComparer.Ordinal);
-    internal readonly Dictionary<string, Chat> Chats = new(StringComparer.Ordinal);
-    internal readonly Dictionary<string, Attachment> Attachments = new(StringComparer.Ordinal);
-    internal readonly Dictionary<string, DesignDoc> Documents = new(StringComparer.Ordinal);
-    internal readonly Dictionary<string, Generation> Generations = new(StringComparer.Ordinal);
-    internal readonly Dictionary<string, SocialAttempt> SocialAttempts = new(StringComparer.Ordinal);
-    internal readonly Dictionary<string, SocialAttempt> SocialCodes = new(StringComparer.Ordinal);
+    internal readonly Dictionary<string, Account> Tokens = [];
+    internal readonly Dictionary<string, Session> Sessions = [];
+    internal readonly Dictionary<string, Chat> Chats = [];
+    internal readonly Dictionary<string, Attachment> Attachments = [];
+    internal readonly Dictionary<string, DesignDoc> Documents = [];
+    internal readonly Dictionary<string, Generation> Generations = [];
+    internal readonly Dictionary<string, SocialAttempt> SocialAttempts = [];
+    internal readonly Dictionary<string, SocialAttempt> SocialCodes = [];
     /// <summary>Idempotency-Key records: "account|scope|key" → (request fingerprint, result id).</summary>
-    internal readonly Dictionary<string, (string Fingerprint, string ResultId)> Idempotency = new(StringComparer.Ordinal);
+    internal readonly Dictionary<string, (string Fingerprint, string ResultId)> Idempotency = [];
     private readonly HashSet<string> paidEmails = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Marks the account with this email paid (or unpaid again); the email need not be registered yet.</summary>
@@ -37,11 +37,9 @@ public sealed class BackendStore
 
     internal bool IsPaid(Account account) => paidEmails.Contains(account.Email);
 
-    internal static string NewId(string prefix) =>
-        prefix + "_" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(10));
+    internal static string NewId(string prefix) => prefix + "_" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(10));
 
-    internal static string NewSecret(int bytes = 32) =>
-        System.Buffers.Text.Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(bytes));
+    internal static string NewSecret(int bytes = 32) => System.Buffers.Text.Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(bytes));
 
     internal string IssueToken(Account account)
     {
@@ -53,60 +51,44 @@ public sealed class BackendStore
     /// <summary>Moves every queued or running generation on as far as the elapsed time allows.</summary>
     internal void Advance(DateTimeOffset now)
     {
-        foreach (var generation in Generations.Values.Where(g => g.Status is "queued" or "running").ToList())
-        {
-            StandInAi.AdvanceGeneration(this, generation, now);
-        }
+        foreach (var g in Generations.Values.Where(g => g.Status is "queued" or "running").ToList()) StandInAi.AdvanceGeneration(this, g, now);
     }
 }
 
-internal sealed class Account
+internal sealed record Account(string Id, string Email, string Name, byte[] Salt, byte[] PasswordHash)
 {
-    public required string Id { get; init; }
-    public required string Email { get; init; }
-    public required string Name { get; init; }
-    public byte[] PasswordSalt { get; init; } = [];
-    public byte[] PasswordHash { get; init; } = [];
-    public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
+    public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
 
-    public static byte[] Hash(string password, byte[] salt) =>
-        Rfc2898DeriveBytes.Pbkdf2(password, salt, 10_000, HashAlgorithmName.SHA256, 32);
+    public static byte[] Hash(string password, byte[] salt) => Rfc2898DeriveBytes.Pbkdf2(password, salt, 10_000, HashAlgorithmName.SHA256, 32);
 }
 
-internal sealed class Session
+internal sealed class Session(string id, string accountId)
 {
-    public required string Id { get; init; }
-    public required string AccountId { get; init; }
-    public required string Title { get; set; }
-    public string? VacancyUrl { get; set; }
-    public string? SkillPackId { get; set; }
-    public string? ResumeText { get; set; }
-    public string AnswerLanguage { get; set; } = "ru";
-    public List<string> Technologies { get; set; } = [];
-    public string? AdditionalInfo { get; set; }
-    public List<Chat> Chats { get; } = [];
-    public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
-    public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow;
+    public string Id = id, AccountId = accountId, Title = "", AnswerLanguage = "ru";
+    public string? VacancyUrl, SkillPackId, ResumeText, AdditionalInfo;
+    public List<string> Technologies = [];
+    public readonly List<Chat> Chats = [];
+    public readonly DateTimeOffset CreatedAt = DateTimeOffset.UtcNow;
+    public DateTimeOffset UpdatedAt = DateTimeOffset.UtcNow;
 }
 
-internal sealed class Chat
+internal sealed class Chat(string id, Session session, string? title, string model)
 {
-    public required string Id { get; init; }
-    public required Session Session { get; init; }
-    public string? Title { get; set; }
-    public required string Model { get; set; }
-    public int ContextVersion { get; set; }
-    public List<Message> Messages { get; } = [];
-    /// <summary>Message streams by Idempotency-Key; Done is set once the answer is complete.</summary>
-    public Dictionary<string, StreamRecord> Streams { get; } = new(StringComparer.OrdinalIgnoreCase);
-    public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
+    public readonly string Id = id;
+    public readonly Session Session = session;
+    public string? Title = title;
+    public string Model = model;
+    public int ContextVersion;
+    public readonly List<Message> Messages = [];
+    /// <summary>Message streams by Idempotency-Key; Answer is set once the answer is complete.</summary>
+    public readonly Dictionary<string, StreamRecord> Streams = new(StringComparer.OrdinalIgnoreCase);
+    public readonly DateTimeOffset CreatedAt = DateTimeOffset.UtcNow;
 }
 
-internal sealed class StreamRecord
+internal sealed class StreamRecord(string fingerprint, string assistantMessageId)
 {
-    public required string Fingerprint { get; init; }
-    public required string AssistantMessageId { get; init; }
-    public Message? Answer { get; set; }
+    public readonly string Fingerprint = fingerprint, AssistantMessageId = assistantMessageId;
+    public Message? Answer;
 }
 
 internal sealed record Message(
@@ -115,56 +97,38 @@ internal sealed record Message(
 
 internal sealed record Attachment(string Id, string SessionId, string AccountId, long Size, DateTimeOffset CreatedAt);
 
-internal sealed class SocialAttempt
+internal sealed class SocialAttempt(string provider, string challenge, string state)
 {
-    public required string RequestId { get; init; }
-    public required string Provider { get; init; }
-    public required string CodeChallenge { get; init; }
-    public required string State { get; init; }
-    public required DateTimeOffset ExpiresAt { get; init; }
-    public string? Code { get; set; }
-    public string? Email { get; set; }
+    public readonly string RequestId = BackendStore.NewSecret(18), Provider = provider, CodeChallenge = challenge, State = state;
+    public readonly DateTimeOffset ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(10);
+    public string? Code, Email;
 }
 
-internal sealed class DesignDoc
+internal sealed class DesignDoc(string accountId, string sessionId, string? chatId, JsonObject content)
 {
-    public required string Id { get; init; }
-    public required string AccountId { get; init; }
-    public required string SessionId { get; init; }
-    public string? ChatId { get; init; }
-    public long ContentRevision { get; set; } = 1;
-    public long LayoutRevision { get; set; } = 1;
-    public required JsonObject Content { get; set; }
-    public JsonObject Layout { get; set; } = new() { ["nodes"] = new JsonArray() };
-    public string? ActiveGenerationId { get; set; }
-    public List<Revision> Revisions { get; } = [];
-    public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
-    public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow;
+    public readonly string Id = BackendStore.NewId("dd"), AccountId = accountId, SessionId = sessionId;
+    public readonly string? ChatId = chatId;
+    public long ContentRevision = 1, LayoutRevision = 1;
+    public JsonObject Content = content, Layout = new() { ["nodes"] = new JsonArray() };
+    public string? ActiveGenerationId;
+    public readonly List<Revision> Revisions = [];
+    public readonly DateTimeOffset CreatedAt = DateTimeOffset.UtcNow;
+    public DateTimeOffset UpdatedAt = DateTimeOffset.UtcNow;
 }
 
 internal sealed record Revision(long ContentRevision, string Source, string? GenerationId, long? RestoredFromRevision, DateTimeOffset CreatedAt, JsonObject Content);
 
-internal sealed class Generation
+internal sealed class Generation(DesignDoc document, string prompt, string intent, long baseRevision, string documentUrl)
 {
-    public required string Id { get; init; }
-    public required DesignDoc Document { get; init; }
-    public string? UserMessageId { get; init; }
-    public string? AssistantMessageId { get; init; }
-    public string Status { get; set; } = "queued";
-    public required string Prompt { get; init; }
-    public required string Intent { get; init; }
-    public required IReadOnlyList<string> AttachmentIds { get; init; }
-    public required IReadOnlyList<string> SelectedNodeIds { get; init; }
-    public required long BaseContentRevision { get; init; }
-    public long EffectiveBaseContentRevision { get; set; }
-    public int RebaseCount { get; set; }
-    public required string DocumentUrl { get; init; }
-    public JsonObject? Result { get; set; }
-    public JsonObject? Error { get; set; }
-    public long ProgressSequence { get; set; }
-    public string? Phase { get; set; }
-    public string? PreviewText { get; set; }
-    public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
-    public DateTimeOffset? StartedAt { get; set; }
-    public DateTimeOffset? CompletedAt { get; set; }
+    public readonly string Id = BackendStore.NewId("dg"), Prompt = prompt, Intent = intent, DocumentUrl = documentUrl;
+    public readonly DesignDoc Document = document;
+    public string? UserMessageId, AssistantMessageId, Phase, PreviewText;
+    public string Status = "queued";
+    public IReadOnlyList<string> AttachmentIds = [], SelectedNodeIds = [];
+    public readonly long BaseContentRevision = baseRevision;
+    public long EffectiveBaseContentRevision = baseRevision, ProgressSequence;
+    public int RebaseCount;
+    public JsonObject? Result, Error;
+    public readonly DateTimeOffset CreatedAt = DateTimeOffset.UtcNow;
+    public DateTimeOffset? StartedAt, CompletedAt;
 }
