@@ -172,7 +172,7 @@ internal static class ChatRoutes
         }
     }
 
-    /// <summary>Writes the answer as SSE in small word groups; onDone stores it once the last delta is out.</summary>
+    /// <summary>Writes the answer as SSE in small word groups; onDone stores it once the last delta is out (or the client left).</summary>
     private sealed class SseReply(string messageId, string answer, bool replayed, Action? onDone) : IResult
     {
         public async Task ExecuteAsync(HttpContext http)
@@ -197,13 +197,15 @@ internal static class ChatRoutes
                     if (!replayed) await Task.Delay(15, token);
                     await Send("delta", new { text = (i == 0 ? "" : " ") + string.Join(' ', words.Skip(i).Take(3)), replayed });
                 }
-                onDone?.Invoke();
+                Finish();
                 await Send("completed", new { message_id = messageId, replayed });
             }
             catch (OperationCanceledException)
             {
-                // The client went away: the answer is not stored, and the same key answers message_in_progress.
+                // The client went away: the answer is still finished and stored, as the server's own generation would be.
+                Finish();
             }
+            void Finish() => Interlocked.Exchange(ref onDone, null)?.Invoke();
         }
     }
 
