@@ -114,6 +114,16 @@ internal sealed class DesignDoc(string accountId, string sessionId, string? chat
     public readonly List<Revision> Revisions = [];
     public readonly DateTimeOffset CreatedAt = DateTimeOffset.UtcNow;
     public DateTimeOffset UpdatedAt = DateTimeOffset.UtcNow;
+
+    /// <summary>Drops layout entries of nodes the content no longer has, as a new layout revision.</summary>
+    public void PruneLayout()
+    {
+        var ids = Content["nodes"]!.AsArray().Select(n => (string?)n!["id"]).ToHashSet();
+        var positions = Layout["nodes"]!.AsArray();
+        if (positions.All(p => ids.Contains((string?)p!["node_id"]))) return;
+        Layout = new JsonObject { ["nodes"] = new JsonArray([.. positions.Where(p => ids.Contains((string?)p!["node_id"])).Select(p => p!.DeepClone())]) };
+        LayoutRevision++;
+    }
 }
 
 internal sealed record Revision(long ContentRevision, string Source, string? GenerationId, long? RestoredFromRevision, DateTimeOffset CreatedAt, JsonObject Content);

@@ -174,6 +174,7 @@ internal static class DesignRoutes
             doc.Revisions.Add(new Revision(++doc.ContentRevision, "manual", null, null, doc.UpdatedAt, (JsonObject)content.DeepClone()));
         }
         if (layout is not null) (doc.Layout, doc.LayoutRevision) = ((JsonObject)layout.DeepClone(), doc.LayoutRevision + 1);
+        doc.PruneLayout();
         return Reply.Data(DocumentJson(doc));
 
         static bool Finite(JsonNode? n) => n is JsonValue value && value.TryGetValue<double>(out var d) && double.IsFinite(d);
@@ -264,6 +265,7 @@ internal static class DesignRoutes
             if (baseRevision is not null && baseRevision != doc.ContentRevision) return Reply.Error(409, "design_revision_conflict", "The design document was changed since the base revision.");
             (doc.Content, doc.UpdatedAt) = ((JsonObject)revision!.Content.DeepClone(), DateTimeOffset.UtcNow);
             doc.Revisions.Add(new Revision(++doc.ContentRevision, "restore", null, revision.ContentRevision, doc.UpdatedAt, (JsonObject)revision.Content.DeepClone()));
+            doc.PruneLayout();
             result = [revision.ContentRevision, doc.ContentRevision, doc.LayoutRevision];
             Remember(req, scope, string.Join(':', result));
         }
