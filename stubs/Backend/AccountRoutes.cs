@@ -96,7 +96,7 @@ internal static partial class AccountRoutes
         if (v.Failed) return Reply.Invalid(v.Errors);
         var attempt = new SocialAttempt(provider, challenge!, state!);
         req.Store.SocialAttempts[attempt.RequestId] = attempt;
-        var url = $"{req.Http.Request.Scheme}://{req.Http.Request.Host}/api/v1/auth/social/{provider}/authorize?request={attempt.RequestId}";
+        var url = $"{BackendStandIn.BrowserOrigin(req.Http)}/api/v1/auth/social/{provider}/authorize?request={attempt.RequestId}";
         return Reply.Data(new { authorization_url = url, state = attempt.State, expires_at = attempt.ExpiresAt });
     }
 

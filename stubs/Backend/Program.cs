@@ -4,7 +4,8 @@
 // BackendStore.SetPaid makes an account paid. The AI answer, the transcript, the design generator
 // and the social sign-in provider are plain stand-ins computed from the request.
 //
-// Start: dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080
+// Start: dotnet run --project stubs/Backend -- --urls "http://127.0.0.1:5080;https://127.0.0.1:5443"
+// (the HTTPS address serves the social sign-in authorize page, which the desktop opens only over HTTPS)
 // In-process: await using var backend = await BackendStandIn.StartAsync();
 using RallaLio.Backend;
 

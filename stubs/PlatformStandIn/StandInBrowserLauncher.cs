@@ -18,7 +18,12 @@ internal sealed partial class StandInBrowserLauncher(ILogger<StandInBrowserLaunc
 
     private async Task BrowseAsync(Uri uri)
     {
-        using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(15) };
+        using var client = new HttpClient(new HttpClientHandler
+        {
+            AllowAutoRedirect = false,
+            // The backend stand-in serves its pages on this machine with a self-signed certificate.
+            ServerCertificateCustomValidationCallback = (request, _, _, errors) => errors == System.Net.Security.SslPolicyErrors.None || request.RequestUri is { IsLoopback: true },
+        }) { Timeout = TimeSpan.FromSeconds(15) };
         for (var redirects = 0; redirects <= MaximumRedirects; redirects++)
         {
             HttpResponseMessage response;
