@@ -75,9 +75,14 @@ internal sealed class BackendHarness : IAsyncDisposable
     /// </summary>
     internal sealed class RedirectBrowser : IExternalBrowserService, IAuthProtocolRegistration
     {
-        private readonly HttpClient http = new(new HttpClientHandler { AllowAutoRedirect = false });
+        // The stand-in serves the authorize page over HTTPS with its own loopback certificate.
+        private readonly HttpClient http = new(new HttpClientHandler
+        {
+            AllowAutoRedirect = false,
+            ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
+        });
 
-        public TaskCompletionSource<string> Callback { get; private set; } = new();
+        public TaskCompletionSource<string> Callback { get; } = new();
 
         public bool IsRegisteredForCurrentApplication() => true;
 
@@ -85,10 +90,17 @@ internal sealed class BackendHarness : IAsyncDisposable
 
         private async Task FollowAsync(Uri uri)
         {
-            using var response = await http.GetAsync(uri);
-            if (response.StatusCode == HttpStatusCode.Redirect && response.Headers.Location is { } location)
-                Callback.TrySetResult(location.OriginalString);
-            else Callback.TrySetException(new HttpRequestException($"No redirect: {response.StatusCode}"));
+            try
+            {
+                using var response = await http.GetAsync(uri);
+                if (response.StatusCode == HttpStatusCode.Redirect && response.Headers.Location is { } location)
+                    Callback.TrySetResult(location.OriginalString);
+                else Callback.TrySetException(new HttpRequestException($"No redirect: {response.StatusCode}"));
+            }
+            catch (HttpRequestException exception)
+            {
+                Callback.TrySetException(exception);
+            }
         }
     }
 }
