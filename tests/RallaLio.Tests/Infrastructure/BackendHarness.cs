@@ -75,7 +75,11 @@ internal sealed class BackendHarness : IAsyncDisposable
     /// </summary>
     internal sealed class RedirectBrowser : IExternalBrowserService, IAuthProtocolRegistration
     {
-        private readonly HttpClient http = new(new HttpClientHandler { AllowAutoRedirect = false });
+        private readonly HttpClient http = new(new HttpClientHandler
+        {
+            AllowAutoRedirect = false,
+            ServerCertificateCustomValidationCallback = (request, _, _, _) => request.RequestUri is { IsLoopback: true },
+        });
 
         public TaskCompletionSource<string> Callback { get; private set; } = new();
 
