@@ -79,7 +79,7 @@ internal sealed class BackendHarness : IAsyncDisposable
         private readonly HttpClient http = new(new HttpClientHandler
         {
             AllowAutoRedirect = false,
-            ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
+            ServerCertificateCustomValidationCallback = (request, _, _, _) => request.RequestUri is { IsLoopback: true },
         });
 
         public TaskCompletionSource<string> Callback { get; } = new();
