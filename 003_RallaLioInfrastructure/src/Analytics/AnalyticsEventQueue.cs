@@ -20,7 +20,7 @@ public sealed class AnalyticsEventQueue(string? filePath = null, TimeProvider? c
     private const int MaximumFileBytes = 4 * 1024 * 1024;
     private const int MaximumAnswerRecords = 1000;
     private readonly string filePath = filePath ??
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             "RallaLioAI", "analytics", "queue.json");
     private readonly TimeProvider clock = clock ?? TimeProvider.System;
     private readonly SemaphoreSlim gate = new(1, 1);

@@ -18,7 +18,7 @@ public sealed class LocalFileStorage : ILocalFileStorage
     private int updateProtections;
 
     public LocalFileStorage()
-        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RallaLioAI"))
+        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "RallaLioAI"))
     {
     }
 

@@ -14,7 +14,7 @@ public sealed class LocalChatViewPreferences(string? filePath = null) : IChatVie
 {
     private const int MaximumChatsPerAccount = 500;
     private readonly string filePath = Path.GetFullPath(filePath ?? Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RallaLioAI", "chat-view.json"));
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "RallaLioAI", "chat-view.json"));
     private readonly SemaphoreSlim gate = new(1, 1);
 
     public async Task<bool?> ReadSystemDesignModeAsync(string accountId, string chatId,

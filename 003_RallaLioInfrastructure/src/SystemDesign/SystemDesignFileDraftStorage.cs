@@ -17,7 +17,7 @@ public sealed class SystemDesignFileDraftStorage : ISystemDesignDraftStorage, ID
     public SystemDesignFileDraftStorage(ISecureStorageService secureStorage, string? directory = null)
     {
         _secureStorage = secureStorage;
-        _directory = directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RallaLioAI", "system-design");
+        _directory = directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "RallaLioAI", "system-design");
         _gate = new SemaphoreSlim(1, 1);
     }
 
