@@ -145,7 +145,7 @@ public sealed partial class SettingsViewModel : LocalizedObservableObject, IReco
             if (!windowPrivacy.SetCaptureProtectionEnabled(value))
             {
                 PrivacyStatusMessage = UiText.Get("Не удалось изменить защиту от записи экрана.");
-                OnPropertyChanged();
+                Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(HideApplicationFromScreenCapture)));
                 return;
             }
 
@@ -604,7 +604,9 @@ public sealed partial class SettingsViewModel : LocalizedObservableObject, IReco
         if (conflict.Key is not null)
         {
             ShortcutMessage = UiText.Format($"Сочетание {value} уже используется. Выберите другое.");
-            OnPropertyChanged(name);
+            // Posted, because a binding that is writing this value ignores a change raised inside
+            // its own write and would keep showing the refused shortcut.
+            Dispatcher.UIThread.Post(() => OnPropertyChanged(name));
             return;
         }
 
