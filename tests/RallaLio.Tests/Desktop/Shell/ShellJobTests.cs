@@ -82,6 +82,27 @@ public sealed class ShellJobTests
     }
 
     [Fact]
+    public Task An_expired_sign_in_returns_to_the_login_page_and_keeps_the_email()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            await test.RegisterAsync("anna@example.com", Password);
+            using var host = test.CreateProgramHost();
+            var shell = await SignInAsync(host.Services, "anna@example.com");
+
+            await test.RestartBackendAsync();
+            await shell.RefreshSubscriptionCommand.ExecuteAsync(null);
+            // The expiry is handled on a posted UI-thread job.
+            await Task.Delay(200);
+
+            Assert.Equal("Login", shell.Page);
+            Assert.Equal("Время входа истекло. Войдите снова.", shell.ErrorMessage);
+            Assert.Equal("anna@example.com", shell.Email);
+        });
+    }
+
+    [Fact]
     public Task A_session_is_created_found_by_search_and_deleted()
     {
         return ShellTestHost.OnUiThreadAsync(async () =>

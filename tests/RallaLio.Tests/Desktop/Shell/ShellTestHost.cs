@@ -33,7 +33,7 @@ public sealed class ShellTestHost : IAsyncDisposable
     public static Task OnUiThreadAsync(Func<Task> body) =>
         Session.Value.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 
-    public BackendStandIn Backend { get; }
+    public BackendStandIn Backend { get; private set; }
 
     public string DataHome { get; }
 
@@ -53,6 +53,16 @@ public sealed class ShellTestHost : IAsyncDisposable
         var host = RallaLio.Desktop.Program.CreateHost();
         host.Start();
         return host;
+    }
+
+    /// <summary>
+    /// A new stand-in on the same address: every account and token the client holds is unknown.
+    /// </summary>
+    public async Task RestartBackendAsync()
+    {
+        var port = Backend.BaseAddress.Port;
+        await Backend.DisposeAsync();
+        Backend = await BackendStandIn.StartAsync(port);
     }
 
     public async Task RegisterAsync(string email, string password)
