@@ -139,6 +139,28 @@ public sealed class ShellJobTests
     }
 
     [Fact]
+    public Task Local_files_are_cleared_only_after_confirmation()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+            var settings = host.Services.GetRequiredService<ShellViewModel>().Settings;
+            var media = Path.Combine(settings.LocalFilesDirectory, "media");
+            Directory.CreateDirectory(media);
+            await File.WriteAllBytesAsync(Path.Combine(media, "shot.png"), new byte[2048]);
+
+            settings.ClearLocalFilesCommand.Execute(null);
+            Assert.True(settings.IsConfirmingClearLocalFiles);
+            Assert.True(File.Exists(Path.Combine(media, "shot.png")));
+
+            await settings.ConfirmClearLocalFilesCommand.ExecuteAsync(null);
+            Assert.False(File.Exists(Path.Combine(media, "shot.png")));
+            Assert.StartsWith("Удалено файлов: ", settings.LocalFilesStatus);
+        });
+    }
+
+    [Fact]
     public Task Settings_are_saved_and_read_back_at_the_next_start()
     {
         return ShellTestHost.OnUiThreadAsync(async () =>
