@@ -2,6 +2,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform;
@@ -9,7 +10,6 @@ using Avalonia.Threading;
 using RallaLio.Desktop.Shared.Branding;
 using RallaLio.Desktop.Shared.Controls;
 using RallaLio.Desktop.Shared.Input;
-using RallaLio.Desktop.Shared.Ui;
 using RallaLio.Desktop.Shared.ViewModels;
 using RallaLio.Platform.Abstractions;
 using System;
@@ -545,7 +545,7 @@ namespace RallaLio.Desktop.Views {
                 {
                     Header = new StackPanel
                     {
-                        Orientation = Avalonia.Layout.Orientation.Horizontal,
+                        Orientation = global::Avalonia.Layout.Orientation.Horizontal,
                         Spacing = 9,
                         Children =
                         {
@@ -561,7 +561,7 @@ namespace RallaLio.Desktop.Views {
                             new TextBlock
                             {
                                 Text = label,
-                                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
+                                VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
                             }
                         }
                     }
@@ -598,7 +598,7 @@ namespace RallaLio.Desktop.Views {
             {
                 menuItem.Header = new StackPanel
                 {
-                    Orientation = Avalonia.Layout.Orientation.Horizontal,
+                    Orientation = global::Avalonia.Layout.Orientation.Horizontal,
                     Spacing = 9,
                     Children =
                     {
@@ -610,7 +610,7 @@ namespace RallaLio.Desktop.Views {
                         new TextBlock
                         {
                             Text = option.DisplayName,
-                            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
+                            VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
                         }
                     }
                 };

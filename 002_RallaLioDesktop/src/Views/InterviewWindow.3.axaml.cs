@@ -78,7 +78,7 @@ public partial class InterviewWindow : Window
             return false;
         var visibleArea = new Rect(
             new(origin.Value.X, origin.Value.Y),
-            new(textBounds.Width, textBounds.Height))
+            new Size(textBounds.Width, textBounds.Height))
             .Intersect(new(viewport.Bounds.Size));
         if (visibleArea.Width <= 0 || visibleArea.Height <= 0)
             return false;
@@ -95,7 +95,7 @@ public partial class InterviewWindow : Window
                 return false;
             visibleArea = visibleArea.Intersect(new Rect(
                 new(ancestorOrigin.Value.X, ancestorOrigin.Value.Y),
-                new(ancestor.Bounds.Width, ancestor.Bounds.Height)));
+                new Size(ancestor.Bounds.Width, ancestor.Bounds.Height)));
             if (visibleArea.Width <= 0 || visibleArea.Height <= 0)
                 return false;
         }
@@ -351,7 +351,7 @@ public partial class InterviewWindow : Window
             CloseVoiceModeMenu();
     }
 
-    private void HandleVoiceModeSelection(object? sender, Avalonia.Interactivity.RoutedEventArgs args)
+    private void HandleVoiceModeSelection(object? sender, global::Avalonia.Interactivity.RoutedEventArgs args)
     {
         // Only modes 0 and 1 are accepted as indexes. Any other tag just closes the menu.
         if (sender is Button { Tag: VoiceRecordingMode mode }
@@ -508,7 +508,7 @@ public partial class InterviewWindow : Window
         if (modifiers.HasFlag(KeyModifiers.Shift))
             modifierFlags |= GlobalHotkeyModifiers.Shift;
         if (modifiers.HasFlag(KeyModifiers.Meta))
-            modifierFlags |= GlobalHotkeyModifiers.Meta;
+            modifierFlags |= GlobalHotkeyModifiers.Command;
         gesture = new GlobalHotkeyGesture(key.ToString(), modifierFlags);
         return true;
     }

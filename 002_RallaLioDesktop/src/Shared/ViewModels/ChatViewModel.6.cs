@@ -5,18 +5,8 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RallaLio.Application.Analytics;
-using RallaLio.Application.Chats;
 using RallaLio.Application.Common;
-using RallaLio.Application.Models;
-using RallaLio.Application.Platform;
-using RallaLio.Application.Sessions;
-using RallaLio.Application.Uploads;
 using RallaLio.Desktop.Shared.Localization;
-using RallaLio.Desktop.Shared.Models;
-using RallaLio.Desktop.Shared.Services;
-using RallaLio.Desktop.Shared.ViewModelServices;
-using RallaLio.Domain.Chats;
-using RallaLio.Domain.Models;
 using RallaLio.Platform.Abstractions;
 using Microsoft.Extensions.Logging;
 
@@ -85,86 +75,6 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
             _ when exception.StatusCode >= 500 => ("service_unavailable", "provider_error", "technical_error"),
             _ => ("unknown_error", "unknown", "unknown")
         };
-
-    [ObservableProperty]
-    private bool isWaitingForScreenshotUploads;
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(CaptureScreenCommand))]
-    [NotifyCanExecuteChangedFor(nameof(CaptureRegionCommand))]
-    [NotifyCanExecuteChangedFor(nameof(SendMessageCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ToggleVoiceRecordingCommand))]
-    private bool isCapturingScreenshot;
-
-    [ObservableProperty]
-    private bool isSystemDesignMode;
-
-    [ObservableProperty]
-    private bool isDesignLoading;
-
-    [ObservableProperty]
-    private bool isDesignSubmitting;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SelectedModelDisplayName), nameof(SelectedModelProvider), nameof(SelectedModelChecks))]
-    private string selectedModel = "openai:gpt-5.6";
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(SendMessageCommand))]
-    private string messageText = string.Empty;
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(ToggleVoiceRecordingCommand))]
-    [NotifyCanExecuteChangedFor(nameof(SendQuickReplyCommand))]
-    private string? activeChatId;
-
-    [ObservableProperty]
-    private string? activeSessionId;
-
-    [ObservableProperty]
-    private string activeSessionTitle = "No active job";
-
-    [ObservableProperty]
-    private bool isLoadingHistory;
-
-    [ObservableProperty]
-    private string chatStatus = "Ready";
-
-    [ObservableProperty]
-    private string attachmentStatus = "No screenshots attached";
-
-    [ObservableProperty]
-    private bool isChatSidebarExpanded;
-
-    [ObservableProperty]
-    private int activeContextVersion;
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(SendMessageCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ToggleVoiceRecordingCommand))]
-    [NotifyCanExecuteChangedFor(nameof(CaptureScreenCommand))]
-    [NotifyCanExecuteChangedFor(nameof(CaptureRegionCommand))]
-    private bool isGenerating;
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(ToggleSystemDesignCommand))]
-    [NotifyCanExecuteChangedFor(nameof(SendMessageCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ToggleVoiceRecordingCommand))]
-    [NotifyCanExecuteChangedFor(nameof(CaptureScreenCommand))]
-    [NotifyCanExecuteChangedFor(nameof(CaptureRegionCommand))]
-    [NotifyPropertyChangedFor(
-        nameof(IsVoiceRecording),
-        nameof(IsVoiceTranscribing),
-        nameof(IsVoiceInputBusy),
-        nameof(VoiceInputStatus),
-        nameof(VoiceInputTooltip))]
-    private VoiceInputState currentVoiceInputState = VoiceInputState.Idle;
-
-    [ObservableProperty]
-    private bool isSystemDesignAvailable;
-
-    [ObservableProperty]
-    private string? localArchiveWarning;
 
     /// <summary>
     /// CanChangeVoiceRecordingMode depends on capture, generation and voice state, so each of those

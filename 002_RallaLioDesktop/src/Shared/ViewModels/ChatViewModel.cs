@@ -4,11 +4,8 @@ using Avalonia.Media.Imaging;
 using RallaLio.Application.Analytics;
 using RallaLio.Application.Contracts;
 using RallaLio.Application.Common;
-using RallaLio.Application.Chat.States;
-using RallaLio.Application.Designs;
 using RallaLio.Application.LocalFiles;
 using RallaLio.Application.Settings;
-using RallaLio.Desktop.Shared.Composition;
 using RallaLio.Desktop.Shared.Navigation;
 using RallaLio.Desktop.Shared.Localization;
 using RallaLio.Platform.Abstractions;
@@ -291,7 +288,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
         }
         catch (Exception error) when (error is ApiException or HttpRequestException or OperationCanceledException)
         {
-            LogOperationFailure(logger, error, "delete-abandoned-screenshot");
+            LogOperationFailure(logger, error, "delete-abandoned-screenshot", null, null);
         }
     }
     private RallaLio.Application.Contracts.RequestOperationContext CreateAiOperation(
@@ -307,7 +304,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
             : new Guid?();
         return new RallaLio.Application.Contracts.RequestOperationContext(
             Guid.NewGuid(),
-            RallaLio.Application.Contracts.InputOrigin.UserAction,
+            RallaLio.Application.Contracts.InputOrigin.User,
             operationId,
             inputMode);
     }
