@@ -2,13 +2,13 @@ namespace RallaLio.Application.SystemDesign;
 
 /// <summary>
 /// Saves local edits of the store a moment after the last change; FlushAsync saves at once and
-/// waits. Saves run on the context the autosave was made on (the UI thread for a view model).
+/// waits. A save runs on the context of the edit that scheduled it (the UI thread for the views).
 /// </summary>
 public sealed class SystemDesignAutosave : IDisposable
 {
     private static readonly TimeSpan Delay = TimeSpan.FromSeconds(1.5);
     private readonly ISystemDesignStore store;
-    private readonly SynchronizationContext? context = SynchronizationContext.Current;
+    private SynchronizationContext? context;
     private readonly Timer timer;
     private bool disposed;
 
@@ -29,6 +29,7 @@ public sealed class SystemDesignAutosave : IDisposable
     {
         // Every change while dirty restarts the wait; a conflict waits for the user instead.
         if (disposed || !store.IsDirty || store.IsSaving || store.HasConflict) return;
+        context = SynchronizationContext.Current;
         timer.Change(Delay, Timeout.InfiniteTimeSpan);
     }
 
