@@ -13,6 +13,8 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
     private readonly SemaphoreSlim saving = new(1, 1);
     private string? accountId;
     private bool contentDirty, layoutDirty;
+    // Whether a draft of the open document is known to be on disk, so clean saves touch no file.
+    private bool hasDraft;
     // Bumped by every local edit, so a save that finishes after a newer edit leaves it dirty.
     private long editVersion;
 
@@ -91,7 +93,7 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
     {
         if (Document is not { } document) return;
         await api.DeleteDocumentAsync(document.Id, token);
-        if (accountId is not null) await drafts.RemoveAsync(accountId, document.Id, token);
+        if (accountId is not null && hasDraft) await drafts.RemoveAsync(accountId, document.Id, token);
         Clear();
         Raise();
     }
@@ -271,13 +273,15 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
         if (accountId is null || Document is not { } document) return;
         if (!IsDirty && PendingOperation is null && !HasConflict)
         {
-            await drafts.RemoveAsync(accountId, document.Id, token);
+            if (hasDraft) await drafts.RemoveAsync(accountId, document.Id, token);
+            hasDraft = false;
             return;
         }
         // A draft in conflict keeps the revisions the local edits were made on.
         var basis = document;
         await drafts.WriteAsync(accountId, document.Id, new DesignDraft(document.Id, basis.ContentRevision, basis.LayoutRevision,
             contentDirty ? Content : null, layoutDirty ? Layout : null, PendingOperation, DateTimeOffset.UtcNow), token);
+        hasDraft = true;
     }
 
     public Task<IReadOnlyList<DesignGeneration>> ListGenerationsAsync(int page, CancellationToken token = default)
@@ -334,7 +338,7 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
     {
         // The cleared context makes the chat's local draft stale; the next open reads the server copy.
         if (ActiveChatId != chatId && Document?.ChatId != chatId) return;
-        if (accountId is not null && Document is { } document) await drafts.RemoveAsync(accountId, document.Id, token);
+        if (accountId is not null && hasDraft && Document is { } document) await drafts.RemoveAsync(accountId, document.Id, token);
         Clear();
         Raise();
     }
@@ -352,6 +356,7 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
         Content = document.Content;
         Layout = document.Layout;
         var draft = accountId is null ? null : await drafts.ReadAsync(accountId, document.Id, token);
+        hasDraft = draft is not null;
         if (draft is not null)
         {
             // Unsaved work comes back as local edits; made on an older revision, it meets the
@@ -385,7 +390,7 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
         Content = null;
         Layout = null;
         PendingOperation = null;
-        contentDirty = layoutDirty = false;
+        contentDirty = layoutDirty = hasDraft = false;
         IsReadOnly = false;
         ErrorMessage = null;
         editVersion++;

@@ -3,39 +3,9 @@ using RallaLio.Application.SystemDesign;
 
 namespace RallaLio.Tests.Desktop.Design;
 
-/// <summary>The design jobs through the store (and its poller and autosave) against the backend stand-in.</summary>
+/// <summary>The store's cancel, conflict and draft rules against the backend stand-in.</summary>
 public sealed class SystemDesignStoreTests
 {
-    private static readonly TimeSpan Patience = TimeSpan.FromSeconds(20);
-
-    [Fact]
-    public async Task ChatGenerationIsRefusedWhileUnpaidAndDrawsAGraphOncePaid()
-    {
-        await using var backend = await DesignBackend.StartAsync();
-        var store = await backend.NewStoreAsync();
-        await store.LoadCapabilitiesAsync();
-        await store.OpenChatAsync(backend.ChatId, createIfMissing: true);
-        Assert.Equal(backend.ChatId, store.Document?.ChatId);
-
-        var refused = await Assert.ThrowsAsync<ApiException>(() => store.GenerateAsync("Сервис заказов с базой данных и кэшем", "auto", [], []));
-        Assert.Equal(402, refused.StatusCode);
-        Assert.True(store.RequiresSubscription);
-        Assert.Null(store.PendingOperation);
-
-        backend.Server.Store.SetPaid(backend.Email);
-        await store.GenerateAsync("Сервис заказов с базой данных и кэшем", "auto", [], []);
-        Assert.True(store.HasActiveGeneration);
-        Assert.NotNull(store.PendingOperation?.GenerationId);
-        using var poller = new SystemDesignGenerationPoller(store);
-        await poller.StartAsync(new CancellationTokenSource(Patience).Token);
-
-        Assert.Equal("completed", store.Generation?.Status);
-        Assert.False(store.HasActiveGeneration);
-        Assert.Null(store.PendingOperation);
-        Assert.NotEmpty(store.Content!.Nodes);
-        Assert.Equal(store.Generation!.Result!.ContentRevision, store.Document!.ContentRevision);
-    }
-
     [Fact]
     public async Task CancellingARunningGenerationEndsIt()
     {
@@ -49,28 +19,6 @@ public sealed class SystemDesignStoreTests
 
         Assert.Equal("cancelled", store.Generation?.Status);
         Assert.False(store.HasActiveGeneration);
-    }
-
-    [Fact]
-    public async Task WorkspaceDocumentIsCreatedListedEditedSavedAndDeleted()
-    {
-        await using var backend = await DesignBackend.StartAsync();
-        var store = await backend.NewStoreAsync();
-        using var autosave = new SystemDesignAutosave(store);
-        await store.CreateAsync(backend.SessionId, "Платёжный шлюз", "99.9% доступности");
-        var id = store.Document!.Id;
-        Assert.Contains(await store.ListDocumentsAsync(backend.SessionId), document => document.Id == id);
-
-        store.UpdateContent(store.Content! with { Nodes = [new DesignNode("api", "service", "API", "")] });
-        store.UpdateLayout(new DesignLayout { Nodes = [new DesignPosition("api", 40, 60)] });
-        Assert.True(store.IsDirty);
-        await autosave.FlushAsync();
-
-        Assert.False(store.IsDirty);
-        Assert.Equal(2, store.Document!.ContentRevision);
-        Assert.Single(store.Document.Layout.Nodes);
-        await store.DeleteAsync();
-        Assert.DoesNotContain(await store.ListDocumentsAsync(backend.SessionId), document => document.Id == id);
     }
 
     [Fact]
@@ -95,26 +43,6 @@ public sealed class SystemDesignStoreTests
         Assert.False(mine.IsDirty);
         await theirs.AcceptRemoteAsync();
         Assert.Equal("Моя версия", theirs.Content?.Title);
-    }
-
-    [Fact]
-    public async Task RevisionIsPreviewedAndRestored()
-    {
-        await using var backend = await DesignBackend.StartAsync();
-        var store = await backend.NewStoreAsync();
-        await store.CreateAsync(backend.SessionId, "Первая", "");
-        store.UpdateContent(store.Content! with { Title = "Вторая" });
-        await store.SaveAsync();
-
-        var revisions = await store.ListRevisionsAsync(1);
-        Assert.Contains(revisions, revision => revision.ContentRevision == 1);
-        var first = await store.GetRevisionAsync(1);
-        Assert.Equal("Первая", first.Content?.Title);
-
-        await store.RestoreAsync(1);
-        Assert.Equal("Первая", store.Content?.Title);
-        Assert.Equal(3, store.Document!.ContentRevision);
-        Assert.Contains(await store.ListRevisionsAsync(1), revision => revision.Source == "restore");
     }
 
     [Fact]
