@@ -22,6 +22,26 @@ public sealed class SystemDesignStoreTests
     }
 
     [Fact]
+    public async Task AnUnconfirmedSendStaysPendingUntilRetried()
+    {
+        await using var backend = await DesignBackend.StartAsync();
+        backend.Server.Store.SetPaid(backend.Email);
+        var store = await backend.NewStoreAsync();
+        await store.OpenChatAsync(backend.ChatId, createIfMissing: true);
+        // Stopped after the operation was journaled and before it was sent.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => store.GenerateAsync("Кэш для каталога", "auto", [], [], new CancellationToken(true)));
+        Assert.True(store.HasActiveGeneration);
+        Assert.Null(store.PendingOperation?.GenerationId);
+        var key = store.PendingOperation!.IdempotencyKey;
+
+        await store.RetryPendingAsync();
+
+        Assert.Equal(key, store.PendingOperation?.IdempotencyKey);
+        Assert.Equal(store.Generation?.Id, store.PendingOperation?.GenerationId);
+        Assert.Equal("Кэш для каталога", store.Generation?.Input.Content);
+    }
+
+    [Fact]
     public async Task RevisionConflictKeepsTheLocalCopyUntilTheUserChooses()
     {
         await using var backend = await DesignBackend.StartAsync();
