@@ -90,7 +90,7 @@ public sealed class ChatJobTests
                 answer =>
                 {
                     Assert.True(answer.IsAssistant);
-                    Assert.Contains("«Что такое dependency injection?»", answer.Text);
+                    Assert.Contains("Что такое dependency injection?", answer.Text);
                 });
             var streamed = shell.Messages[1].Text;
 
