@@ -56,6 +56,9 @@ public sealed class SystemDesignViewModelTests
         test.Backend.Store.SetPaid("chat-design@example.com");
         await design.SendChatAsync("Сервис заказов с кэшем и очередью", []);
         Assert.True(design.IsGenerationActive);
+        await design.CheckGenerationCommand.ExecuteAsync(null);
+        Assert.Null(design.Error);
+        Assert.False(design.NeedsManualCheck);
         await UntilAsync(() => design.Generation?.Status == "completed" && !design.IsGenerationActive);
 
         Assert.Equal("Команда выполнена", design.OperationStatus);
