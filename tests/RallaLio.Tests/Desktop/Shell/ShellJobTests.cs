@@ -82,6 +82,27 @@ public sealed class ShellJobTests
     }
 
     [Fact]
+    public Task An_expired_sign_in_returns_to_the_login_page_and_keeps_the_email()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            await test.RegisterAsync("anna@example.com", Password);
+            using var host = test.CreateProgramHost();
+            var shell = await SignInAsync(host.Services, "anna@example.com");
+
+            await test.RestartBackendAsync();
+            await shell.RefreshSubscriptionCommand.ExecuteAsync(null);
+            // The expiry is handled on a posted UI-thread job.
+            await Task.Delay(200);
+
+            Assert.Equal("Login", shell.Page);
+            Assert.Equal("Время входа истекло. Войдите снова.", shell.ErrorMessage);
+            Assert.Equal("anna@example.com", shell.Email);
+        });
+    }
+
+    [Fact]
     public Task A_session_is_created_found_by_search_and_deleted()
     {
         return ShellTestHost.OnUiThreadAsync(async () =>
@@ -114,6 +135,28 @@ public sealed class ShellJobTests
 
             await shell.DeleteSessionCommand.ExecuteAsync(created);
             Assert.Empty(shell.Sessions);
+        });
+    }
+
+    [Fact]
+    public Task Local_files_are_cleared_only_after_confirmation()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+            var settings = host.Services.GetRequiredService<ShellViewModel>().Settings;
+            var media = Path.Combine(settings.LocalFilesDirectory, "media");
+            Directory.CreateDirectory(media);
+            await File.WriteAllBytesAsync(Path.Combine(media, "shot.png"), new byte[2048]);
+
+            settings.ClearLocalFilesCommand.Execute(null);
+            Assert.True(settings.IsConfirmingClearLocalFiles);
+            Assert.True(File.Exists(Path.Combine(media, "shot.png")));
+
+            await settings.ConfirmClearLocalFilesCommand.ExecuteAsync(null);
+            Assert.False(File.Exists(Path.Combine(media, "shot.png")));
+            Assert.StartsWith("Удалено файлов: ", settings.LocalFilesStatus);
         });
     }
 
