@@ -176,9 +176,11 @@ public sealed class ChatJobTests
             // Sent without text, the screenshot goes with the default image prompt.
             await SendAsync(shell, string.Empty);
 
+            // A completed answer keeps the screenshot; a failed one would hand it back to the composer.
             Assert.Empty(shell.PendingAttachments);
+            Assert.Equal("Ответ получен", shell.ChatStatus);
             Assert.Equal("Реши задачу или ответь на вопрос, содержащийся на изображении.", shell.Messages[0].Text);
-            Assert.Contains("вложения: 1", shell.Messages[1].Text);
+            Assert.Contains(shell.Messages[0].Text, shell.Messages[1].Text);
         });
     }
 
