@@ -185,6 +185,29 @@ public sealed class ChatJobTests
     }
 
     [Fact]
+    public Task A_failing_local_archive_warns_but_the_screenshot_still_uploads()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+            var shell = await OpenSessionAsync(test, host, "archive@example.com", paid: false);
+            // A file where the screenshot folder belongs makes every archive write fail.
+            var storage = host.Services.GetRequiredService<RallaLio.Application.LocalFiles.ILocalFileStorage>();
+            var media = Directory.CreateDirectory(Path.Combine(storage.ActiveDirectory, "media")).FullName;
+            File.WriteAllText(Path.Combine(media, "screenshots"), "not a folder");
+
+            await WaitUntilAsync(() => shell.CaptureScreenCommand.CanExecute(null));
+            await shell.CaptureScreenCommand.ExecuteAsync(null);
+            await WaitUntilAsync(() => shell.Chat.LocalArchiveWarning is not null && shell.PendingAttachments[0].IsReady);
+
+            Assert.StartsWith("Не удалось сохранить файл в локальный архив.", shell.Chat.LocalArchiveWarning);
+            shell.Chat.DismissLocalArchiveWarningCommand.Execute(null);
+            Assert.Null(shell.Chat.LocalArchiveWarning);
+        });
+    }
+
+    [Fact]
     public Task A_recorded_question_is_transcribed_and_answered()
     {
         return ShellTestHost.OnUiThreadAsync(async () =>
