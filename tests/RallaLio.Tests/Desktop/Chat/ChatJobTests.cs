@@ -1,6 +1,9 @@
+using Avalonia.Headless;
+using Avalonia.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using RallaLio.Desktop.Shared.ViewModels;
+using RallaLio.Desktop.Views;
 using RallaLio.Tests.Desktop.Shell;
 
 namespace RallaLio.Tests.Desktop.Chat;
@@ -204,6 +207,43 @@ public sealed class ChatJobTests
             Assert.StartsWith("Не удалось сохранить файл в локальный архив.", shell.Chat.LocalArchiveWarning);
             shell.Chat.DismissLocalArchiveWarningCommand.Execute(null);
             Assert.Null(shell.Chat.LocalArchiveWarning);
+        });
+    }
+
+    [Fact]
+    public Task The_window_shortcuts_toggle_chats_move_the_window_and_send_a_quick_reply()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+            var shell = await OpenSessionAsync(test, host, "keys@example.com", paid: false);
+            // The window as the coordinator builds it; the headless window has no native handle, so
+            // every shortcut goes through the window's own key handling.
+            var window = host.Services.GetRequiredService<InterviewWindow>();
+            window.DataContext = shell;
+            window.Show();
+
+            void Press(Key key, RawInputModifiers modifiers, PhysicalKey physical)
+            {
+                window.KeyPress(key, modifiers, physical, null);
+                window.KeyRelease(key, modifiers, physical, null);
+            }
+
+            Assert.True(shell.IsChatSidebarExpanded);
+            Press(Key.B, RawInputModifiers.Control | RawInputModifiers.Shift, PhysicalKey.B);
+            Assert.False(shell.IsChatSidebarExpanded);
+
+            var start = window.Position;
+            Press(Key.Right, RawInputModifiers.Control, PhysicalKey.ArrowRight);
+            Assert.Equal(start.X + 50, window.Position.X);
+
+            await WaitUntilAsync(() => shell.Chat.SendQuickReplyCommand.CanExecute("x"));
+            Press(Key.D1, RawInputModifiers.Control, PhysicalKey.Digit1);
+            await WaitUntilAsync(() => shell.ErrorMessage is not null && !shell.IsGenerating);
+            Assert.Equal(ClientErrorPresenter.SubscriptionRequiredMessage, shell.ErrorMessage);
+            Assert.Equal("Подскажи, что сказать?", shell.Chats[0].Title);
+            window.Close();
         });
     }
 
