@@ -1,4 +1,8 @@
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Avalonia.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -96,6 +100,18 @@ public sealed class ChatJobTests
                     Assert.Contains("Что такое dependency injection?", answer.Text);
                 });
             var streamed = shell.Messages[1].Text;
+
+            // The answer's copy button puts its text on the clipboard.
+            var window = host.Services.GetRequiredService<InterviewWindow>();
+            window.DataContext = shell;
+            window.Show();
+            Button? copy = null;
+            await WaitUntilAsync(() => (copy = window.GetVisualDescendants().OfType<Button>()
+                .FirstOrDefault(button => button.Classes.Contains("copyAnswer") && button.IsVisible)) is not null);
+            copy!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await WaitUntilAsync(() => Equals(copy.Tag, "Скопировано"));
+            Assert.Equal(streamed, await window.Clipboard!.TryGetTextAsync());
+            window.Close();
 
             // Leaving the chat for a new one and coming back loads the same text from the server.
             await shell.CreateChatCommand.ExecuteAsync(null);
