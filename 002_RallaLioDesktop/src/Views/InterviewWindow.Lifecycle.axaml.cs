@@ -169,6 +169,12 @@ public partial class InterviewWindow : Window
             model.SetDesignWindowVisible(false);
             model.Chat.SetPerformanceWindowVisible(false);
             model.PropertyChanged -= HandleViewModelPropertyChanged;
+            if (model.ChatDesign is { } design)
+            {
+                design.GraphChanged -= HandleInlineDesignChanged;
+                design.LayoutArranged -= HandleInlineDesignChanged;
+            }
+
             subscribedViewModel = null;
         }
     }
@@ -180,14 +186,44 @@ public partial class InterviewWindow : Window
             subscribedViewModel.PropertyChanged -= HandleViewModelPropertyChanged;
         }
 
+        if (subscribedViewModel?.ChatDesign is { } previousDesign)
+        {
+            previousDesign.GraphChanged -= HandleInlineDesignChanged;
+            previousDesign.LayoutArranged -= HandleInlineDesignChanged;
+        }
+
         subscribedViewModel = DataContext as ShellViewModel;
         if (subscribedViewModel is not null)
         {
             subscribedViewModel.PropertyChanged += HandleViewModelPropertyChanged;
         }
 
+        if (subscribedViewModel?.ChatDesign is { } design)
+        {
+            design.GraphChanged += HandleInlineDesignChanged;
+            design.LayoutArranged += HandleInlineDesignChanged;
+            HandleInlineDesignChanged(design, EventArgs.Empty);
+        }
+
         RebuildModelMenu();
         UpdateAnswerPresentationObservation();
+    }
+
+    /// <summary>
+    /// The inline panel draws the chat's design; changes may come from any thread.
+    /// </summary>
+    private void HandleInlineDesignChanged(object? sender, EventArgs args)
+    {
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            Dispatcher.UIThread.Post(() => HandleInlineDesignChanged(sender, args));
+            return;
+        }
+
+        if (subscribedViewModel?.ChatDesign is { } design)
+        {
+            InlineDesignCanvas.SetGraph(design.Graph, design.Layout);
+        }
     }
 
     /// <summary>
