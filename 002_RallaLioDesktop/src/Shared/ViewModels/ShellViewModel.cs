@@ -1731,7 +1731,9 @@ public partial class ShellViewModel : LocalizedObservableObject, IAuthentication
         SessionContext.AuthenticationRevision, productModuleLifetime.Token);
 
     [RelayCommand]
-    private Task OpenSystemDesignAsync() => Chat.ToggleSystemDesignCommand.ExecuteAsync(null);
+    private Task OpenSystemDesignAsync() => ActiveSessionId is { } sessionId
+        ? windowCoordinator.OpenSystemDesignAsync(sessionId)
+        : Task.CompletedTask;
 
     private void ResetProductModules()
     {
