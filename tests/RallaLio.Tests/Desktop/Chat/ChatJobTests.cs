@@ -111,6 +111,13 @@ public sealed class ChatJobTests
             copy!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await WaitUntilAsync(() => Equals(copy.Tag, "Скопировано"));
             Assert.Equal(streamed, await window.Clipboard!.TryGetTextAsync());
+
+            // Opacity and message font size come from the settings.
+            Assert.Equal(shell.SessionOpacity, window.Opacity);
+            shell.MessageFontSize = 18;
+            var views = window.GetVisualDescendants().OfType<RallaLio.Desktop.Shared.Controls.MarkdownMessageView>().ToList();
+            Assert.Equal(2, views.Count);
+            Assert.All(views, view => Assert.Equal(18, view.MessageFontSize));
             window.Close();
 
             // Leaving the chat for a new one and coming back loads the same text from the server.
