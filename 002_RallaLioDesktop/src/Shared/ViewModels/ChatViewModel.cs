@@ -37,7 +37,7 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
     /// </summary>
     private long screenshotCaptureRevision;
 
-    private readonly IAutomaticAudioCaptureService automaticAudioCaptureService;
+    private readonly IAutomaticAudioCaptureService? automaticAudioCaptureService;
     private CancellationTokenSource? automaticListeningCancellation;
     private bool isAutomaticListening;
     private int voiceRecordingModeIndex;
@@ -109,8 +109,8 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
     private readonly IScreenCaptureService screenCaptureService;
     private readonly IAudioCaptureService audioCaptureService;
     private readonly IWindowCoordinator windowCoordinator;
-    private readonly IAnalyticsService analytics;
-    private readonly ILocalFileStorage localFileStorage;
+    private readonly IAnalyticsService? analytics;
+    private readonly ILocalFileStorage? localFileStorage;
     private readonly ClientErrorPresenter errors;
     private readonly ILogger logger;
     private readonly CancellationToken productModuleToken;
@@ -121,10 +121,10 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
     [ObservableProperty]
     private string? localArchiveWarning;
     private bool hasAuthoritativeModelCatalog;
-    private readonly IPerformanceTelemetryPolicy performanceTelemetry;
+    private readonly IPerformanceTelemetryPolicy? performanceTelemetry;
     private bool performanceWindowVisible;
     private long? voiceRecordingStoppedAt;
-    private readonly IChatViewPreferences chatViewPreferences;
+    private readonly IChatViewPreferences? chatViewPreferences;
     private string? designPreferencesAccountId;
     private VoiceTelemetryAttempt? activeVoiceTelemetry;
 
