@@ -76,6 +76,10 @@ public partial class InterviewWindow : Window
         MessageBox.AddHandler(KeyDownEvent, HandleMessageBoxKeyDown, RoutingStrategies.Tunnel);
         ConversationArea.SizeChanged += HandleDesignViewportSizeChanged;
         MessageScrollViewer.ScrollChanged += HandleMessageScrollChanged;
+        InlineDesignCanvas.SelectionChanged += (_, _) => subscribedViewModel?.ChatDesign?.Select(
+            InlineDesignCanvas.SelectedNodeIds,
+            InlineDesignCanvas.SelectedEdgeId);
+        InlineDesignCanvas.NodesMoved += (_, positions) => subscribedViewModel?.ChatDesign?.MoveNodes(positions);
     }
 
     /// <summary>
