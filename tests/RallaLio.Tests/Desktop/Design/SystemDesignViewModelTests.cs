@@ -104,6 +104,25 @@ public sealed class SystemDesignViewModelTests
     });
 
     [Fact]
+    public Task The_documents_button_opens_the_active_sessions_workspace() => ShellTestHost.OnUiThreadAsync(async () =>
+    {
+        await using var test = await ShellTestHost.StartAsync();
+        using var host = test.CreateProgramHost();
+        var (shell, sessionId, _) = await SignInAsync(test, host.Services, "documents@example.com");
+        var document = await host.Services.GetRequiredService<ISystemDesignApi>().CreateDocumentAsync(
+            sessionId, new DesignCreateRequest("Платежи", ""), Guid.NewGuid().ToString());
+        shell.ActiveSessionId = sessionId;
+
+        await shell.OpenSystemDesignCommand.ExecuteAsync(null);
+
+        // The workspace window lists the session's documents and opens the first in the shared store.
+        var store = host.Services.GetRequiredService<ISystemDesignStore>();
+        Assert.Null(store.ActiveChatId);
+        Assert.Equal(document.Id, store.Document?.Id);
+        host.Services.GetRequiredService<RallaLio.Desktop.Shared.Navigation.IWindowCoordinator>().CloseSystemDesignForSignOut();
+    });
+
+    [Fact]
     public Task A_revision_is_previewed_read_only_and_restored() => ShellTestHost.OnUiThreadAsync(async () =>
     {
         await using var test = await ShellTestHost.StartAsync();
