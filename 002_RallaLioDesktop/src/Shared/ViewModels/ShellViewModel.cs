@@ -1666,6 +1666,7 @@ public partial class ShellViewModel : LocalizedObservableObject, IAuthentication
         SubscriptionPeriod = UiText.Relocalize(SubscriptionPeriod);
         SubscriptionRefreshMessage = UiText.Relocalize(SubscriptionRefreshMessage);
         UpdateStatusMessage = UiText.Relocalize(UpdateStatusMessage);
+        ErrorMessage = UiText.Relocalize(ErrorMessage);
         if (SubscriptionPlan is "Без тарифа" or "No plan")
         {
             SubscriptionPlan = UiText.Get("Без тарифа");
