@@ -238,7 +238,8 @@ public partial class InterviewWindow : Window
     {
         switch (args.PropertyName)
         {
-            case nameof(ShellViewModel.ModelOptions):
+            // A language switch announces every property at once (null); the menu texts follow it.
+            case null or nameof(ShellViewModel.ModelOptions):
                 RebuildModelMenu();
                 return;
             case nameof(ShellViewModel.SelectedModel):
