@@ -27,8 +27,9 @@ public sealed class SystemDesignAutosave : IDisposable
 
     private void HandleChanged(object? sender, EventArgs args)
     {
-        // Every change while dirty restarts the wait; a conflict waits for the user instead.
-        if (disposed || !store.IsDirty || store.IsSaving || store.HasConflict) return;
+        // Every change while dirty restarts the wait; a conflict waits for the user instead, and a
+        // failed save for the next edit (which clears its message).
+        if (disposed || !store.IsDirty || store.IsSaving || store.HasConflict || store.ErrorMessage is not null) return;
         context = SynchronizationContext.Current;
         timer.Change(Delay, Timeout.InfiniteTimeSpan);
     }

@@ -104,6 +104,7 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
         Content = content;
         contentDirty = true;
         editVersion++;
+        ErrorMessage = null;
         Raise();
     }
 
@@ -113,6 +114,7 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
         Layout = layout;
         layoutDirty = true;
         editVersion++;
+        ErrorMessage = null;
         Raise();
     }
 
@@ -157,9 +159,10 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
                 await PreserveDraftAsync(token);
                 throw;
             }
-            catch (Exception exception) when (exception is not OperationCanceledException)
+            catch (Exception exception) when (exception is not OperationCanceledException || !token.IsCancellationRequested)
             {
-                // Background saves have no caller to tell, so the failure stays visible here.
+                // Background saves have no caller to tell, so the failure stays visible here. A request
+                // timeout arrives as a cancel that the caller's token did not ask for, and is a failure too.
                 if (exception is ApiException { Error.Code: "session_not_active" }) IsReadOnly = true;
                 ErrorMessage = "Не удалось сохранить изменения. Черновик сохранён на этом компьютере.";
                 try { await PreserveDraftAsync(CancellationToken.None); }

@@ -29,11 +29,12 @@ internal sealed class DesignBackend : IAsyncDisposable
 
     public IBackendApiClient Api => Services.GetRequiredService<IBackendApiClient>();
 
-    public static async Task<DesignBackend> StartAsync()
+    public static async Task<DesignBackend> StartAsync(Action<IServiceCollection>? configure = null)
     {
         var server = await BackendStandIn.StartAsync();
         var drafts = Directory.CreateTempSubdirectory("design-drafts").FullName;
-        var services = new ServiceCollection()
+        var collection = new ServiceCollection();
+        collection
             .AddLogging()
             .AddSingleton<ISecureStorageService, MemorySecureStorage>()
             .AddSingleton(new ActivationTelemetryOptions())
@@ -42,8 +43,9 @@ internal sealed class DesignBackend : IAsyncDisposable
             .AddRallaLioInfrastructure(new ConfigurationBuilder()
                 .AddInMemoryCollection(new Dictionary<string, string?> { ["Api:BaseUrl"] = server.BaseAddress.ToString() }).Build())
             .AddSingleton<ISystemDesignDraftStorage>(provider =>
-                new SystemDesignFileDraftStorage(provider.GetRequiredService<ISecureStorageService>(), drafts))
-            .BuildServiceProvider();
+                new SystemDesignFileDraftStorage(provider.GetRequiredService<ISecureStorageService>(), drafts));
+        configure?.Invoke(collection);
+        var services = collection.BuildServiceProvider();
         var api = services.GetRequiredService<IBackendApiClient>();
         var email = $"design-{Guid.NewGuid():N}@example.test";
         var auth = await api.RegisterAsync(email, "design-password-1", "design-password-1", CancellationToken.None);

@@ -1,4 +1,5 @@
 using RallaLio.Application.Common;
+using Microsoft.Extensions.DependencyInjection;
 using RallaLio.Application.SystemDesign;
 
 namespace RallaLio.Tests.Desktop.Design;
@@ -102,5 +103,34 @@ public sealed class SystemDesignStoreTests
         Assert.True(reopened.HasConflict);
         Assert.Equal("Локально", reopened.Content?.Title);
         Assert.Equal("На сервере", reopened.ConflictingDocument?.Content.Title);
+    }
+
+    [Fact]
+    public async Task ASaveThatTimesOutFailsAndKeepsTheDraft()
+    {
+        // Saves reach the backend and are never answered; the client gives up after a second.
+        await using var backend = await DesignBackend.StartAsync(services => services
+            .AddHttpClient("RallaLio.Backend", client => client.Timeout = TimeSpan.FromSeconds(1))
+            .AddHttpMessageHandler(() => new UnansweredSaves()));
+        var store = await backend.NewStoreAsync();
+        await store.CreateAsync(backend.SessionId, "Без ответа", "");
+        store.UpdateContent(store.Content! with { Title = "Не отправлено" });
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => store.SaveAsync());
+
+        Assert.Equal("Не удалось сохранить изменения. Черновик сохранён на этом компьютере.", store.ErrorMessage);
+        var reopened = await backend.NewStoreAsync();
+        await reopened.OpenAsync(store.Document!.Id);
+        Assert.True(reopened.IsDirty);
+        Assert.Equal("Не отправлено", reopened.Content?.Title);
+    }
+
+    private sealed class UnansweredSaves : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            if (request.Method == HttpMethod.Patch) await Task.Delay(Timeout.Infinite, token);
+            return await base.SendAsync(request, token);
+        }
     }
 }
