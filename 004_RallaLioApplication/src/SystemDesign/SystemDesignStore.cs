@@ -17,6 +17,8 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
     private bool hasDraft;
     // Bumped by every local edit, so a save that finishes after a newer edit leaves it dirty.
     private long editVersion;
+    // The edit version whose last send failed.
+    private long failedVersion = -1;
 
     public event EventHandler? Changed;
 
@@ -120,9 +122,14 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
 
     public async Task SaveAsync(CancellationToken token = default)
     {
-        await saving.WaitAsync(token);
+        // A save asked for while another runs waits for it, and ends with it when that one failed
+        // to send the same edits.
+        var asked = editVersion;
+        var waited = !saving.Wait(0);
+        if (waited) await saving.WaitAsync(token);
         try
         {
+            if (waited && failedVersion == asked && editVersion == asked) return;
             // A conflict waits for the user's choice; nothing is sent over it.
             if (!IsDirty || HasConflict || Document is not { } document || Capabilities is not { } capabilities) return;
             var version = editVersion;
@@ -165,6 +172,7 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
                 // timeout arrives as a cancel that the caller's token did not ask for, and is a failure too.
                 if (exception is ApiException { Error.Code: "session_not_active" }) IsReadOnly = true;
                 ErrorMessage = "Не удалось сохранить изменения. Черновик сохранён на этом компьютере.";
+                failedVersion = version;
                 try { await PreserveDraftAsync(CancellationToken.None); }
                 catch (Exception draftFailure) when (draftFailure is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException) { }
                 throw;
