@@ -118,13 +118,14 @@ public partial class InterviewWindow : Window
             fixedArrowCursorGuard.Start();
         }
 
-        // Windows delivers hotkeys as window messages; the other platforms raise Activated.
-        if (OperatingSystem.IsWindows() && registeredWindowHandle != IntPtr.Zero)
+        // Windows delivers hotkeys as window messages; the other platforms raise Activated. Opened
+        // comes again with each Show after Hide, while the hook stays attached until Closed.
+        if (!isHotkeyHookAttached && OperatingSystem.IsWindows() && registeredWindowHandle != IntPtr.Zero)
         {
             Win32Properties.AddWndProcHookCallback(this, HandleWndProc);
             isHotkeyHookAttached = true;
         }
-        else if (globalHotkeyService is not null && registeredWindowHandle != IntPtr.Zero)
+        else if (!isHotkeyHookAttached && globalHotkeyService is not null && registeredWindowHandle != IntPtr.Zero)
         {
             globalHotkeyService.Activated += HandleGlobalHotkeyActivated;
             isHotkeyHookAttached = true;

@@ -49,12 +49,15 @@ public partial class MainWindow : Window
         {
             windowHandle = TryGetPlatformHandle()?.Handle ?? 0;
             windowPrivacy.RegisterWindow(windowHandle);
+            // Opened comes again with each Show after Hide; the handler is attached only once.
             if (OperatingSystem.IsWindows())
             {
+                Win32Properties.RemoveWndProcHookCallback(this, HandleWndProc);
                 Win32Properties.AddWndProcHookCallback(this, HandleWndProc);
             }
             else if (globalHotkeys is not null)
             {
+                globalHotkeys.Activated -= HandleHotkeyActivated;
                 globalHotkeys.Activated += HandleHotkeyActivated;
             }
 
