@@ -604,9 +604,6 @@ public sealed partial class SettingsViewModel : LocalizedObservableObject, IReco
         if (conflict.Key is not null)
         {
             ShortcutMessage = UiText.Format($"Сочетание {value} уже используется. Выберите другое.");
-            // Posted, because a binding that is writing this value ignores a change raised inside
-            // its own write and would keep showing the refused shortcut.
-            Dispatcher.UIThread.Post(() => OnPropertyChanged(name));
             return;
         }
 

@@ -1,6 +1,13 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
+using RallaLio.Desktop.Shared.Navigation;
 using RallaLio.Desktop.Shared.Settings;
 using RallaLio.Desktop.Shared.ViewModels;
+using RallaLio.Desktop.Views;
 
 namespace RallaLio.Tests.Desktop.Shell;
 
@@ -157,6 +164,32 @@ public sealed class ShellJobTests
             await settings.ConfirmClearLocalFilesCommand.ExecuteAsync(null);
             Assert.False(File.Exists(Path.Combine(media, "shot.png")));
             Assert.StartsWith("Удалено файлов: ", settings.LocalFilesStatus);
+        });
+    }
+
+    [Fact]
+    public Task A_refused_shortcut_leaves_the_button_showing_the_one_in_force()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+            var window = host.Services.GetRequiredService<IWindowCoordinator>().CreateMainWindow();
+            window.Show();
+            var shell = host.Services.GetRequiredService<ShellViewModel>();
+            shell.NavigateCommand.Execute("Settings");
+            window.UpdateLayout();
+            var button = ((ShellView)window.Content!).ToggleWindowShortcutEditor!.GetVisualDescendants().OfType<Button>().Single();
+            var inForce = shell.ToggleWindowShortcut;
+
+            // The capture takes Ctrl+Shift+B, which already toggles the chat list.
+            button.Focus();
+            button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            window.KeyPress(Key.B, RawInputModifiers.Control | RawInputModifiers.Shift, PhysicalKey.B, null);
+
+            Assert.Equal("Сочетание Ctrl+Shift+B уже используется. Выберите другое.", shell.Settings.ShortcutMessage);
+            Assert.Equal(inForce, button.Content);
+            window.Close();
         });
     }
 
