@@ -214,9 +214,25 @@ public sealed partial class SettingsViewModel : LocalizedObservableObject, IReco
 
     public AudioCaptureSource PreferredRecordingSource => settings.RecordingSource;
 
-    public string? PreferredMicrophoneInputDeviceId => settings.MicrophoneInputDeviceId;
+    // A stored device that the platform no longer lists gives way to the default one (null), as
+    // the page says; when the list cannot be read, the stored one is tried.
+    public string? PreferredMicrophoneInputDeviceId =>
+        Listed(settings.MicrophoneInputDeviceId, () => audioInputDevices.GetInputDevices().Select(device => device.Id));
 
-    public string? PreferredSystemAudioOutputDeviceId => settings.SystemAudioOutputDeviceId;
+    public string? PreferredSystemAudioOutputDeviceId =>
+        Listed(settings.SystemAudioOutputDeviceId, () => audioOutputDevices?.GetOutputDevices().Select(device => device.Id) ?? []);
+
+    private static string? Listed(string? id, Func<IEnumerable<string>> listed)
+    {
+        try
+        {
+            return id is null || listed().Contains(id) ? id : null;
+        }
+        catch (AudioCaptureException)
+        {
+            return id;
+        }
+    }
 
     public ObservableCollection<MicrophoneListItem> Microphones { get; } = [];
 

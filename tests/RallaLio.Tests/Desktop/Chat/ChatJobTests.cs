@@ -6,8 +6,10 @@ using Avalonia.VisualTree;
 using Avalonia.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using RallaLio.Desktop.Shared.Settings;
 using RallaLio.Desktop.Shared.ViewModels;
 using RallaLio.Desktop.Views;
+using RallaLio.Platform.Abstractions;
 using RallaLio.Tests.Desktop.Shell;
 
 namespace RallaLio.Tests.Desktop.Chat;
@@ -305,6 +307,32 @@ public sealed class ChatJobTests
                 Environment.SetEnvironmentVariable("RALLALIO_STANDIN_SYSTEM_AUDIO", previous);
                 Directory.Delete(Path.GetDirectoryName(wav)!, recursive: true);
             }
+        });
+    }
+
+    [Fact]
+    public Task A_stored_device_that_is_no_longer_listed_gives_way_to_the_default_one()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            var store = new LocalUiSettingsStore();
+            store.Save(store.Load() with
+            {
+                RecordingSource = AudioCaptureSource.MicrophoneAndSystemAudio,
+                MicrophoneInputDeviceId = "unplugged-microphone",
+                SystemAudioOutputDeviceId = "unplugged-speakers"
+            });
+            using var host = test.CreateProgramHost();
+            var shell = await OpenSessionAsync(test, host, "devices@example.com", paid: false);
+
+            await WaitUntilAsync(() => shell.ToggleVoiceRecordingCommand.CanExecute(null));
+            var recording = shell.ToggleVoiceRecordingCommand.ExecuteAsync(null);
+            await shell.ToggleVoiceRecordingCommand.ExecuteAsync(null);
+            await recording;
+
+            // The default devices recorded (silence here), so the answer is about the speech.
+            Assert.Equal("Не удалось расслышать речь. Попробуйте записать вопрос ещё раз.", shell.ErrorMessage);
         });
     }
 
