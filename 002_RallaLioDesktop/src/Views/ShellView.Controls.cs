@@ -124,6 +124,10 @@ public partial class ShellView
             return text;
         });
         SkillHelpButton!.PointerPressed += (_, _) => SkillHelpPopup!.IsOpen = !SkillHelpPopup.IsOpen;
+        // The model list is filled after the saved default model was bound; the picker takes the
+        // saved model up again whenever the list changes.
+        ModelComboBox!.Items.CollectionChanged += (_, _) =>
+            BindingOperations.GetBindingExpressionBase(ModelComboBox, ComboBox.SelectedItemProperty)?.UpdateTarget();
     }
 
     /// <summary>

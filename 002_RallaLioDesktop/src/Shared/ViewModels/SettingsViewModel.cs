@@ -104,7 +104,8 @@ public sealed partial class SettingsViewModel : LocalizedObservableObject, IReco
     public string DefaultModel
     {
         get => settings.DefaultModel;
-        set => Update(settings with { DefaultModel = LocalUiSettingsStore.NormalizeDefaultModel(value) });
+        // The picker sends null while its model list is refilled; the saved model stays.
+        set => Update(settings with { DefaultModel = LocalUiSettingsStore.NormalizeDefaultModel(value ?? settings.DefaultModel) });
     }
 
     public string MoveLeftShortcut { get => settings.MoveLeftShortcut; set => SetShortcut(value, settings with { MoveLeftShortcut = value }); }

@@ -1,4 +1,7 @@
+using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using Microsoft.Extensions.DependencyInjection;
+using RallaLio.Desktop.Shared.Navigation;
 using RallaLio.Desktop.Shared.Settings;
 using RallaLio.Desktop.Shared.ViewModels;
 
@@ -191,6 +194,32 @@ public sealed class ShellJobTests
             var next = await SignInAsync(second.Services, "anna@example.com");
             Assert.Equal("claude-sonnet-5", next.SelectedModel);
             Assert.Equal(0.5, next.SessionOpacity);
+        });
+    }
+
+    [Fact]
+    public Task The_default_model_picker_shows_the_saved_model_after_a_restart()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            await test.RegisterAsync("anna@example.com", Password);
+            var store = new LocalUiSettingsStore();
+            store.Save(store.Load() with { DefaultModel = "claude-sonnet-5" });
+            using var host = test.CreateProgramHost();
+            var window = host.Services.GetRequiredService<IWindowCoordinator>().CreateMainWindow();
+            window.Show();
+
+            var shell = await SignInAsync(host.Services, "anna@example.com");
+            shell.NavigateCommand.Execute("Settings");
+            var picker = window.GetLogicalDescendants().OfType<ComboBox>().Single(box => box.Name == "ModelComboBox");
+            Assert.Equal("claude-sonnet-5", picker.SelectedItem);
+
+            // Signing in again refills the list; the picker and the saved setting keep the model.
+            await shell.LogoutCommand.ExecuteAsync(null);
+            await SignInAsync(host.Services, "anna@example.com");
+            Assert.Equal(("claude-sonnet-5", "claude-sonnet-5"), (picker.SelectedItem, store.Load().DefaultModel));
+            window.Close();
         });
     }
 }
