@@ -84,6 +84,14 @@ public sealed class LocalFileStorage : ILocalFileStorage
                          ref skipped))
             {
                 cancellationToken.ThrowIfCancellationRequested();
+                // Today's log is the running copy's open log: it stays on every platform, as
+                // Windows refuses to delete it anyway.
+                if (file.FullName == Path.Combine(ActiveDirectory, "logs", $"rallalio-{DateTime.UtcNow:yyyyMMdd}.log"))
+                {
+                    skipped++;
+                    continue;
+                }
+
                 try
                 {
                     LocalFilePathSafety.ValidateFile(file.FullName);
@@ -94,7 +102,7 @@ public sealed class LocalFileStorage : ILocalFileStorage
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                 {
-                    // A file in use (today's log on Windows) or turned into a link stays.
+                    // A file in use or turned into a link stays.
                     skipped++;
                 }
             }

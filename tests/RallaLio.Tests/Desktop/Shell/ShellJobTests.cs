@@ -164,6 +164,26 @@ public sealed class ShellJobTests
     }
 
     [Fact]
+    public Task Clearing_local_files_keeps_the_log_the_running_copy_writes()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+            var settings = host.Services.GetRequiredService<ShellViewModel>().Settings;
+            var log = Path.Combine(settings.LocalFilesDirectory, "logs", $"rallalio-{DateTime.UtcNow:yyyyMMdd}.log");
+            // The host's start is logged by the writer task.
+            for (var wait = 0; wait < 400 && !File.Exists(log); wait++) await Task.Delay(5);
+
+            settings.ClearLocalFilesCommand.Execute(null);
+            await settings.ConfirmClearLocalFilesCommand.ExecuteAsync(null);
+
+            Assert.True(File.Exists(log));
+            Assert.EndsWith("Пропущено: 1.", settings.LocalFilesStatus);
+        });
+    }
+
+    [Fact]
     public Task Settings_are_saved_and_read_back_at_the_next_start()
     {
         return ShellTestHost.OnUiThreadAsync(async () =>
