@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using RallaLio.Desktop.Shared.Navigation;
@@ -146,7 +147,7 @@ public sealed class ShellJobTests
     }
 
     [Fact]
-    public Task Local_files_are_cleared_only_after_confirmation()
+    public Task Local_files_are_cleared_only_after_confirmation_and_the_current_log_stays()
     {
         return ShellTestHost.OnUiThreadAsync(async () =>
         {
@@ -156,6 +157,9 @@ public sealed class ShellJobTests
             var media = Path.Combine(settings.LocalFilesDirectory, "media");
             Directory.CreateDirectory(media);
             await File.WriteAllBytesAsync(Path.Combine(media, "shot.png"), new byte[2048]);
+            var log = Path.Combine(settings.LocalFilesDirectory, "logs", $"rallalio-{DateTime.UtcNow:yyyyMMdd}.log");
+            // The host's start is logged by the writer task.
+            for (var wait = 0; wait < 400 && !File.Exists(log); wait++) await Task.Delay(5);
 
             settings.ClearLocalFilesCommand.Execute(null);
             Assert.True(settings.IsConfirmingClearLocalFiles);
@@ -163,7 +167,10 @@ public sealed class ShellJobTests
 
             await settings.ConfirmClearLocalFilesCommand.ExecuteAsync(null);
             Assert.False(File.Exists(Path.Combine(media, "shot.png")));
+            // The running copy's own log stays and is counted as skipped.
+            Assert.True(File.Exists(log));
             Assert.StartsWith("Удалено файлов: ", settings.LocalFilesStatus);
+            Assert.EndsWith("Пропущено: 1.", settings.LocalFilesStatus);
         });
     }
 
@@ -224,6 +231,32 @@ public sealed class ShellJobTests
             var next = await SignInAsync(second.Services, "anna@example.com");
             Assert.Equal("claude-sonnet-5", next.SelectedModel);
             Assert.Equal(0.5, next.SessionOpacity);
+        });
+    }
+
+    [Fact]
+    public Task The_default_model_picker_shows_the_saved_model_after_a_restart()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            await test.RegisterAsync("anna@example.com", Password);
+            var store = new LocalUiSettingsStore();
+            store.Save(store.Load() with { DefaultModel = "claude-sonnet-5" });
+            using var host = test.CreateProgramHost();
+            var window = host.Services.GetRequiredService<IWindowCoordinator>().CreateMainWindow();
+            window.Show();
+
+            var shell = await SignInAsync(host.Services, "anna@example.com");
+            shell.NavigateCommand.Execute("Settings");
+            var picker = window.GetLogicalDescendants().OfType<ComboBox>().Single(box => box.Name == "ModelComboBox");
+            Assert.Equal("claude-sonnet-5", picker.SelectedItem);
+
+            // Signing in again refills the list; the picker and the saved setting keep the model.
+            await shell.LogoutCommand.ExecuteAsync(null);
+            await SignInAsync(host.Services, "anna@example.com");
+            Assert.Equal(("claude-sonnet-5", "claude-sonnet-5"), (picker.SelectedItem, store.Load().DefaultModel));
+            window.Close();
         });
     }
 }
