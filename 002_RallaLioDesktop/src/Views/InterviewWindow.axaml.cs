@@ -197,7 +197,8 @@ public partial class InterviewWindow : Window
 			wParam,
 			lParam,
 			IsPassiveTargetAtClientPoint,
-			static (button, continueActivation) => Dispatcher.UIThread.Post(continueActivation)) == true)
+			(button, continueActivation) => Dispatcher.UIThread.Post(
+				() => PassiveMousePressForwarder.Forward(platform, button, continueActivation))) == true)
 		{
 			handled = true;
 			TraceNativeFocus(message, handled, IntPtr.Zero, target);

@@ -1,5 +1,11 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using RallaLio.Desktop.Shared.Input;
 using RallaLio.Platform.Abstractions;
 using RallaLio.Platform.Windows.WindowInteraction;
+using RallaLio.Tests.Desktop.Shell;
 
 namespace RallaLio.Tests.Windows;
 
@@ -107,6 +113,25 @@ public sealed class WindowsWindowInteractionTests
         Assert.Equal(WindowMouseButton.XButton2, dispatched);
         Assert.False(service.TryDispatchPassiveMousePress(1, 0x0201, 0, lParam, (_, _) => false, (_, _) => dispatched = null));
         Assert.NotNull(dispatched);
+    }
+
+    [Fact]
+    public Task A_move_dispatched_through_the_forwarder_arrives_as_a_press_of_the_given_button()
+    {
+        return ShellTestHost.OnUiThreadAsync(() =>
+        {
+            var window = new Window { Width = 200, Height = 100 };
+            PointerUpdateKind? pressed = null;
+            window.PointerPressed += (_, e) => pressed = e.GetCurrentPoint(window).Properties.PointerUpdateKind;
+            window.Show();
+
+            Assert.True(PassiveMousePressForwarder.Forward(window.PlatformImpl!, WindowMouseButton.Right,
+                () => window.MouseMove(new Point(20, 20))));
+            window.Close();
+
+            Assert.Equal(PointerUpdateKind.RightButtonPressed, pressed);
+            return Task.CompletedTask;
+        });
     }
 
     [Fact]
