@@ -1,4 +1,6 @@
+using System.Runtime.InteropServices;
 using Microsoft.Extensions.DependencyInjection;
+using RallaLio.Infrastructure.Configuration;
 using RallaLio.Platform.Abstractions;
 using RallaLio.Platform.MacOS;
 using RallaLio.Platform.MacOS.Authentication;
@@ -54,13 +56,25 @@ internal static class PlatformRegistration
 
         if (OperatingSystem.IsMacOS())
         {
-            return services.AddRallaLioMacOSPlatform();
+            return services.AddRallaLioMacOSPlatform().AddMacOSUpdateChannel();
         }
 
 #if RALLALIO_STANDIN
-        return services.AddRallaLioPlatformStandIn();
+        return services.AddRallaLioPlatformStandIn().AddMacOSUpdateChannel();
 #else
         throw new PlatformNotSupportedException();
 #endif
     }
+
+    /// <summary>
+    /// The macOS platform checks for updates on the macOS channel of the configured site, for the
+    /// process's architecture; Windows keeps the file's channel.
+    /// </summary>
+    private static IServiceCollection AddMacOSUpdateChannel(this IServiceCollection services) =>
+        services.PostConfigure<UpdateOptions>(options =>
+        {
+            options.Platform = "macos";
+            options.Architecture = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" : "x64";
+            options.ManifestUrl = new Uri(options.ManifestUrl, $"/updates/macos/{options.Architecture}/latest.json");
+        });
 }

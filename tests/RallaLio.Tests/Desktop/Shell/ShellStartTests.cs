@@ -1,6 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using RallaLio.Desktop;
 using RallaLio.Desktop.Shared.ViewModels;
+using RallaLio.Infrastructure.Configuration;
 
 namespace RallaLio.Tests.Desktop.Shell;
 
@@ -23,6 +25,16 @@ public sealed class ShellStartTests
             // One shell view model serves every window.
             Assert.Same(host.Services.GetRequiredService<ShellViewModel>(), host.Services.GetRequiredService<ShellViewModel>());
         });
+    }
+
+    [Fact]
+    public async Task The_macOS_platform_checks_for_updates_on_the_macOS_channel()
+    {
+        await using var test = await ShellTestHost.StartAsync();
+        using var host = test.CreateProgramHost();
+
+        var updates = host.Services.GetRequiredService<IOptions<UpdateOptions>>().Value;
+        Assert.Equal(("macos", true), (updates.Platform, updates.HasCanonicalManifestUrl()));
     }
 
     [Fact]
