@@ -80,13 +80,14 @@ public sealed class LocalFileStorage : ILocalFileStorage
             var skipped = 0;
             var deleted = 0;
             var bytes = 0L;
+            // Today's log is the running copy's open log: it stays on every platform, as Windows
+            // refuses to delete it anyway.
+            var currentLog = Path.Combine(ActiveDirectory, "logs", $"rallalio-{DateTime.UtcNow:yyyyMMdd}.log");
             foreach (var file in Files([MediaDirectory, .. ServiceFolders.Select(name => Path.Combine(ActiveDirectory, name))],
                          ref skipped))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                // Today's log is the running copy's open log: it stays on every platform, as
-                // Windows refuses to delete it anyway.
-                if (file.FullName == Path.Combine(ActiveDirectory, "logs", $"rallalio-{DateTime.UtcNow:yyyyMMdd}.log"))
+                if (file.FullName == currentLog)
                 {
                     skipped++;
                     continue;

@@ -1,5 +1,5 @@
-using RallaLio.Application.Common;
 using Microsoft.Extensions.DependencyInjection;
+using RallaLio.Application.Common;
 using RallaLio.Application.SystemDesign;
 
 namespace RallaLio.Tests.Desktop.Design;
