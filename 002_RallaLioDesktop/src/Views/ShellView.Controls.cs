@@ -128,6 +128,14 @@ public partial class ShellView
         // saved model up again whenever the list changes.
         ModelComboBox!.Items.CollectionChanged += (_, _) =>
             BindingOperations.GetBindingExpressionBase(ModelComboBox, ComboBox.SelectedItemProperty)?.UpdateTarget();
+        // The bound setting may refuse the change; the switch shows the state in force.
+        ScreenCapturePrivacyToggle!.PropertyChanged += (_, args) =>
+        {
+            if (args.Property == ToggleSwitch.IsCheckedProperty)
+            {
+                BindingOperations.GetBindingExpressionBase(ScreenCapturePrivacyToggle, args.Property)?.UpdateTarget();
+            }
+        };
     }
 
     /// <summary>

@@ -146,7 +146,6 @@ public sealed partial class SettingsViewModel : LocalizedObservableObject, IReco
             if (!windowPrivacy.SetCaptureProtectionEnabled(value))
             {
                 PrivacyStatusMessage = UiText.Get("Не удалось изменить защиту от записи экрана.");
-                Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(HideApplicationFromScreenCapture)));
                 return;
             }
 

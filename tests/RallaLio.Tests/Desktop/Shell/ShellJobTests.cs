@@ -3,6 +3,7 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using RallaLio.Desktop.Shared.Navigation;
@@ -196,6 +197,33 @@ public sealed class ShellJobTests
 
             Assert.Equal("Сочетание Ctrl+Shift+B уже используется. Выберите другое.", shell.Settings.ShortcutMessage);
             Assert.Equal(inForce, button.Content);
+            window.Close();
+        });
+    }
+
+    [Fact]
+    public Task A_refused_capture_protection_change_leaves_the_switch_and_the_setting_off()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            var store = new LocalUiSettingsStore();
+            store.Save(store.Load() with { HideApplicationFromScreenCapture = false });
+            using var host = test.CreateProgramHost();
+            var window = host.Services.GetRequiredService<IWindowCoordinator>().CreateMainWindow();
+            window.Show();
+            var shell = host.Services.GetRequiredService<ShellViewModel>();
+            shell.NavigateCommand.Execute("Settings");
+            window.UpdateLayout();
+            var toggle = ((ShellView)window.Content!).ScreenCapturePrivacyToggle!;
+
+            // The platform here refuses capture protection; the switch is turned on as a click does.
+            toggle.SetCurrentValue(ToggleSwitch.IsCheckedProperty, true);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal("Не удалось изменить защиту от записи экрана.", shell.PrivacyStatusMessage);
+            Assert.False(toggle.IsChecked);
+            Assert.False(store.Load().HideApplicationFromScreenCapture);
             window.Close();
         });
     }
