@@ -31,6 +31,17 @@ public sealed class ShellJobTests
         return shell;
     }
 
+    /// <summary>The program's main window, shown on the settings page.</summary>
+    private static (Window Window, ShellViewModel Shell, ShellView View) OpenSettings(IServiceProvider services)
+    {
+        var window = services.GetRequiredService<IWindowCoordinator>().CreateMainWindow();
+        window.Show();
+        var shell = services.GetRequiredService<ShellViewModel>();
+        shell.NavigateCommand.Execute("Settings");
+        window.UpdateLayout();
+        return (window, shell, (ShellView)window.Content!);
+    }
+
     [Fact]
     public Task Signing_in_with_email_and_password_opens_the_sessions_page()
     {
@@ -182,12 +193,8 @@ public sealed class ShellJobTests
         {
             await using var test = await ShellTestHost.StartAsync();
             using var host = test.CreateProgramHost();
-            var window = host.Services.GetRequiredService<IWindowCoordinator>().CreateMainWindow();
-            window.Show();
-            var shell = host.Services.GetRequiredService<ShellViewModel>();
-            shell.NavigateCommand.Execute("Settings");
-            window.UpdateLayout();
-            var button = ((ShellView)window.Content!).ToggleWindowShortcutEditor!.GetVisualDescendants().OfType<Button>().Single();
+            var (window, shell, view) = OpenSettings(host.Services);
+            var button = view.ToggleWindowShortcutEditor!.GetVisualDescendants().OfType<Button>().Single();
             var inForce = shell.ToggleWindowShortcut;
 
             // The capture takes Ctrl+Shift+B, which already toggles the chat list.
@@ -210,12 +217,8 @@ public sealed class ShellJobTests
             var store = new LocalUiSettingsStore();
             store.Save(store.Load() with { HideApplicationFromScreenCapture = false });
             using var host = test.CreateProgramHost();
-            var window = host.Services.GetRequiredService<IWindowCoordinator>().CreateMainWindow();
-            window.Show();
-            var shell = host.Services.GetRequiredService<ShellViewModel>();
-            shell.NavigateCommand.Execute("Settings");
-            window.UpdateLayout();
-            var toggle = ((ShellView)window.Content!).ScreenCapturePrivacyToggle!;
+            var (window, shell, view) = OpenSettings(host.Services);
+            var toggle = view.ScreenCapturePrivacyToggle!;
 
             // The platform here refuses capture protection; the switch is turned on as a click does.
             toggle.SetCurrentValue(ToggleSwitch.IsCheckedProperty, true);
