@@ -189,7 +189,8 @@ public sealed class MacOSAudioTests : IDisposable
         Assert.Throws<InvalidOperationException>(() => SileroSpeechProbabilityDetector.VerifyModel([1, 2, 3]));
     }
 
-    private static string MakeSpeech(string text)
+    /// <summary>A spoken text as 16 kHz mono 16-bit PCM, made with espeak-ng and sox.</summary>
+    internal static string MakeSpeech(string text)
     {
         var directory = Directory.CreateTempSubdirectory("rallalio-macos-").FullName;
         var raw = Path.Combine(directory, "raw.wav");

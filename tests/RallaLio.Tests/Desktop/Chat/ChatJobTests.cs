@@ -11,6 +11,7 @@ using RallaLio.Desktop.Shared.ViewModels;
 using RallaLio.Desktop.Views;
 using RallaLio.Platform.Abstractions;
 using RallaLio.Tests.Desktop.Shell;
+using RallaLio.Tests.MacOS;
 
 namespace RallaLio.Tests.Desktop.Chat;
 
@@ -278,7 +279,7 @@ public sealed class ChatJobTests
         return ShellTestHost.OnUiThreadAsync(async () =>
         {
             // The default recording source is system audio.
-            var wav = MakeSpeech("What is the difference between a process and a thread?");
+            var wav = MacOSAudioTests.MakeSpeech("What is the difference between a process and a thread?");
             var previous = Environment.GetEnvironmentVariable("RALLALIO_STANDIN_SYSTEM_AUDIO");
             Environment.SetEnvironmentVariable("RALLALIO_STANDIN_SYSTEM_AUDIO", wav);
             try
@@ -341,7 +342,7 @@ public sealed class ChatJobTests
     {
         return ShellTestHost.OnUiThreadAsync(async () =>
         {
-            var wav = MakeSpeech("Tell me how garbage collection works in dot net");
+            var wav = MacOSAudioTests.MakeSpeech("Tell me how garbage collection works in dot net");
             var previous = Environment.GetEnvironmentVariable("RALLALIO_STANDIN_SYSTEM_AUDIO");
             Environment.SetEnvironmentVariable("RALLALIO_STANDIN_SYSTEM_AUDIO", wav);
             try
@@ -374,23 +375,5 @@ public sealed class ChatJobTests
                 Directory.Delete(Path.GetDirectoryName(wav)!, recursive: true);
             }
         });
-    }
-
-    /// <summary>A spoken question as 16 kHz mono 16-bit PCM, made with espeak-ng and sox.</summary>
-    private static string MakeSpeech(string text)
-    {
-        var directory = Directory.CreateTempSubdirectory("rallalio-chat-").FullName;
-        var raw = Path.Combine(directory, "raw.wav");
-        var speech = Path.Combine(directory, "speech.wav");
-        Run("espeak-ng", "-w", raw, text);
-        Run("sox", raw, "-r", "16000", "-c", "1", "-b", "16", speech);
-        return speech;
-    }
-
-    private static void Run(string tool, params string[] arguments)
-    {
-        using var process = System.Diagnostics.Process.Start(tool, arguments);
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
     }
 }
