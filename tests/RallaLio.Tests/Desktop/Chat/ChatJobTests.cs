@@ -32,10 +32,7 @@ public sealed class ChatJobTests
             test.Backend.Store.SetPaid(email);
         }
 
-        var shell = host.Services.GetRequiredService<ShellViewModel>();
-        shell.Email = email;
-        shell.Password = Password;
-        await shell.SubmitAuthCommand.ExecuteAsync(null);
+        var shell = await ShellTestHost.SignInAsync(host.Services, email, Password);
         shell.SessionTitle = "Backend";
         shell.Technologies = "C#";
         await shell.CreateSessionCommand.ExecuteAsync(null);
@@ -47,18 +44,8 @@ public sealed class ChatJobTests
     private static async Task SendAsync(ShellViewModel shell, string text)
     {
         shell.MessageText = text;
-        await WaitUntilAsync(() => shell.SendMessageCommand.CanExecute(null));
+        await ShellTestHost.WaitUntilAsync(() => shell.SendMessageCommand.CanExecute(null));
         await shell.SendMessageCommand.ExecuteAsync(null);
-    }
-
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "The window never reached the awaited state.");
-            await Task.Delay(5);
-        }
     }
 
     [Fact]
@@ -109,10 +96,10 @@ public sealed class ChatJobTests
             window.DataContext = shell;
             window.Show();
             Button? copy = null;
-            await WaitUntilAsync(() => (copy = window.GetVisualDescendants().OfType<Button>()
+            await ShellTestHost.WaitUntilAsync(() => (copy = window.GetVisualDescendants().OfType<Button>()
                 .FirstOrDefault(button => button.Classes.Contains("copyAnswer") && button.IsVisible)) is not null);
             copy!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await WaitUntilAsync(() => Equals(copy.Tag, "Скопировано"));
+            await ShellTestHost.WaitUntilAsync(() => Equals(copy.Tag, "Скопировано"));
             Assert.Equal(streamed, await window.Clipboard!.TryGetTextAsync());
 
             // Opacity and message font size come from the settings.
@@ -143,7 +130,7 @@ public sealed class ChatJobTests
             var shell = await OpenSessionAsync(test, host, "stop@example.com", paid: true);
 
             var sending = SendAsync(shell, "Explain the actor model with Akka and Orleans examples in detail");
-            await WaitUntilAsync(() => shell.Messages.Count == 2 && shell.Messages[1].Text.Length > 0);
+            await ShellTestHost.WaitUntilAsync(() => shell.Messages.Count == 2 && shell.Messages[1].Text.Length > 0);
 
             shell.StopGenerationCommand.Execute(null);
             await sending;
@@ -196,10 +183,10 @@ public sealed class ChatJobTests
             var shell = await OpenSessionAsync(test, host, "shots@example.com", paid: true);
 
             // The platform stand-in grabs the X display.
-            await WaitUntilAsync(() => shell.CaptureScreenCommand.CanExecute(null));
+            await ShellTestHost.WaitUntilAsync(() => shell.CaptureScreenCommand.CanExecute(null));
             await shell.CaptureScreenCommand.ExecuteAsync(null);
             var shot = Assert.Single(shell.PendingAttachments);
-            await WaitUntilAsync(() => shot.IsReady);
+            await ShellTestHost.WaitUntilAsync(() => shot.IsReady);
             Assert.StartsWith("att_", shot.Id);
 
             // Sent without text, the screenshot goes with the default image prompt.
@@ -226,9 +213,9 @@ public sealed class ChatJobTests
             var media = Directory.CreateDirectory(Path.Combine(storage.ActiveDirectory, "media")).FullName;
             File.WriteAllText(Path.Combine(media, "screenshots"), "not a folder");
 
-            await WaitUntilAsync(() => shell.CaptureScreenCommand.CanExecute(null));
+            await ShellTestHost.WaitUntilAsync(() => shell.CaptureScreenCommand.CanExecute(null));
             await shell.CaptureScreenCommand.ExecuteAsync(null);
-            await WaitUntilAsync(() => shell.Chat.LocalArchiveWarning is not null && shell.PendingAttachments[0].IsReady);
+            await ShellTestHost.WaitUntilAsync(() => shell.Chat.LocalArchiveWarning is not null && shell.PendingAttachments[0].IsReady);
 
             Assert.StartsWith("Не удалось сохранить файл в локальный архив.", shell.Chat.LocalArchiveWarning);
             shell.Chat.DismissLocalArchiveWarningCommand.Execute(null);
@@ -264,9 +251,9 @@ public sealed class ChatJobTests
             Press(Key.Right, RawInputModifiers.Control, PhysicalKey.ArrowRight);
             Assert.Equal(start.X + 50, window.Position.X);
 
-            await WaitUntilAsync(() => shell.Chat.SendQuickReplyCommand.CanExecute("x"));
+            await ShellTestHost.WaitUntilAsync(() => shell.Chat.SendQuickReplyCommand.CanExecute("x"));
             Press(Key.D1, RawInputModifiers.Control, PhysicalKey.Digit1);
-            await WaitUntilAsync(() => shell.ErrorMessage is not null && !shell.IsGenerating);
+            await ShellTestHost.WaitUntilAsync(() => shell.ErrorMessage is not null && !shell.IsGenerating);
             Assert.Equal(ClientErrorPresenter.SubscriptionRequiredMessage, shell.ErrorMessage);
             Assert.Equal("Подскажи, что сказать?", shell.Chats[0].Title);
             window.Close();
@@ -288,14 +275,14 @@ public sealed class ChatJobTests
                 using var host = test.CreateProgramHost();
                 var shell = await OpenSessionAsync(test, host, "voice@example.com", paid: true);
 
-                await WaitUntilAsync(() => shell.ToggleVoiceRecordingCommand.CanExecute(null));
+                await ShellTestHost.WaitUntilAsync(() => shell.ToggleVoiceRecordingCommand.CanExecute(null));
                 var recording = shell.ToggleVoiceRecordingCommand.ExecuteAsync(null);
-                await WaitUntilAsync(() => shell.IsVoiceRecording);
+                await ShellTestHost.WaitUntilAsync(() => shell.IsVoiceRecording);
 
                 await Task.Delay(3500);
                 await shell.ToggleVoiceRecordingCommand.ExecuteAsync(null);
                 await recording;
-                await WaitUntilAsync(() => shell.ErrorMessage is not null || (!shell.IsGenerating && shell.Messages.Count == 2));
+                await ShellTestHost.WaitUntilAsync(() => shell.ErrorMessage is not null || (!shell.IsGenerating && shell.Messages.Count == 2));
 
                 Assert.Null(shell.ErrorMessage);
                 Assert.Equal(VoiceInputState.Idle, shell.CurrentVoiceInputState);
@@ -327,7 +314,7 @@ public sealed class ChatJobTests
             using var host = test.CreateProgramHost();
             var shell = await OpenSessionAsync(test, host, "devices@example.com", paid: false);
 
-            await WaitUntilAsync(() => shell.ToggleVoiceRecordingCommand.CanExecute(null));
+            await ShellTestHost.WaitUntilAsync(() => shell.ToggleVoiceRecordingCommand.CanExecute(null));
             var recording = shell.ToggleVoiceRecordingCommand.ExecuteAsync(null);
             await shell.ToggleVoiceRecordingCommand.ExecuteAsync(null);
             await recording;
@@ -351,13 +338,13 @@ public sealed class ChatJobTests
                 using var host = test.CreateProgramHost();
                 var shell = await OpenSessionAsync(test, host, "listen@example.com", paid: true);
 
-                await WaitUntilAsync(() => shell.CanChangeVoiceRecordingMode
+                await ShellTestHost.WaitUntilAsync(() => shell.CanChangeVoiceRecordingMode
                     && shell.ToggleVoiceRecordingCommand.CanExecute(null));
                 shell.VoiceRecordingModeIndex = 1;
                 var listening = shell.ToggleVoiceRecordingCommand.ExecuteAsync(null);
-                await WaitUntilAsync(() => shell.IsAutomaticListening || shell.ErrorMessage is not null);
+                await ShellTestHost.WaitUntilAsync(() => shell.IsAutomaticListening || shell.ErrorMessage is not null);
                 Assert.Null(shell.ErrorMessage);
-                await WaitUntilAsync(() => shell.ErrorMessage is not null
+                await ShellTestHost.WaitUntilAsync(() => shell.ErrorMessage is not null
                     || (shell.Messages.Count == 2 && !shell.IsGenerating));
                 await shell.ToggleVoiceRecordingCommand.ExecuteAsync(null);
                 await listening;

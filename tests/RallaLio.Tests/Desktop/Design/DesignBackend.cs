@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RallaLio.Application;
@@ -10,6 +9,7 @@ using RallaLio.Backend;
 using RallaLio.Infrastructure;
 using RallaLio.Infrastructure.SystemDesign;
 using RallaLio.Platform.Abstractions;
+using RallaLio.Tests.Infrastructure;
 
 namespace RallaLio.Tests.Desktop.Design;
 
@@ -25,14 +25,14 @@ internal sealed class DesignBackend : IAsyncDisposable
     public required string AccountId { get; init; }
     public required string SessionId { get; init; }
     public required string ChatId { get; init; }
-    public required string DraftDirectory { get; init; }
+    public required TemporaryDirectory DraftDirectory { get; init; }
 
     public IBackendApiClient Api => Services.GetRequiredService<IBackendApiClient>();
 
     public static async Task<DesignBackend> StartAsync(Action<IServiceCollection>? configure = null)
     {
         var server = await BackendStandIn.StartAsync();
-        var drafts = Directory.CreateTempSubdirectory("design-drafts").FullName;
+        var drafts = new TemporaryDirectory();
         var collection = new ServiceCollection();
         collection
             .AddLogging()
@@ -43,7 +43,7 @@ internal sealed class DesignBackend : IAsyncDisposable
             .AddRallaLioInfrastructure(new ConfigurationBuilder()
                 .AddInMemoryCollection(new Dictionary<string, string?> { ["Api:BaseUrl"] = server.BaseAddress.ToString() }).Build())
             .AddSingleton<ISystemDesignDraftStorage>(provider =>
-                new SystemDesignFileDraftStorage(provider.GetRequiredService<ISecureStorageService>(), drafts));
+                new SystemDesignFileDraftStorage(provider.GetRequiredService<ISecureStorageService>(), drafts.Path));
         configure?.Invoke(collection);
         var services = collection.BuildServiceProvider();
         var api = services.GetRequiredService<IBackendApiClient>();
@@ -70,14 +70,6 @@ internal sealed class DesignBackend : IAsyncDisposable
     {
         await Services.DisposeAsync();
         await Server.DisposeAsync();
-        Directory.Delete(DraftDirectory, true);
-    }
-
-    private sealed class MemorySecureStorage : ISecureStorageService
-    {
-        private readonly ConcurrentDictionary<string, string> items = new();
-        public ValueTask StoreAsync(string key, string value, CancellationToken cancellationToken) { items[key] = value; return ValueTask.CompletedTask; }
-        public ValueTask<string?> RetrieveAsync(string key, CancellationToken cancellationToken) => ValueTask.FromResult(items.GetValueOrDefault(key));
-        public ValueTask RemoveAsync(string key, CancellationToken cancellationToken) { items.TryRemove(key, out _); return ValueTask.CompletedTask; }
+        DraftDirectory.Dispose();
     }
 }

@@ -16,25 +16,13 @@ public sealed class SystemDesignViewModelTests
     private static async Task<(ShellViewModel Shell, string SessionId, string ChatId)> SignInAsync(ShellTestHost test, IServiceProvider services, string email)
     {
         await test.RegisterAsync(email, Password);
-        var shell = services.GetRequiredService<ShellViewModel>();
-        shell.Email = email;
-        shell.Password = Password;
-        await shell.SubmitAuthCommand.ExecuteAsync(null);
+        var shell = await ShellTestHost.SignInAsync(services, email, Password);
         // Feature detection runs after sign-in without being awaited.
-        await UntilAsync(() => shell.IsSystemDesignAvailable);
+        await ShellTestHost.WaitUntilAsync(() => shell.IsSystemDesignAvailable);
         var api = services.GetRequiredService<IBackendApiClient>();
         var session = await api.CreateSessionAsync(new CreateSessionRequest("Design", null, null, null, "ru", [], null), CancellationToken.None);
         var chat = await api.CreateChatAsync(session.Id, new CreateChatRequest("Design chat", "auto"), CancellationToken.None);
         return (shell, session.Id, chat.Id);
-    }
-
-    private static async Task UntilAsync(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited += 50)
-        {
-            Assert.True(waited < 20_000, "The expected state did not arrive in time.");
-            await Task.Delay(50);
-        }
     }
 
     [Fact]
@@ -59,13 +47,13 @@ public sealed class SystemDesignViewModelTests
         await design.CheckGenerationCommand.ExecuteAsync(null);
         Assert.Null(design.Error);
         Assert.False(design.NeedsManualCheck);
-        await UntilAsync(() => design.Generation?.Status == "completed" && !design.IsGenerationActive);
+        await ShellTestHost.WaitUntilAsync(() => design.Generation?.Status == "completed" && !design.IsGenerationActive);
 
         Assert.Equal("Команда выполнена", design.OperationStatus);
         Assert.NotEmpty(design.Graph!.Nodes);
         Assert.True(redraws > 0);
         // Newly placed nodes get positions that the autosave sends as a layout-only save.
-        await UntilAsync(() => design.Layout.Nodes.Count == design.Graph.Nodes.Count && design.SaveStatus == "Сохранено");
+        await ShellTestHost.WaitUntilAsync(() => design.Layout.Nodes.Count == design.Graph.Nodes.Count && design.SaveStatus == "Сохранено");
     });
 
     [Fact]
@@ -165,7 +153,7 @@ public sealed class SystemDesignViewModelTests
         Assert.Equal(["p99 < 200 мс"], workspace.Store.Document!.Content.Constraints);
 
         await shell.LogoutCommand.ExecuteAsync(null);
-        await UntilAsync(() => workspace.Store.Document is null);
+        await ShellTestHost.WaitUntilAsync(() => workspace.Store.Document is null);
         Assert.Null(workspace.Store.Capabilities);
     });
 

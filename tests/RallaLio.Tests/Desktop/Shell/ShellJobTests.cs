@@ -22,14 +22,8 @@ public sealed class ShellJobTests
 {
     private const string Password = "correct-horse-1";
 
-    private static async Task<ShellViewModel> SignInAsync(IServiceProvider services, string email, string password = Password)
-    {
-        var shell = services.GetRequiredService<ShellViewModel>();
-        shell.Email = email;
-        shell.Password = password;
-        await shell.SubmitAuthCommand.ExecuteAsync(null);
-        return shell;
-    }
+    private static Task<ShellViewModel> SignInAsync(IServiceProvider services, string email, string password = Password) =>
+        ShellTestHost.SignInAsync(services, email, password);
 
     /// <summary>The program's main window, shown on the settings page.</summary>
     private static (Window Window, ShellViewModel Shell, ShellView View) OpenSettings(IServiceProvider services)

@@ -1,9 +1,12 @@
 using System.Net.Http.Json;
 using Avalonia;
 using Avalonia.Headless;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using RallaLio.Backend;
 using RallaLio.Desktop;
+using RallaLio.Desktop.Shared.ViewModels;
+using RallaLio.Tests.Infrastructure;
 
 namespace RallaLio.Tests.Desktop.Shell;
 
@@ -15,11 +18,11 @@ public sealed class ShellTestHost : IAsyncDisposable
 {
     private readonly string? previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private readonly string? previousBaseUrl = Environment.GetEnvironmentVariable("RALLALIO_Api__BaseUrl");
+    private readonly TemporaryDirectory dataHome = new();
 
-    private ShellTestHost(BackendStandIn backend, string dataHome)
+    private ShellTestHost(BackendStandIn backend)
     {
         Backend = backend;
-        DataHome = dataHome;
     }
 
     private static readonly Lazy<HeadlessUnitTestSession> Session =
@@ -35,14 +38,11 @@ public sealed class ShellTestHost : IAsyncDisposable
 
     public BackendStandIn Backend { get; private set; }
 
-    public string DataHome { get; }
-
     public static async Task<ShellTestHost> StartAsync()
     {
         var backend = await BackendStandIn.StartAsync();
-        var dataHome = Directory.CreateTempSubdirectory("rallalio-shell-").FullName;
-        var host = new ShellTestHost(backend, dataHome);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        var host = new ShellTestHost(backend);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", host.dataHome.Path);
         Environment.SetEnvironmentVariable("RALLALIO_Api__BaseUrl", backend.BaseAddress.ToString());
         return host;
     }
@@ -53,6 +53,27 @@ public sealed class ShellTestHost : IAsyncDisposable
         var host = RallaLio.Desktop.Program.CreateHost();
         host.Start();
         return host;
+    }
+
+    /// <summary>Signs in through the shell's login form.</summary>
+    public static async Task<ShellViewModel> SignInAsync(IServiceProvider services, string email, string password)
+    {
+        var shell = services.GetRequiredService<ShellViewModel>();
+        shell.Email = email;
+        shell.Password = password;
+        await shell.SubmitAuthCommand.ExecuteAsync(null);
+        return shell;
+    }
+
+    /// <summary>Waits up to 20 s for a state the program reaches on its own.</summary>
+    public static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The expected state did not arrive in time.");
+            await Task.Delay(5);
+        }
     }
 
     /// <summary>
@@ -78,6 +99,6 @@ public sealed class ShellTestHost : IAsyncDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
         Environment.SetEnvironmentVariable("RALLALIO_Api__BaseUrl", previousBaseUrl);
         await Backend.DisposeAsync();
-        try { Directory.Delete(DataHome, recursive: true); } catch (IOException) { }
+        dataHome.Dispose();
     }
 }
