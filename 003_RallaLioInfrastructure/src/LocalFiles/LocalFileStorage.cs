@@ -38,8 +38,6 @@ public sealed class LocalFileStorage : ILocalFileStorage
 
     public string MediaDirectory => Path.Combine(ActiveDirectory, "media");
 
-    public string UpdatesDirectory => Path.Combine(ActiveDirectory, "updates");
-
     public async Task SaveMediaAsync(ArchivedMediaKind kind, ReadOnlyMemory<byte> bytes,
         CancellationToken cancellationToken)
     {

@@ -28,16 +28,11 @@ public interface IAnalyticsService : IAsyncDisposable, IDisposable
 /// </summary>
 public interface IAnalyticsEventQueue
 {
-    long DroppedEventCount { get; }
-
     Task OpenAsync(string ownerKey, CancellationToken cancellationToken = default);
 
     Task EnqueueAsync(string ownerKey, AnalyticsEvent item, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<AnalyticsEvent>> PeekAsync(string ownerKey, int count = 50,
-        CancellationToken cancellationToken = default);
-
-    Task<IReadOnlyList<AnalyticsEvent>> PeekDeliverableAsync(string ownerKey, int count, bool includeV2,
         CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<AnalyticsEvent>> PeekDeliverableAsync(string ownerKey, int count, bool includeV2,
@@ -52,8 +47,6 @@ public interface IAnalyticsEventQueue
 
     Task MarkPresentedAsync(string ownerKey, string chatId, string assistantMessageId,
         CancellationToken cancellationToken = default);
-
-    Task ClearAsync(CancellationToken cancellationToken = default);
 }
 
 /// <summary>
@@ -61,8 +54,6 @@ public interface IAnalyticsEventQueue
 /// </summary>
 public interface IAnalyticsTransport
 {
-    Task SendBatchAsync(IReadOnlyList<AnalyticsEvent> events, string accessToken, CancellationToken cancellationToken);
-
     Task SendBatchAsync(IReadOnlyList<AnalyticsEvent> events, string accessToken, long? consentEpoch,
         CancellationToken cancellationToken);
 }
@@ -74,9 +65,6 @@ public sealed record PerformanceProbeResult(Guid ProbeId, string ProbeToken);
 /// </summary>
 public interface IPerformanceProbeApi
 {
-    Task<PerformanceProbeResult> GetPerformanceProbeAsync(string expectedAccessToken,
-        CancellationToken cancellationToken);
-
     Task<PerformanceProbeResult> GetPerformanceProbeAsync(string expectedAccessToken, Action? requestStarting,
         CancellationToken cancellationToken);
 }

@@ -1,6 +1,6 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
-using RallaLio.Application.Contracts;
 using RallaLio.Platform.Abstractions;
 
 namespace RallaLio.Application.Authentication;
@@ -45,7 +45,7 @@ public sealed class SocialAuthService(
         if (!IsBrowserReturnConfigured) throw new SocialAuthException("social_auth_setup_required");
         var verifier = RandomToken();
         var state = RandomToken();
-        var challenge = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+        var challenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
         var attempt = new Attempt(state, verifier, clock.GetUtcNow() + AttemptLifetime);
         lock (sync)
         {
@@ -78,7 +78,7 @@ public sealed class SocialAuthService(
             // A later Begin or a Cancel while the start request ran wins over this attempt.
             if (!ReferenceEquals(pending, attempt)) throw new OperationCanceledException(cancellationToken);
             if (result.ExpiresAt is { } expiresAt && expiresAt < attempt.ExpiresAt)
-                pending = attempt = attempt with { ExpiresAt = expiresAt };
+                pending = attempt with { ExpiresAt = expiresAt };
         }
 
         browser.Open(url);
@@ -164,10 +164,7 @@ public sealed class SocialAuthService(
         lock (sync) if (ReferenceEquals(pending, attempt)) pending = null;
     }
 
-    private static string RandomToken() => Base64Url(RandomNumberGenerator.GetBytes(32));
-
-    private static string Base64Url(byte[] bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string RandomToken() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
     private sealed record Attempt(string State, string Verifier, DateTimeOffset ExpiresAt);
 }

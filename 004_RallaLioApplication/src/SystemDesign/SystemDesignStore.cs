@@ -386,7 +386,7 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
             }
         }
         Raise();
-        if ((PendingOperation?.GenerationId ?? document.ActiveGenerationId) is { } generationId)
+        if ((PendingOperation?.GenerationId ?? document.ActiveGenerationId) is not null)
         {
             // An unreadable generation is left to the poller and the manual check.
             try { await RefreshGenerationAsync(token); }
