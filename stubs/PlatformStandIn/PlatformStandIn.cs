@@ -1,7 +1,8 @@
 // Stand-in for macOS and its native bridge library RallaLioMac: registers the macOS platform's own
-// services exactly as AddRallaLioMacOSPlatform does, but built on the stand-in natives of this
-// folder, and starts the single-instance coordinator without the macOS check.
+// services with AddRallaLioMacOSPlatform, then builds those that need a native on the stand-in
+// natives of this folder, and starts the single-instance coordinator without the macOS check.
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using RallaLio.Platform.Abstractions;
@@ -21,37 +22,18 @@ public static class PlatformStandIn
     public static IServiceCollection AddRallaLioPlatformStandIn(this IServiceCollection services)
     {
         var audio = new StandInAudioNative();
-        return services.AddSingleton<IPlatformInformationService, MacOSPlatformInformationService>()
-            .AddSingleton<IPlatformCapabilities>(PlatformCapabilities.MacOS)
-            .AddSingleton<ISecureStorageService>(static _ => new MacOSKeychainStorageService(new StandInKeychainNative()))
-            .AddSingleton<IExternalBrowserService>(static provider => new MacOSExternalBrowserService(new StandInBrowserLauncher(
-                (provider.GetService<ILoggerFactory>() ?? NullLoggerFactory.Instance).CreateLogger<StandInBrowserLauncher>())))
-            .AddSingleton<UnavailableMacOSServices>()
-            .AddSingleton(_ => new MacOSAudioCaptureService(audio))
-            .AddSingleton<IAudioCaptureService>(static provider =>
-                provider.GetRequiredService<MacOSAudioCaptureService>())
-            .AddSingleton<IAutomaticAudioCaptureService>(_ =>
-                new MacOSAutomaticAudioCaptureService(audio, static () => new SileroSpeechProbabilityDetector()))
-            .AddSingleton<IAudioInputDeviceService>(static provider =>
-                provider.GetRequiredService<MacOSAudioCaptureService>())
-            .AddSingleton<IAudioOutputDeviceService>(static provider =>
-                provider.GetRequiredService<MacOSAudioCaptureService>())
-            .AddSingleton<IScreenCaptureService>(static _ => new MacOSScreenCaptureService(new StandInScreenCaptureNative()))
-            .AddSingleton<IWindowPrivacyService>(static provider =>
-                provider.GetRequiredService<UnavailableMacOSServices>())
-            .AddSingleton<IGlobalHotkeyService>(static _ => new MacOSGlobalHotkeyService(new StandInHotkeyNative()))
-            .AddSingleton<IApplicationDockService, MacOSApplicationDockService>()
-            .AddSingleton<IWindowCursorService>(static provider =>
-                provider.GetRequiredService<UnavailableMacOSServices>())
-            .AddSingleton<IWindowTaskSwitcherService>(static provider =>
-                provider.GetRequiredService<UnavailableMacOSServices>())
-            .AddSingleton<IWindowActivationService>(static provider =>
-                provider.GetRequiredService<UnavailableMacOSServices>())
-            .AddSingleton<ICursorPrivacyService>(static provider =>
-                provider.GetRequiredService<UnavailableMacOSServices>())
-            .AddSingleton<IAuthProtocolRegistration>(static _ => new MacOSAuthProtocolRegistration(new StandInAuthProtocolNative()))
-            .AddSingleton<IAppInstallerTrustVerifier>(static _ => new MacOSAppInstallerTrustVerifier(new StandInInstallerInspection()))
-            .AddSingleton<IAppInstallerLauncher>(static _ => new MacOSAppInstallerLauncher(new StandInUpdateCommandRunner()));
+        return services.AddRallaLioMacOSPlatform()
+            .Replace(ServiceDescriptor.Singleton<ISecureStorageService>(static _ => new MacOSKeychainStorageService(new StandInKeychainNative())))
+            .Replace(ServiceDescriptor.Singleton<IExternalBrowserService>(static provider => new MacOSExternalBrowserService(new StandInBrowserLauncher(
+                (provider.GetService<ILoggerFactory>() ?? NullLoggerFactory.Instance).CreateLogger<StandInBrowserLauncher>()))))
+            .Replace(ServiceDescriptor.Singleton(_ => new MacOSAudioCaptureService(audio)))
+            .Replace(ServiceDescriptor.Singleton<IAutomaticAudioCaptureService>(_ =>
+                new MacOSAutomaticAudioCaptureService(audio, static () => new SileroSpeechProbabilityDetector())))
+            .Replace(ServiceDescriptor.Singleton<IScreenCaptureService>(static _ => new MacOSScreenCaptureService(new StandInScreenCaptureNative())))
+            .Replace(ServiceDescriptor.Singleton<IGlobalHotkeyService>(static _ => new MacOSGlobalHotkeyService(new StandInHotkeyNative())))
+            .Replace(ServiceDescriptor.Singleton<IAuthProtocolRegistration>(static _ => new MacOSAuthProtocolRegistration(new StandInAuthProtocolNative())))
+            .Replace(ServiceDescriptor.Singleton<IAppInstallerTrustVerifier>(static _ => new MacOSAppInstallerTrustVerifier(new StandInInstallerInspection())))
+            .Replace(ServiceDescriptor.Singleton<IAppInstallerLauncher>(static _ => new MacOSAppInstallerLauncher(new StandInUpdateCommandRunner())));
     }
 
     /// <summary>

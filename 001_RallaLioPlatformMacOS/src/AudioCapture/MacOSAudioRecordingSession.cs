@@ -136,18 +136,7 @@ internal sealed class MacOSAudioRecordingSession : IAudioCaptureSession
     {
         // 44-byte header, then the mixed samples clamped to 16 bits.
         var wav = new byte[44 + lastSample * 2];
-        "RIFF"u8.CopyTo(wav);
-        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(4), wav.Length - 8);
-        "WAVEfmt "u8.CopyTo(wav.AsSpan(8));
-        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(16), 16);
-        BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(20), 1);
-        BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(22), 1);
-        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(24), SampleRate);
-        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(28), SampleRate * 2);
-        BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(32), 2);
-        BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(34), 16);
-        "data"u8.CopyTo(wav.AsSpan(36));
-        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(40), lastSample * 2);
+        SpeechSegmenter.WriteWavHeader(wav, lastSample);
         for (int index = 0; index < lastSample; index++)
             BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(44 + index * 2), (short)Math.Clamp(sums[index], short.MinValue, short.MaxValue));
         return wav;

@@ -103,19 +103,25 @@ internal sealed class SpeechSegmenter(Action<AudioSpeechSegment> emit)
         if (speechSamples < MinimumSpeechSamples) return;
         // 44-byte header, then 2 bytes per sample; for example 16000 samples give 32044 bytes.
         var pcm = new byte[44 + samples * 2];
-        "RIFF"u8.CopyTo(pcm);
-        BinaryPrimitives.WriteInt32LittleEndian(pcm.AsSpan(4), pcm.Length - 8);
-        "WAVEfmt "u8.CopyTo(pcm.AsSpan(8));
-        BinaryPrimitives.WriteInt32LittleEndian(pcm.AsSpan(16), 16);
-        BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(20), 1);
-        BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(22), 1);
-        BinaryPrimitives.WriteInt32LittleEndian(pcm.AsSpan(24), SampleRate);
-        BinaryPrimitives.WriteInt32LittleEndian(pcm.AsSpan(28), SampleRate * 2);
-        BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(32), 2);
-        BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(34), 16);
-        "data"u8.CopyTo(pcm.AsSpan(36));
-        BinaryPrimitives.WriteInt32LittleEndian(pcm.AsSpan(40), samples * 2);
+        WriteWavHeader(pcm, samples);
         for (var i = 0; i < samples; i++) BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(44 + i * 2), utterance[i]);
         emit(new AudioSpeechSegment(pcm, TimeSpan.FromSeconds((double)samples / SampleRate), continues));
+    }
+
+    /// <summary>The 44-byte header of a 16 kHz mono 16-bit WAV holding the given samples.</summary>
+    internal static void WriteWavHeader(Span<byte> wav, int samples)
+    {
+        "RIFF"u8.CopyTo(wav);
+        BinaryPrimitives.WriteInt32LittleEndian(wav[4..], 36 + samples * 2);
+        "WAVEfmt "u8.CopyTo(wav[8..]);
+        BinaryPrimitives.WriteInt32LittleEndian(wav[16..], 16);
+        BinaryPrimitives.WriteInt16LittleEndian(wav[20..], 1);
+        BinaryPrimitives.WriteInt16LittleEndian(wav[22..], 1);
+        BinaryPrimitives.WriteInt32LittleEndian(wav[24..], SampleRate);
+        BinaryPrimitives.WriteInt32LittleEndian(wav[28..], SampleRate * 2);
+        BinaryPrimitives.WriteInt16LittleEndian(wav[32..], 2);
+        BinaryPrimitives.WriteInt16LittleEndian(wav[34..], 16);
+        "data"u8.CopyTo(wav[36..]);
+        BinaryPrimitives.WriteInt32LittleEndian(wav[40..], samples * 2);
     }
 }
