@@ -38,14 +38,7 @@ internal sealed class TrayMenuBarIcon : IMenuBarIcon
             Menu = new NativeMenu { Items = { showItem, closeItem } },
             IsVisible = true
         };
-        try
-        {
-            icon.Icon = Shared.Branding.ApplicationBranding.Icon;
-        }
-        catch (Exception exception) when (exception is IOException or ArgumentException)
-        {
-            // Without the asset the system shows its placeholder.
-        }
+        icon.Icon = Shared.Branding.ApplicationBranding.TryGetIcon();
     }
 
     public void Dispose()

@@ -491,7 +491,7 @@ public partial class InterviewWindow : Window
             binding.Key != "ToggleVoiceRecordingShortcut"
             && ShortcutGesture.Matches(binding.Value, model.ToggleVoiceRecordingShortcut));
 
-    private static bool TryCreateGlobalGesture(
+    internal static bool TryCreateGlobalGesture(
         string shortcut,
         out GlobalHotkeyGesture? gesture)
     {

@@ -47,14 +47,7 @@ public partial class InterviewWindow : Window
         passiveWindowDragController = new PassiveWindowDragController(this);
         focusDiagnostics = WindowFocusDiagnostics.FromEnvironment(logger);
         InitializeComponent();
-        try
-        {
-            Icon = ApplicationBranding.Icon;
-        }
-        catch (Exception exception) when (exception is IOException or ArgumentException)
-        {
-            // A missing icon asset leaves the default icon.
-        }
+        Icon = ApplicationBranding.TryGetIcon();
 
         InitializeAnswerPresentation();
         InitializeSmoothScrolling();
@@ -250,8 +243,7 @@ public partial class InterviewWindow : Window
                 RegisterGlobalToggleHotkey();
                 RegisterGlobalChatHotkeys();
                 return;
-            case nameof(ShellViewModel.ActiveSessionId) or nameof(ShellViewModel.ActiveChatId)
-                or nameof(ShellViewModel.ToggleVoiceRecordingShortcut):
+            case nameof(ShellViewModel.ActiveSessionId) or nameof(ShellViewModel.ActiveChatId):
                 RegisterGlobalChatHotkeys();
                 RegisterGlobalVoiceHotkey();
                 return;

@@ -1,7 +1,5 @@
 using Avalonia.Controls;
-using Avalonia.Input;
 using RallaLio.Desktop.Shared.Branding;
-using RallaLio.Desktop.Shared.Input;
 using RallaLio.Desktop.Shared.Localization;
 using RallaLio.Desktop.Shared.Navigation;
 using RallaLio.Desktop.Shared.ViewModels;
@@ -36,14 +34,7 @@ public partial class MainWindow : Window
         this.windowPrivacy = windowPrivacy;
         this.globalHotkeys = globalHotkeys;
         InitializeComponent();
-        try
-        {
-            Icon = ApplicationBranding.Icon;
-        }
-        catch (Exception exception) when (exception is IOException or FileNotFoundException or ArgumentException)
-        {
-            // A missing icon asset leaves the default icon.
-        }
+        Icon = ApplicationBranding.TryGetIcon();
 
         Opened += (_, _) =>
         {
@@ -111,22 +102,17 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (!ShortcutGesture.TryParse(shell.ToggleWindowShortcut, out var key, out var modifiers))
+        if (!InterviewWindow.TryCreateGlobalGesture(shell.ToggleWindowShortcut, out var gesture))
         {
             ShowShortcutWarning(UiText.Format($"Сочетание {shell.ToggleWindowShortcut} не поддерживается. Выберите другое сочетание в настройках."));
             return;
         }
 
-        var flags = GlobalHotkeyModifiers.None;
-        if (modifiers.HasFlag(KeyModifiers.Alt)) flags |= GlobalHotkeyModifiers.Alt;
-        if (modifiers.HasFlag(KeyModifiers.Control)) flags |= GlobalHotkeyModifiers.Control;
-        if (modifiers.HasFlag(KeyModifiers.Shift)) flags |= GlobalHotkeyModifiers.Shift;
-        if (modifiers.HasFlag(KeyModifiers.Meta)) flags |= GlobalHotkeyModifiers.Command;
         toggleHotkeyId = Interlocked.Increment(ref nextHotkeyId);
-        isToggleHotkeyRegistered = globalHotkeys.TryRegister(windowHandle, toggleHotkeyId, new GlobalHotkeyGesture(key.ToString(), flags));
+        isToggleHotkeyRegistered = globalHotkeys.TryRegister(windowHandle, toggleHotkeyId, gesture!);
         ShowShortcutWarning(isToggleHotkeyRegistered
             ? null
-            : UiText.Format($"Не удалось включить скрытие окна: сочетание {shell.ToggleWindowShortcut} занято другой программой. Выберите другое сочетание в настройках."));
+            : InterviewWindow.CreateGlobalHotkeyUnavailableMessage(shell.ToggleWindowShortcut));
     }
 
     private void UnregisterToggleHotkey()

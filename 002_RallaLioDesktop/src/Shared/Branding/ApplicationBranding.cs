@@ -11,6 +11,20 @@ public static class ApplicationBranding
     public const string PngUri = "avares://RallaLio.Desktop/Assets/Branding/app.png";
     public static WindowIcon Icon => SharedIcon.Value;
     public static Bitmap Logo => SharedLogo.Value;
+
+    /// <summary>The icon, or null when its asset cannot be loaded and the system default stays.</summary>
+    public static WindowIcon? TryGetIcon()
+    {
+        try
+        {
+            return Icon;
+        }
+        catch (Exception exception) when (exception is IOException or ArgumentException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>
     /// Lazy loads each asset once and is thread-safe. If loading throws, the exception is cached
     /// and rethrown on every later access.

@@ -41,15 +41,6 @@ public sealed class TrExtension : MarkupExtension
                 : BindingOperations.DoNothing;
     }
 
-    public TrExtension()
-    {
-    }
-
-    /// <summary>
-    /// Positional form, e.g. {loc:Tr 'Копировать ответ'}.
-    /// </summary>
-    public TrExtension(string text) => Text = text;
-
     public string Text { get; set; } = string.Empty;
     public BindingBase? Value { get; set; }
 

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using RallaLio.Application.Common;
 using RallaLio.Application.Contracts;
-using RallaLio.Desktop.Shared.Localization;
 
 namespace RallaLio.Desktop.Shared.ViewModels;
 
@@ -123,8 +122,7 @@ public sealed partial class ChatViewModel
     /// </summary>
     private static bool IsGeneratedChatTitle(string? title) =>
         string.IsNullOrWhiteSpace(title)
-        || title is "Новый чат" or "New chat"
-        || title == UiText.Get("Новый чат");
+        || title is "Новый чат" or "New chat";
 
     /// <summary>
     /// Names the chat after its first message: up to 32 characters, longer text cut with "…".

@@ -23,15 +23,6 @@ namespace RallaLio.Desktop.Shared.ViewModels;
 /// </summary>
 public sealed partial class SettingsViewModel : LocalizedObservableObject, IRecordingInputPreferences, IDisposable
 {
-    private static readonly string[] ShortcutNames =
-    [
-        nameof(MoveLeftShortcut), nameof(MoveRightShortcut), nameof(MoveUpShortcut), nameof(MoveDownShortcut),
-        nameof(ToggleWindowShortcut), nameof(CaptureRegionShortcut), nameof(CaptureScreenShortcut),
-        nameof(ClearContextShortcut), nameof(ToggleChatsShortcut), nameof(ToggleVoiceRecordingShortcut),
-        nameof(SendMessageShortcut), nameof(QuickSayShortcut), nameof(QuickScreenAnalysisShortcut),
-        nameof(QuickSolveTaskShortcut)
-    ];
-
     private readonly LocalUiSettingsStore store;
     private readonly IAudioInputDeviceService audioInputDevices;
     private readonly IWindowPrivacyService windowPrivacy;
@@ -98,7 +89,7 @@ public sealed partial class SettingsViewModel : LocalizedObservableObject, IReco
     public string AnswerLanguage
     {
         get => settings.AnswerLanguage;
-        set => Update(settings with { AnswerLanguage = value == "en" ? "en" : "ru" });
+        set => Update(settings with { AnswerLanguage = UiText.NormalizeLanguage(value) });
     }
 
     public string DefaultModel
@@ -126,8 +117,23 @@ public sealed partial class SettingsViewModel : LocalizedObservableObject, IReco
     /// <summary>
     /// Every shortcut by its property name, used for conflict checks.
     /// </summary>
-    public IEnumerable<KeyValuePair<string, string>> ShortcutBindings => ShortcutNames
-        .Select(name => new KeyValuePair<string, string>(name, ReadShortcut(name)));
+    public IEnumerable<KeyValuePair<string, string>> ShortcutBindings =>
+    [
+        new(nameof(MoveLeftShortcut), settings.MoveLeftShortcut),
+        new(nameof(MoveRightShortcut), settings.MoveRightShortcut),
+        new(nameof(MoveUpShortcut), settings.MoveUpShortcut),
+        new(nameof(MoveDownShortcut), settings.MoveDownShortcut),
+        new(nameof(ToggleWindowShortcut), settings.ToggleWindowShortcut),
+        new(nameof(CaptureRegionShortcut), settings.CaptureRegionShortcut),
+        new(nameof(CaptureScreenShortcut), settings.CaptureScreenShortcut),
+        new(nameof(ClearContextShortcut), settings.ClearContextShortcut),
+        new(nameof(ToggleChatsShortcut), settings.ToggleChatsShortcut),
+        new(nameof(ToggleVoiceRecordingShortcut), settings.ToggleVoiceRecordingShortcut),
+        new(nameof(SendMessageShortcut), settings.SendMessageShortcut),
+        new(nameof(QuickSayShortcut), settings.QuickSayShortcut),
+        new(nameof(QuickScreenAnalysisShortcut), settings.QuickScreenAnalysisShortcut),
+        new(nameof(QuickSolveTaskShortcut), settings.QuickSolveTaskShortcut)
+    ];
 
     [ObservableProperty]
     public partial string ShortcutMessage { get; set; } = string.Empty;
@@ -587,30 +593,12 @@ public sealed partial class SettingsViewModel : LocalizedObservableObject, IReco
 
     // --- Saving ---
 
-    private string ReadShortcut(string name) => name switch
-    {
-        nameof(MoveLeftShortcut) => settings.MoveLeftShortcut,
-        nameof(MoveRightShortcut) => settings.MoveRightShortcut,
-        nameof(MoveUpShortcut) => settings.MoveUpShortcut,
-        nameof(MoveDownShortcut) => settings.MoveDownShortcut,
-        nameof(ToggleWindowShortcut) => settings.ToggleWindowShortcut,
-        nameof(CaptureRegionShortcut) => settings.CaptureRegionShortcut,
-        nameof(CaptureScreenShortcut) => settings.CaptureScreenShortcut,
-        nameof(ClearContextShortcut) => settings.ClearContextShortcut,
-        nameof(ToggleChatsShortcut) => settings.ToggleChatsShortcut,
-        nameof(ToggleVoiceRecordingShortcut) => settings.ToggleVoiceRecordingShortcut,
-        nameof(SendMessageShortcut) => settings.SendMessageShortcut,
-        nameof(QuickSayShortcut) => settings.QuickSayShortcut,
-        nameof(QuickScreenAnalysisShortcut) => settings.QuickScreenAnalysisShortcut,
-        _ => settings.QuickSolveTaskShortcut
-    };
-
     /// <summary>
     /// A blank shortcut or one already used by another action is refused and the old one kept.
     /// </summary>
     private void SetShortcut(string value, LocalUiSettings updated, [CallerMemberName] string name = "")
     {
-        if (string.IsNullOrWhiteSpace(value) || value == ReadShortcut(name))
+        if (string.IsNullOrWhiteSpace(value) || updated == settings)
         {
             return;
         }
