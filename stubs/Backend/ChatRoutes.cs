@@ -71,7 +71,7 @@ internal static class ChatRoutes
         }));
         v1.MapGet("chats/{id}/messages", Handlers.Auth(store, req =>
             FindChat(req, req.Route("id")) is { } chat ? Reply.Page(req.Http, chat.Messages.ToList(), MessageJson, 15) : Reply.NotFound()));
-        v1.MapPost("chats/{id}/messages/stream", Handlers.AuthAsync(store, req => Task.FromResult(Stream(req))));
+        v1.MapPost("chats/{id}/messages/stream", Handlers.Auth(store, Stream));
         v1.MapPost("interview-sessions/{id}/attachments", Handlers.AuthAsync(store, UploadAsync));
         v1.MapDelete("attachments/{id}", Handlers.Auth(store, req =>
             req.Store.Attachments.TryGetValue(req.Route("id"), out var a) && a.AccountId == req.Account.Id && req.Store.Attachments.Remove(a.Id)
@@ -133,43 +133,40 @@ internal static class ChatRoutes
     /// </summary>
     private static IResult Stream(Req req)
     {
-        lock (req.Store.Gate)
+        if (FindChat(req, req.Route("id")) is not { } chat) return Reply.NotFound();
+        if (!req.Paid) return Reply.PaymentRequired();
+        var key = req.Header("Idempotency-Key");
+        var v = new Validator(req.Body);
+        var content = v.String("content", max: 8_000);
+        var attachmentIds = v.Strings("attachment_ids", 10, 64);
+        if (!Guid.TryParse(key, out _)) v.Add("idempotency_key", "The Idempotency-Key header must be a UUID.");
+        if (content is null && attachmentIds.Count == 0) v.Add("content", "The content field is required when attachment_ids is empty.");
+        for (var i = 0; i < attachmentIds.Count; i++)
         {
-            if (FindChat(req, req.Route("id")) is not { } chat) return Reply.NotFound();
-            if (!req.Paid) return Reply.PaymentRequired();
-            var key = req.Header("Idempotency-Key");
-            var v = new Validator(req.Body);
-            var content = v.String("content", max: 8_000);
-            var attachmentIds = v.Strings("attachment_ids", 10, 64);
-            if (!Guid.TryParse(key, out _)) v.Add("idempotency_key", "The Idempotency-Key header must be a UUID.");
-            if (content is null && attachmentIds.Count == 0) v.Add("content", "The content field is required when attachment_ids is empty.");
-            for (var i = 0; i < attachmentIds.Count; i++)
-            {
-                if (!req.Store.Attachments.TryGetValue(attachmentIds[i], out var a) || a.SessionId != chat.Session.Id) v.Add($"attachment_ids.{i}", $"The selected attachment_ids.{i} is invalid.");
-            }
-            if (v.Failed) return Reply.Invalid(v.Errors);
-            var fingerprint = Validator.Fingerprint(req.Body);
-            if (chat.Streams.TryGetValue(key!, out var seen))
-            {
-                return seen.Fingerprint != fingerprint ? Reply.Error(409, "idempotency_conflict", "This Idempotency-Key was used for another request.")
-                    : seen.Answer is null ? Reply.Error(409, "message_in_progress", "An answer for this request is still being prepared.")
-                    : new SseReply(seen.AssistantMessageId, seen.Answer.Content, true, null);
-            }
-            var version = chat.ContextVersion;
-            var context = chat.Messages.Where(m => m.ContextVersion == version && m.Mode == "chat").ToList();
-            var answer = StandInAi.Answer(chat.Session, content, attachmentIds.Count, context);
-            var record = chat.Streams[key!] = new StreamRecord(fingerprint, BackendStore.NewId("msg"));
-            chat.Messages.Add(new Message(BackendStore.NewId("msg"), "user", content ?? "", "chat", null, null, version, attachmentIds, DateTimeOffset.UtcNow));
-            chat.Session.UpdatedAt = DateTimeOffset.UtcNow;
-            if (chat.Title is null && content is not null) chat.Title = content.Length > 60 ? content[..60].TrimEnd() + "…" : content;
-            return new SseReply(record.AssistantMessageId, answer, false, () =>
-            {
-                lock (req.Store.Gate)
-                {
-                    chat.Messages.Add(record.Answer = new Message(record.AssistantMessageId, "assistant", answer, "chat", null, null, version, [], DateTimeOffset.UtcNow));
-                }
-            });
+            if (!req.Store.Attachments.TryGetValue(attachmentIds[i], out var a) || a.SessionId != chat.Session.Id) v.Add($"attachment_ids.{i}", $"The selected attachment_ids.{i} is invalid.");
         }
+        if (v.Failed) return Reply.Invalid(v.Errors);
+        var fingerprint = Validator.Fingerprint(req.Body);
+        if (chat.Streams.TryGetValue(key!, out var seen))
+        {
+            return seen.Fingerprint != fingerprint ? Reply.Error(409, "idempotency_conflict", "This Idempotency-Key was used for another request.")
+                : seen.Answer is null ? Reply.Error(409, "message_in_progress", "An answer for this request is still being prepared.")
+                : new SseReply(seen.AssistantMessageId, seen.Answer.Content, true, null);
+        }
+        var version = chat.ContextVersion;
+        var context = chat.Messages.Where(m => m.ContextVersion == version && m.Mode == "chat").ToList();
+        var answer = StandInAi.Answer(chat.Session, content, attachmentIds.Count, context);
+        var record = chat.Streams[key!] = new StreamRecord(fingerprint, BackendStore.NewId("msg"));
+        chat.Messages.Add(new Message(BackendStore.NewId("msg"), "user", content ?? "", "chat", null, null, version, attachmentIds, DateTimeOffset.UtcNow));
+        chat.Session.UpdatedAt = DateTimeOffset.UtcNow;
+        if (chat.Title is null && content is not null) chat.Title = content.Length > 60 ? content[..60].TrimEnd() + "…" : content;
+        return new SseReply(record.AssistantMessageId, answer, false, () =>
+        {
+            lock (req.Store.Gate)
+            {
+                chat.Messages.Add(record.Answer = new Message(record.AssistantMessageId, "assistant", answer, "chat", null, null, version, [], DateTimeOffset.UtcNow));
+            }
+        });
     }
 
     /// <summary>Writes the answer as SSE in small word groups; onDone stores it once the last delta is out (or the client left).</summary>
