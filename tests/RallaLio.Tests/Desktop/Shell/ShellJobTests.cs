@@ -56,6 +56,28 @@ public sealed class ShellJobTests
     }
 
     [Fact]
+    public Task A_small_window_gives_the_sign_in_page_its_compact_title_and_form()
+    {
+        return ShellTestHost.OnUiThreadAsync(async () =>
+        {
+            await using var test = await ShellTestHost.StartAsync();
+            using var host = test.CreateProgramHost();
+            var window = host.Services.GetRequiredService<IWindowCoordinator>().CreateMainWindow();
+            window.Show();
+            window.Width = 1100;
+            window.Height = 700;
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+
+            var login = window.GetVisualDescendants().OfType<LoginView>().Single();
+            var title = login.GetLogicalDescendants().OfType<TextBlock>().Single(block => block.Classes.Contains("authTitle"));
+            var form = login.GetLogicalDescendants().OfType<StackPanel>().Single(panel => panel.Classes.Contains("authForm"));
+            Assert.Equal((24d, 8d), (title.FontSize, form.Spacing));
+            window.Close();
+        });
+    }
+
+    [Fact]
     public Task A_wrong_password_stays_on_the_login_page_with_the_credentials_message()
     {
         return ShellTestHost.OnUiThreadAsync(async () =>
