@@ -230,12 +230,18 @@ namespace RallaLio.Desktop.Views {
 
             var copied = false;
             var topLevel = TopLevel.GetTopLevel(this);
-            // With no clipboard available, copied stays false and the button shows the failure
-            // hint instead.
+            // With no clipboard available, or when the write fails, copied stays false and the
+            // button shows the failure hint instead.
             if (topLevel?.Clipboard is not null)
             {
-                await topLevel.Clipboard.SetTextAsync(message.Text);
-                copied = true;
+                try
+                {
+                    await topLevel.Clipboard.SetTextAsync(message.Text);
+                    copied = true;
+                }
+                catch (Exception)
+                {
+                }
             }
 
             // The cast is valid because the pattern check above already proved sender is a Button.

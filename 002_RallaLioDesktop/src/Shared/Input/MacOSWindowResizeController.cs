@@ -79,9 +79,9 @@ internal sealed class MacOSWindowResizeController : IDisposable
             RoutingStrategies.Direct | RoutingStrategies.Tunnel,
             handledEventsToo: true);
         pointer.Capture(captureTarget);
-        // If capture did not take, the state stored above is rolled back and the press is left
-        // unhandled for other handlers.
-        if (pointer?.Captured != captureTarget)
+        // If capture did not take, or was lost at once (which cancels), the state stored above is
+        // rolled back and the press is left unhandled for other handlers.
+        if (pointer is null || pointer.Captured != captureTarget)
         {
             Cancel();
             return false;

@@ -59,9 +59,9 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
         var completionSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         activeGenerationCompletion = completionSource.Task;
         activeGenerationOwner = generationOwner;
-        // The previous send's source is disposed here, so a send it belonged to must not rely on
-        // it afterwards. Its finally only disposes when it still owns the field.
-        generationCancellation?.Dispose();
+        // The previous send's source is cancelled here, so a send it belonged to stops streaming;
+        // that send disposes its own source in its finally.
+        generationCancellation?.Cancel();
         // Linked so that either the caller's token or StopGeneration, which cancels
         // generationCancellation, ends the stream through the same streamToken.
         var streamCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -116,6 +116,9 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
             {
                 await Task.Delay(remaining, CancellationToken.None);
                 render.Token.ThrowIfCancellationRequested();
+                // Once fired, this render no longer counts as pending, so later deltas can schedule
+                // the next one.
+                render.Cancel();
                 // A render that was replaced, or made redundant by an immediate publish in the
                 // meantime, does nothing.
                 if (!ReferenceEquals(scheduledRender, render) || !hasPendingRender) return;
@@ -445,15 +448,15 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
                 );
             }
             // A newer send may have replaced generationCancellation. In that case IsGenerating and
-            // the source belong to it and are not touched.
+            // the field belong to it and are not touched.
             if (ReferenceEquals(
                 generationCancellation,
                 streamCancellation))
             {
                 IsGenerating = false;
-                generationCancellation.Dispose();
                 generationCancellation = null;
             }
+            streamCancellation.Dispose();
             if (ReferenceEquals(
                 activeGenerationCompletion,
                 completionSource.Task))

@@ -315,6 +315,9 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
         {
             ["auto"] = AiModelNames.Resolve("auto")
         };
+        // The listed auto option carries its name too, so it is replaced with the new one.
+        if (ModelOptions.FirstOrDefault(option => option.Id == "auto") is { } autoOption)
+            ModelOptions[ModelOptions.IndexOf(autoOption)] = autoOption with { DisplayName = AiModelNames.Resolve("auto") };
         if (ActiveSessionId is null) ActiveSessionTitle = UiText.Get("Активная сессия");
     }
 

@@ -165,15 +165,15 @@ public sealed class SystemDesignDetailsViewModel : LocalizedObservableObject
     }
 
     /// <summary>
-    /// Load always reports unavailable, so Select never moves to it, a changed "load_estimates"
-    /// section is never marked, and Update falls back to Architecture if Load was selected.
+    /// Load is available only with capacity estimates; otherwise Select never moves to it, a changed
+    /// "load_estimates" section is not marked, and Update falls back to Architecture if Load was selected.
     /// </summary>
     private bool IsAvailable(SystemDesignSection section) => section switch
     {
         SystemDesignSection.Architecture => true,
         SystemDesignSection.Tables => HasDataModel,
         SystemDesignSection.Api => HasApiContracts,
-        SystemDesignSection.Load => false,
+        SystemDesignSection.Load => HasCapacityEstimates,
         _ => false
     };
 

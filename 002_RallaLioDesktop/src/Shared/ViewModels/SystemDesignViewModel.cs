@@ -456,7 +456,7 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
         if (selectedNodeIds.Count != 1 && selectedEdgeId is null) throw new ArgumentException(UiText.Get("Для изменения свойств выберите один элемент или одну связь."));
         return content with
         {
-            Nodes = content.Nodes.Select(node => selectedNodeIds.Contains(node.Id) ? node with { Label = SelectionLabel, Description = SelectionDescription, Technology = string.IsNullOrWhiteSpace(SelectionTechnology) ? null : SelectionTechnology, Type = NodeType, Locked = SelectionLocked } : node).ToArray(),
+            Nodes = content.Nodes.Select(node => selectedNodeIds.Count == 1 && selectedNodeIds[0] == node.Id ? node with { Label = SelectionLabel, Description = SelectionDescription, Technology = string.IsNullOrWhiteSpace(SelectionTechnology) ? null : SelectionTechnology, Type = NodeType, Locked = SelectionLocked } : node).ToArray(),
             Edges = content.Edges.Select(edge => edge.Id == selectedEdgeId ? edge with { Label = SelectionLabel, Description = SelectionDescription, Type = EdgeType, Locked = SelectionLocked } : edge).ToArray()
         };
     });
@@ -736,7 +736,9 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
         {
             DocumentTitle = content.Title;
             Requirements = content.Requirements;
-            ConstraintsText = string.Join('\n', content.Constraints);
+            // Text that already reads as the stored list is kept, so a typed newline or space stays.
+            if (!ConstraintsText.Split(['\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).SequenceEqual(content.Constraints))
+                ConstraintsText = string.Join('\n', content.Constraints);
             var selectedId = SelectedDecision?.Id;
             if (!Decisions.SequenceEqual(content.Decisions))
             {

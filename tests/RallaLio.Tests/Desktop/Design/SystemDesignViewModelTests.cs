@@ -52,6 +52,9 @@ public sealed class SystemDesignViewModelTests
         Assert.Equal("Команда выполнена", design.OperationStatus);
         Assert.NotEmpty(design.Graph!.Nodes);
         Assert.True(redraws > 0);
+        // The server offers capacity estimates, so the load tab can be opened.
+        design.Details.IsLoadSelected = true;
+        Assert.True(design.Details.IsLoadSelected);
         // Newly placed nodes get positions that the autosave sends as a layout-only save.
         await ShellTestHost.WaitUntilAsync(() => design.Layout.Nodes.Count == design.Graph.Nodes.Count && design.SaveStatus == "Сохранено");
     });
@@ -74,6 +77,11 @@ public sealed class SystemDesignViewModelTests
         var ids = workspace.Graph!.Nodes.Select(node => node.Id).ToArray();
         workspace.Select(ids, null);
         workspace.ConnectSelectionCommand.Execute(null);
+        // With several nodes and an edge selected, the fields apply to the edge alone.
+        workspace.Select(ids, workspace.Graph!.Edges[0].Id);
+        workspace.SelectionLabel = "gRPC";
+        workspace.ApplySelectionCommand.Execute(null);
+        Assert.Equal(["Новый элемент", "Новый элемент", "gRPC"], workspace.Graph!.Nodes.Select(node => node.Label).Append(workspace.Graph.Edges[0].Label));
         workspace.GroupSelectionCommand.Execute(null);
         workspace.MoveNodes([new DesignPosition(ids[0], 400, 80)]);
         Assert.Equal("Изменения ещё не сохранены", workspace.SaveStatus);
@@ -145,7 +153,9 @@ public sealed class SystemDesignViewModelTests
         using var workspace = host.Services.GetRequiredService<SystemDesignViewModel>();
         await workspace.InitializeAsync(sessionId);
         await workspace.CreateDocumentCommand.ExecuteAsync(null);
-        workspace.ConstraintsText = "p99 < 200 мс";
+        workspace.ConstraintsText = "p99 < 200 мс\n";
+        // The typed line break stays in the box while the stored list drops the empty line.
+        Assert.Equal("p99 < 200 мс\n", workspace.ConstraintsText);
 
         var prepared = await workspace.PrepareShutdownAsync();
         Assert.Null(workspace.Error);
