@@ -68,9 +68,9 @@ public sealed class SseParser
             // A line with no colon is a field name with an empty value, so a bare "data" adds an
             // empty line.
             var field = separator >= 0 ? line[..separator] : line;
-            // Only leading spaces are stripped, so "data:  x" yields " x" minus one space each...
-            // every leading space, giving "x".
-            var value = separator >= 0 ? line[(separator + 1)..].TrimStart(' ') : string.Empty;
+            // Only the one space after the colon is stripped, so "data:  x" yields " x".
+            var value = separator >= 0 ? line[(separator + 1)..] : string.Empty;
+            value = value.StartsWith(' ') ? value[1..] : value;
 
             switch (field)
             {

@@ -62,6 +62,16 @@ public sealed class ClientRulesTests
     }
 
     [Fact]
+    public async Task Stream_data_loses_only_the_one_space_after_the_colon()
+    {
+        using var stream = new MemoryStream("event: delta\ndata: if (ready)\ndata:     go();\n\n"u8.ToArray());
+
+        var events = await new SseParser().ParseAsync(stream).ToListAsync();
+
+        Assert.Equal("if (ready)\n    go();", Assert.Single(events).Data);
+    }
+
+    [Fact]
     public async Task Analytics_queue_survives_a_restart_for_its_owner_only()
     {
         using var root = new TemporaryDirectory();
