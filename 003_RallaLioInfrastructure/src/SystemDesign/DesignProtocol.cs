@@ -67,9 +67,10 @@ internal static class DesignProtocol
             NonEmpty(item, "node_id");
             foreach (string key in new[] { "x", "y" })
             {
-                // TryGetDouble fails on non-numbers, and the finite check drops values that
+                // Non-numbers fail the kind check, and the finite check drops values that
                 // overflow double, so the layout never carries infinity.
-                if (!item.GetProperty(key).TryGetDouble(out double coordinate) || !double.IsFinite(coordinate))
+                if (item.GetProperty(key).ValueKind != JsonValueKind.Number
+                    || !item.GetProperty(key).TryGetDouble(out double coordinate) || !double.IsFinite(coordinate))
                 {
                     Invalid();
                 }

@@ -1,11 +1,13 @@
 using System.Net;
 using System.Text;
+using System.Text.Json;
 using RallaLio.Application.Analytics;
 using RallaLio.Application.Common;
 using RallaLio.Application.Contracts;
 using RallaLio.Infrastructure.Analytics;
 using RallaLio.Infrastructure.Authentication;
 using RallaLio.Infrastructure.Http;
+using RallaLio.Infrastructure.SystemDesign;
 
 namespace RallaLio.Tests.Infrastructure;
 
@@ -69,6 +71,20 @@ public sealed class ClientRulesTests
         var events = await new SseParser().ParseAsync(stream).ToListAsync();
 
         Assert.Equal("if (ready)\n    go();", Assert.Single(events).Data);
+    }
+
+    [Fact]
+    public void Design_layout_with_a_text_coordinate_is_a_protocol_error()
+    {
+        using var reply = JsonDocument.Parse("""
+            {"id":"dd_1","interview_session_id":"ses_1","chat_id":null,"kind":"system_design","schema_version":1,
+             "content_revision":1,"layout_revision":1,"active_generation_id":null,
+             "created_at":"2026-01-01T00:00:00Z","updated_at":"2026-01-01T00:00:00Z",
+             "content":{"title":"Shop","requirements":"","constraints":[],"decisions":[],"nodes":[],"edges":[]},
+             "layout":{"nodes":[{"node_id":"api","x":"120","y":null}]}}
+            """);
+
+        Assert.Throws<ApiException>(() => DesignProtocol.Document(reply.RootElement));
     }
 
     [Fact]
