@@ -72,7 +72,7 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
     internal async Task StartAsync(CancellationToken cancellationToken)
     {
         // Registering before the try block lets cancellation that arrives during startup still
-        // reach Stop.
+        // reach Stop; the registration ends once startup has succeeded.
         registration = cancellationToken.Register(Stop);
         try
         {
@@ -82,6 +82,7 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
             await stream.Ready.WaitAsync(cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             stop.Token.ThrowIfCancellationRequested();
+            registration.Unregister();
             long started = clock.GetTimestamp();
             // From here on, ProcessAsync's finally block owns CleanupAsync. The catch block cleans
             // up only when this flag is still false, which prevents a double dispose.

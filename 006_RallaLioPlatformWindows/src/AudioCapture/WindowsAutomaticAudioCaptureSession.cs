@@ -60,7 +60,8 @@ internal sealed class WindowsAutomaticAudioCaptureSession : IAutomaticAudioCaptu
 
     internal void Start(CancellationToken cancellationToken)
     {
-        // Registered first, so cancellation during startup still reaches Stop.
+        // Registered first, so cancellation during startup still reaches Stop; the registration
+        // ends once recording has started.
         registration = cancellationToken.Register(Stop);
         try
         {
@@ -70,6 +71,7 @@ internal sealed class WindowsAutomaticAudioCaptureSession : IAutomaticAudioCaptu
             capture.RecordingStopped += OnRecordingStopped;
             started = clock.GetTimestamp();
             capture.StartRecording();
+            registration.Dispose();
             _ = Task.Run(ProcessAsync, CancellationToken.None);
         }
         catch (Exception exception)

@@ -132,8 +132,11 @@ public sealed class MacOSAudioTests : IDisposable
         Environment.SetEnvironmentVariable(StandInAudioNative.SystemAudioVariable, Speech.Value);
         using var service = new MacOSAutomaticAudioCaptureService(new StandInAudioNative(), () => new SileroSpeechProbabilityDetector());
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        using var startup = new CancellationTokenSource();
 
-        await using var session = await service.StartAsync(null, timeout.Token);
+        await using var session = await service.StartAsync(null, startup.Token);
+        // The start's own token ends after the start; the running session goes on.
+        startup.Cancel();
         AudioSpeechSegment? segment = null;
         await foreach (var item in session.ReadSegmentsAsync(timeout.Token))
         {

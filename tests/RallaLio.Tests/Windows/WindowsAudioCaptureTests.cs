@@ -148,8 +148,11 @@ public sealed class WindowsAudioCaptureTests
         var capture = new FakeWaveIn();
         var detector = new EnergyDetector();
         var service = new WindowsAutomaticAudioCaptureService(new DelegateWindowsAudioEndpointProvider(() => capture), () => detector);
+        using var startup = new CancellationTokenSource();
 
-        await using var session = await service.StartAsync(null, CancellationToken.None);
+        await using var session = await service.StartAsync(null, startup.Token);
+        // The start's own token ends after the start; the running session goes on.
+        startup.Cancel();
         // One second of speech, then two of silence, arriving together: they are laid end to end.
         capture.Raise(Tone(16_000, 3_000));
         capture.Raise(new byte[64_000]);
