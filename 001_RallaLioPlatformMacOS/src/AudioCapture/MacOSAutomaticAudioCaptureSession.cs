@@ -224,7 +224,10 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
         // thread.
         if (Interlocked.Exchange(ref stopping, 1) != 0) return;
         packets.Writer.TryComplete();
-        stop.Cancel();
+        // The processing loop may see the flag and finish cleanup, disposing the token source,
+        // before Cancel runs here; there is nothing left to cancel then.
+        try { stop.Cancel(); }
+        catch (ObjectDisposedException) { }
         stream?.Stop();
     }
     public async IAsyncEnumerable<AudioSpeechSegment> ReadSegmentsAsync([EnumeratorCancellation] CancellationToken cancellationToken)

@@ -190,7 +190,10 @@ internal sealed class WindowsAutomaticAudioCaptureSession : IAutomaticAudioCaptu
         // Only the first call does any work, so Stop is safe from any thread.
         if (Interlocked.Exchange(ref stopping, 1) != 0) return;
         packets.Writer.TryComplete();
-        stop.Cancel();
+        // The processing loop may see the flag and finish cleanup, disposing the token source,
+        // before Cancel runs here; there is nothing left to cancel then.
+        try { stop.Cancel(); }
+        catch (ObjectDisposedException) { }
         try
         {
             capture.StopRecording();
