@@ -72,7 +72,7 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
     internal async Task StartAsync(CancellationToken cancellationToken)
     {
         // Registering before the try block lets cancellation that arrives during startup still
-        // reach Stop.
+        // reach Stop; the registration ends once startup has succeeded.
         registration = cancellationToken.Register(Stop);
         try
         {
@@ -82,6 +82,7 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
             await stream.Ready.WaitAsync(cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             stop.Token.ThrowIfCancellationRequested();
+            registration.Unregister();
             long started = clock.GetTimestamp();
             // From here on, ProcessAsync's finally block owns CleanupAsync. The catch block cleans
             // up only when this flag is still false, which prevents a double dispose.
@@ -223,7 +224,10 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
         // thread.
         if (Interlocked.Exchange(ref stopping, 1) != 0) return;
         packets.Writer.TryComplete();
-        stop.Cancel();
+        // The processing loop may see the flag and finish cleanup, disposing the token source,
+        // before Cancel runs here; there is nothing left to cancel then.
+        try { stop.Cancel(); }
+        catch (ObjectDisposedException) { }
         stream?.Stop();
     }
     public async IAsyncEnumerable<AudioSpeechSegment> ReadSegmentsAsync([EnumeratorCancellation] CancellationToken cancellationToken)

@@ -60,7 +60,8 @@ internal sealed class WindowsAutomaticAudioCaptureSession : IAutomaticAudioCaptu
 
     internal void Start(CancellationToken cancellationToken)
     {
-        // Registered first, so cancellation during startup still reaches Stop.
+        // Registered first, so cancellation during startup still reaches Stop; the registration
+        // ends once recording has started.
         registration = cancellationToken.Register(Stop);
         try
         {
@@ -70,6 +71,7 @@ internal sealed class WindowsAutomaticAudioCaptureSession : IAutomaticAudioCaptu
             capture.RecordingStopped += OnRecordingStopped;
             started = clock.GetTimestamp();
             capture.StartRecording();
+            registration.Dispose();
             _ = Task.Run(ProcessAsync, CancellationToken.None);
         }
         catch (Exception exception)
@@ -188,7 +190,10 @@ internal sealed class WindowsAutomaticAudioCaptureSession : IAutomaticAudioCaptu
         // Only the first call does any work, so Stop is safe from any thread.
         if (Interlocked.Exchange(ref stopping, 1) != 0) return;
         packets.Writer.TryComplete();
-        stop.Cancel();
+        // The processing loop may see the flag and finish cleanup, disposing the token source,
+        // before Cancel runs here; there is nothing left to cancel then.
+        try { stop.Cancel(); }
+        catch (ObjectDisposedException) { }
         try
         {
             capture.StopRecording();
