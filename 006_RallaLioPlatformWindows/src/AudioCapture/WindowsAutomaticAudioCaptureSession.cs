@@ -71,7 +71,7 @@ internal sealed class WindowsAutomaticAudioCaptureSession : IAutomaticAudioCaptu
             capture.RecordingStopped += OnRecordingStopped;
             started = clock.GetTimestamp();
             capture.StartRecording();
-            registration.Dispose();
+            registration.Unregister();
             _ = Task.Run(ProcessAsync, CancellationToken.None);
         }
         catch (Exception exception)
