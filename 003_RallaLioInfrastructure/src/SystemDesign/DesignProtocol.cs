@@ -67,13 +67,9 @@ internal static class DesignProtocol
             NonEmpty(item, "node_id");
             foreach (string key in new[] { "x", "y" })
             {
-                // Non-numbers fail the kind check, and the finite check drops values that
-                // overflow double, so the layout never carries infinity.
-                if (item.GetProperty(key).ValueKind != JsonValueKind.Number
-                    || !item.GetProperty(key).TryGetDouble(out double coordinate) || !double.IsFinite(coordinate))
-                {
-                    Invalid();
-                }
+                // Number refuses non-numbers and values that overflow double, so the layout never
+                // carries infinity.
+                Number(item, key);
             }
         }
     }

@@ -314,9 +314,13 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
         {
             Title = DocumentTitle,
             Requirements = Requirements,
-            Constraints = ConstraintsText.Split(['\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            Constraints = ParseConstraints(ConstraintsText)
         });
     }
+
+    /// <summary>One constraint per non-blank line, trimmed.</summary>
+    private static string[] ParseConstraints(string text) =>
+        text.Split(['\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
 
     partial void OnDocumentTitleChanged(string value) => UpdateMetadata();
     partial void OnRequirementsChanged(string value) => UpdateMetadata();
@@ -737,7 +741,7 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
             DocumentTitle = content.Title;
             Requirements = content.Requirements;
             // Text that already reads as the stored list is kept, so a typed newline or space stays.
-            if (!ConstraintsText.Split(['\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).SequenceEqual(content.Constraints))
+            if (!ParseConstraints(ConstraintsText).SequenceEqual(content.Constraints))
                 ConstraintsText = string.Join('\n', content.Constraints);
             var selectedId = SelectedDecision?.Id;
             if (!Decisions.SequenceEqual(content.Decisions))
