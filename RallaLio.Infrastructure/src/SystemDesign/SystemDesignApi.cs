@@ -54,25 +54,25 @@ public sealed class SystemDesignApi : ISystemDesignApi
         {
             using var response = await _client.SendContractJsonAsync(HttpMethod.Get, "interview-sessions/" + Id(sessionId) + "/design-documents" + Page(page), null, token);
             DesignProtocol.Page(response.RootElement);
-            foreach (var e in Data(response).EnumerateArray())
+            foreach (var summary in Data(response).EnumerateArray())
             {
-                DesignProtocol.DocumentSummary(e);
+                DesignProtocol.DocumentSummary(summary);
                 // The listing carries only summaries, so each entry is rebuilt with the title
                 // alone, an empty layout and fixed kind and schema version; callers needing full
                 // content must fetch the document.
                 result.Add(new DesignDocument {
-                    Id = e.GetProperty("id").GetString()!,
-                    InterviewSessionId = e.GetProperty("interview_session_id").GetString()!,
-                    ChatId = e.GetProperty("chat_id").GetString()!,
+                    Id = summary.GetProperty("id").GetString()!,
+                    InterviewSessionId = summary.GetProperty("interview_session_id").GetString()!,
+                    ChatId = summary.GetProperty("chat_id").GetString()!,
                     Kind = "system_design",
                     SchemaVersion = 1,
-                    ContentRevision = e.GetProperty("content_revision").GetInt64(),
-                    LayoutRevision = e.GetProperty("layout_revision").GetInt64(),
-                    Content = new DesignContent { Title = e.GetProperty("title").GetString()! },
+                    ContentRevision = summary.GetProperty("content_revision").GetInt64(),
+                    LayoutRevision = summary.GetProperty("layout_revision").GetInt64(),
+                    Content = new DesignContent { Title = summary.GetProperty("title").GetString()! },
                     Layout = new DesignLayout(),
-                    ActiveGenerationId = e.GetProperty("active_generation_id").GetString(),
-                    CreatedAt = e.GetProperty("created_at").GetDateTimeOffset(),
-                    UpdatedAt = e.GetProperty("updated_at").GetDateTimeOffset()
+                    ActiveGenerationId = summary.GetProperty("active_generation_id").GetString(),
+                    CreatedAt = summary.GetProperty("created_at").GetDateTimeOffset(),
+                    UpdatedAt = summary.GetProperty("updated_at").GetDateTimeOffset()
                 });
             }
             var meta = response.RootElement.GetProperty("meta");
@@ -200,8 +200,7 @@ public sealed class SystemDesignApi : ISystemDesignApi
         try
         {
             validate(data);
-            var value = JsonSerializer.Deserialize<T>(data, JsonOptions);
-            return value ?? throw ProtocolError();
+            return JsonSerializer.Deserialize<T>(data, JsonOptions) ?? throw ProtocolError();
         }
         catch (Exception exception) when (exception is JsonException or InvalidOperationException or FormatException)
         {
