@@ -1,4 +1,5 @@
 using System.Text.Json;
+using RallaLio.Application.SystemDesign;
 
 namespace RallaLio.Infrastructure.SystemDesign;
 
@@ -306,7 +307,7 @@ internal static class DesignProtocol
         }
     }
 
-    internal static RallaLio.Application.SystemDesign.DesignGenerationProgress? ReadGenerationProgress(
+    internal static DesignGenerationProgress? ReadGenerationProgress(
         JsonElement value)
     {
         // Progress events are read leniently: any malformed shape yields null instead of the
@@ -324,7 +325,7 @@ internal static class DesignProtocol
             return null;
         }
         // The strings were type-checked above, so GetString returns non-null here.
-        var progress = new RallaLio.Application.SystemDesign.DesignGenerationProgress
+        var progress = new DesignGenerationProgress
         {
             Sequence = sequence,
             Phase = phaseValue.GetString()!,
@@ -334,9 +335,9 @@ internal static class DesignProtocol
     }
 
     internal static bool IsValidGenerationProgress(
-        RallaLio.Application.SystemDesign.DesignGenerationProgress progress)
+        DesignGenerationProgress progress)
     {
-        return RallaLio.Application.SystemDesign.DesignContractRules.IsValidGenerationProgress(progress);
+        return DesignContractRules.IsValidGenerationProgress(progress);
     }
 
     public static void Capabilities(JsonElement value)
