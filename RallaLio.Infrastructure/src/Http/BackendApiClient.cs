@@ -368,7 +368,7 @@ public sealed class BackendApiClient : IBackendApiClient, ISocialAuthApi, IPerfo
         {
             // Guid.TryParse accepts several layouts, for example braces or no hyphens. The key is
             // sent exactly as given, not reformatted.
-            if (!Guid.TryParse(idempotencyKey, out var uuid))
+            if (!Guid.TryParse(idempotencyKey, out _))
             {
                 throw new ArgumentException(
                     "An idempotency key must be a UUID.",
@@ -1213,7 +1213,7 @@ public sealed class BackendApiClient : IBackendApiClient, ISocialAuthApi, IPerfo
             && !string.IsNullOrWhiteSpace(sentToken)
             && await _tokenProvider.ClearAccessTokenIfMatchesAsync(
                 sentToken,
-                CancellationToken.None) == true)
+                CancellationToken.None))
         {
             SessionExpired?.Invoke(this, EventArgs.Empty);
         }
