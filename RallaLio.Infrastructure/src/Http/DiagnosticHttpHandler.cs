@@ -42,8 +42,7 @@ internal sealed partial class DiagnosticHttpHandler(
         {
             var response = await base.SendAsync(request, cancellationToken)
                 .ConfigureAwait(false);
-            var elapsed = Stopwatch.GetElapsedTime(startedAt);
-            var milliseconds = elapsed.TotalMilliseconds;
+            var milliseconds = Stopwatch.GetElapsedTime(startedAt).TotalMilliseconds;
             var requestId = response.Headers.TryGetValues(
                     "X-Request-ID",
                     out var values)
@@ -85,8 +84,7 @@ internal sealed partial class DiagnosticHttpHandler(
             when (cancellationToken.IsCancellationRequested)
         {
             uploadOutcome = "canceled";
-            var elapsed = Stopwatch.GetElapsedTime(startedAt);
-            var milliseconds = elapsed.TotalMilliseconds;
+            var milliseconds = Stopwatch.GetElapsedTime(startedAt).TotalMilliseconds;
             // Telemetry endpoints report cancellation through event 2006 instead of 2003.
             if (_logger.IsEnabled(LogLevel.Information))
             {
@@ -109,8 +107,7 @@ internal sealed partial class DiagnosticHttpHandler(
         catch (Exception ex)
             when (ex is HttpRequestException or OperationCanceledException)
         {
-            var elapsed = Stopwatch.GetElapsedTime(startedAt);
-            var milliseconds = elapsed.TotalMilliseconds;
+            var milliseconds = Stopwatch.GetElapsedTime(startedAt).TotalMilliseconds;
             // Telemetry failures log at Information through event 2006, never as the Warning of
             // event 2004.
             if (telemetryRequest)
@@ -145,8 +142,7 @@ internal sealed partial class DiagnosticHttpHandler(
                     AttachmentUploadDiagnostics.RequestKey,
                     out var diagnostics))
             {
-                var elapsed = Stopwatch.GetElapsedTime(startedAt);
-                var totalMilliseconds = elapsed.TotalMilliseconds;
+                var totalMilliseconds = Stopwatch.GetElapsedTime(startedAt).TotalMilliseconds;
 
                 AttachmentUploadCompleted(
                     _logger,
