@@ -4,8 +4,8 @@ using System.Text.Json.Serialization;
 namespace RallaLio.Application.SystemDesign;
 
 /// <summary>
-/// An API endpoint attached to a Service node (architecture.md §5.6,
-/// endpoints.md). Endpoints are data on the node, not nodes of their own.
+/// An API endpoint attached to a Service node. Endpoints are data on the
+/// node, not nodes of their own.
 /// Request fields and responses are declared in the same panel rather than
 /// being their own node type.
 /// </summary>
@@ -38,8 +38,8 @@ public sealed record DesignEndpoint
     public string ServiceNodeId { get; init; }
 
     /// <summary>
-    /// HTTP method. v1 scope: GET and POST only. The validator rejects
-    /// other values so a doc authored ahead of the method-extension still
+    /// HTTP method: GET and POST only. The validator rejects
+    /// other values so a doc written with another method still
     /// loads but is flagged.
     /// </summary>
     [JsonPropertyName("method")]
@@ -71,9 +71,8 @@ public sealed record DesignEndpoint
     public string Description { get; init; } = "";
 
     /// <summary>
-    /// Free-text auth scheme, e.g. "Bearer", "API key", "none". Initial
-    /// enum is defined by the frontend implementation plan, not this
-    /// schema.
+    /// Free-text auth scheme, e.g. "Bearer", "API key", "none". This
+    /// schema defines no fixed set of schemes.
     /// </summary>
     [JsonPropertyName("auth")]
     [JsonRequired]

@@ -5,7 +5,7 @@ namespace RallaLio.Application.SystemDesign;
 
 /// <summary>
 /// A request parameter on an <see cref="DesignEndpoint"/>. Equivalent to an
-/// OpenAPI parameter / SDD-104 input field.
+/// OpenAPI parameter.
 /// </summary>
 public sealed record DesignRequestField
 {
@@ -25,8 +25,8 @@ public sealed record DesignRequestField
 
     /// <summary>
     /// Location of the parameter. Stored as a free string so doc authors
-    /// can invent locations the frontend implementation plan has not yet
-    /// enumerated; the frontend may restrict to a defined set.
+    /// can use locations the frontend does not list; the frontend may
+    /// restrict to a defined set.
     /// </summary>
     [JsonPropertyName("in")]
     [JsonRequired]

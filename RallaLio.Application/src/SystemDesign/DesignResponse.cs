@@ -5,8 +5,7 @@ namespace RallaLio.Application.SystemDesign;
 
 /// <summary>
 /// A documented response on a <see cref="DesignEndpoint"/>. status uses the
-/// HTTP-standard int (matches OpenAPI responses and SDD-104 endpoint
-/// output variants).
+/// HTTP-standard int (matches OpenAPI responses).
 /// </summary>
 public sealed record DesignResponse
 {
