@@ -19,7 +19,7 @@ public sealed record DesignEndpoint
     /// Keep it upper-case, matching how the Method comment spells the accepted methods, since the
     /// string is stored and serialized exactly as written.
     /// </summary>
-    private const string GET = "GET";
+    private const string DefaultMethod = "GET";
 
     /// <summary>
     /// Stable endpoint id. Frontend-generated, never reused after delete
@@ -44,7 +44,7 @@ public sealed record DesignEndpoint
     /// </summary>
     [JsonPropertyName("method")]
     [JsonRequired]
-    public string Method { get; init; } = GET;
+    public string Method { get; init; } = DefaultMethod;
 
     /// <summary>
     /// Path beginning with `/`. MUST round-trip to itself; the frontend may

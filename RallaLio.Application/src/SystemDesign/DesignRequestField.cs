@@ -14,7 +14,7 @@ public sealed record DesignRequestField
     /// it fails to deserialize rather than falling back to body. The string is written to JSON
     /// verbatim, so changing it changes what every newly created field stores.
     /// </summary>
-    private const string BODY = "body";
+    private const string DefaultLocation = "body";
 
     /// <summary>
     /// Parameter name within its location (e.g. "orderId").
@@ -30,7 +30,7 @@ public sealed record DesignRequestField
     /// </summary>
     [JsonPropertyName("in")]
     [JsonRequired]
-    public string In { get; init; } = BODY;
+    public string In { get; init; } = DefaultLocation;
 
     /// <summary>
     /// Free-text data type, e.g. "string", "int64", "string[]",
