@@ -289,8 +289,7 @@ public sealed class SystemDesignStore(ISystemDesignApi api, ISystemDesignDraftSt
             return;
         }
         // A draft in conflict keeps the revisions the local edits were made on.
-        var basis = document;
-        await drafts.WriteAsync(accountId, document.Id, new DesignDraft(document.Id, basis.ContentRevision, basis.LayoutRevision,
+        await drafts.WriteAsync(accountId, document.Id, new DesignDraft(document.Id, document.ContentRevision, document.LayoutRevision,
             contentDirty ? Content : null, layoutDirty ? Layout : null, PendingOperation, DateTimeOffset.UtcNow), token);
         hasDraft = true;
     }
