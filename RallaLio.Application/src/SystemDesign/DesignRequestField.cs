@@ -5,7 +5,7 @@ namespace RallaLio.Application.SystemDesign;
 
 /// <summary>
 /// A request parameter on an <see cref="DesignEndpoint"/>. Equivalent to an
-/// OpenAPI parameter / SDD-104 input field.
+/// OpenAPI parameter.
 /// </summary>
 public sealed record DesignRequestField
 {
@@ -14,7 +14,7 @@ public sealed record DesignRequestField
     /// it fails to deserialize rather than falling back to body. The string is written to JSON
     /// verbatim, so changing it changes what every newly created field stores.
     /// </summary>
-    private const string BODY = "body";
+    private const string DefaultLocation = "body";
 
     /// <summary>
     /// Parameter name within its location (e.g. "orderId").
@@ -25,12 +25,12 @@ public sealed record DesignRequestField
 
     /// <summary>
     /// Location of the parameter. Stored as a free string so doc authors
-    /// can invent locations the frontend implementation plan has not yet
-    /// enumerated; the frontend may restrict to a defined set.
+    /// can use locations the frontend does not list; the frontend may
+    /// restrict to a defined set.
     /// </summary>
     [JsonPropertyName("in")]
     [JsonRequired]
-    public string In { get; init; } = BODY;
+    public string In { get; init; } = DefaultLocation;
 
     /// <summary>
     /// Free-text data type, e.g. "string", "int64", "string[]",
