@@ -103,10 +103,10 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
         // time, is rejected as a native fault.
         if (packet.Source != AudioCaptureSource.SystemAudio || packet.Samples.Length > SampleRate || !double.IsFinite(packet.EndSeconds) || packet.EndSeconds < 0)
         {
-            Fail(MacOSAudioNative.Failure(MACOS_AUDIO_RESULT.SYSTEM_FAILED));
+            Fail(MacOSAudioNative.Failure(MacOSAudioResult.SystemFailed));
             return;
         }
-        if (!packets.Writer.TryWrite(packet)) Fail(MacOSAudioNative.Failure(MACOS_AUDIO_RESULT.SYSTEM_FAILED));
+        if (!packets.Writer.TryWrite(packet)) Fail(MacOSAudioNative.Failure(MacOSAudioResult.SystemFailed));
     }
     private async Task ProcessAsync(long started)
     {
@@ -121,7 +121,7 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
                 {
                     await stream.Completion.ConfigureAwait(false);
                     if (IsStopping) break;
-                    throw MacOSAudioNative.Failure(MACOS_AUDIO_RESULT.SYSTEM_FAILED);
+                    throw MacOSAudioNative.Failure(MacOSAudioResult.SystemFailed);
                 }
                 double captureDuration = clock.GetElapsedTime(started).TotalSeconds;
                 // At most 64 packets are handled per tick, which keeps the loop checking the stop
@@ -130,7 +130,7 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
                 {
                     // A packet timestamped more than 2 s past wall-clock capture time is treated
                     // as corrupt.
-                    if (packet.EndSeconds > captureDuration + 2) throw MacOSAudioNative.Failure(MACOS_AUDIO_RESULT.SYSTEM_FAILED);
+                    if (packet.EndSeconds > captureDuration + 2) throw MacOSAudioNative.Failure(MacOSAudioResult.SystemFailed);
                     // Position is taken from the packet's end time. For example, EndSeconds 1.5
                     // gives end 24000, and 320 samples give start 23680.
                     long end = (long)Math.Round(packet.EndSeconds * SampleRate);
