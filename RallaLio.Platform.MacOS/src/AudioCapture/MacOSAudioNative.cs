@@ -50,7 +50,7 @@ internal sealed class MacOSAudioNative : IMacOSAudioNative
         nint value = Inputs();
         if (value == 0)
         {
-            throw Failure(3);
+            throw Failure(MacOSAudioResult.SystemFailed);
         }
 
         try
@@ -145,7 +145,7 @@ internal sealed class MacOSAudioNative : IMacOSAudioNative
                     MacOSAudioNative.Callback, GCHandle.ToIntPtr(root));
                 if (handle == 0)
                 {
-                    throw Failure(3);
+                    throw Failure(MacOSAudioResult.SystemFailed);
                 }
 
                 // Capture begins before the cancellation registration, so a token that is already
@@ -199,7 +199,7 @@ internal sealed class MacOSAudioNative : IMacOSAudioNative
                     if (samples == 0 || count is < 1 or > MacOSAudioNative.MaximumPacketSamples ||
                         source is not (0 or 1) || !double.IsFinite(endSeconds) || endSeconds < 0)
                     {
-                        Fail(MacOSAudioNative.Failure(3));
+                        Fail(MacOSAudioNative.Failure(MacOSAudioResult.SystemFailed));
                         break;
                     }
                     // The samples are copied out because the native buffer is only known to be
