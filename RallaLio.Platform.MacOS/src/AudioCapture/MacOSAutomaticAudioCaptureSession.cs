@@ -40,7 +40,7 @@ internal sealed class MacOSAutomaticAudioCaptureSession : IAutomaticAudioCapture
         AllowSynchronousContinuations = false
     });
     private readonly TaskCompletionSource completed = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private readonly short[] frame = new short[512];
+    private readonly short[] frame = new short[SpeechSegmenter.FrameSamples];
     private IMacOSAudioStream? stream;
     private CancellationTokenRegistration registration;
     private Exception? failure;
