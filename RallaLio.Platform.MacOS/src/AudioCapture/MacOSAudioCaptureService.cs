@@ -82,7 +82,7 @@ internal sealed class MacOSAudioCaptureService(
     /// <summary>
     /// A single fixed entry stands for all system audio.
     /// </summary>
-    public IReadOnlyList<AudioOutputDevice> GetOutputDevices() => [new("macos:system-audio", "System audio (all applications)", true)];
+    public IReadOnlyList<AudioOutputDevice> GetOutputDevices() => [new(MacOSAudioNative.SystemAudioId, "System audio (all applications)", true)];
 
     public IAudioInputLevelMonitorSession StartLevelMonitoring(string inputDeviceId, CancellationToken cancellationToken)
     {
