@@ -204,9 +204,9 @@ internal sealed class MacOSAudioNative : IMacOSAudioNative
                     }
                     // The samples are copied out because the native buffer is only known to be
                     // valid during this call.
-                    short[] bytes = new short[count];
-                    Marshal.Copy(samples, bytes, 0, count);
-                    packet(new MacOSAudioPacket(bytes, source, endSeconds));
+                    short[] copy = new short[count];
+                    Marshal.Copy(samples, copy, 0, count);
+                    packet(new MacOSAudioPacket(copy, source, endSeconds));
                     break;
                 case 3:
                     // For a failure event, count carries the native error code, which Failure maps
