@@ -221,7 +221,7 @@ public sealed class MacOSSingleInstanceCoordinator : IApplicationActivationCoord
         // If Dispose runs on a thread already inside the lock (for example from a handler during
         // Deliver), waiting for the listener here could deadlock, so the lease and token source
         // are released after the listener ends instead.
-        var deferSignal = Monitor.IsEntered(gate);
+        var deferRelease = Monitor.IsEntered(gate);
         lock (gate)
         {
             if (disposed) return;
@@ -230,7 +230,7 @@ public sealed class MacOSSingleInstanceCoordinator : IApplicationActivationCoord
             activationHandler = null;
         }
         lifetime.Cancel();
-        if (deferSignal) { _ = ReleaseAfterListenerAsync(); return; }
+        if (deferRelease) { _ = ReleaseAfterListenerAsync(); return; }
         try { listener.GetAwaiter().GetResult(); }
         catch (OperationCanceledException) { }
         finally { lifetime.Dispose(); lease.Dispose(); }
