@@ -5,7 +5,7 @@ using Microsoft.ML.OnnxRuntime.Tensors;
 namespace RallaLio.Platform.Windows.AudioCapture;
 
 /// <summary>
-/// Runs the packaged Silero VAD ONNX model behind the Core-owned speech detector contract.
+/// Runs the packaged Silero VAD ONNX model behind the speech detector contract.
 /// </summary>
 internal sealed class SileroSpeechProbabilityDetector : ISpeechProbabilityDetector
 {
