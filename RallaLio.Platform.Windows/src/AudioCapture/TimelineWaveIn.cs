@@ -125,21 +125,21 @@ internal sealed class TimelineWaveIn : IWaveIn
 
     private void OnStopped(int source, StoppedEventArgs args)
     {
-        bool stopMaximum, finish;
+        bool stoppedUnexpectedly, finish;
         lock (syncRoot)
         {
             stopped[source] = true;
             failure ??= args.Exception;
             // A source stopping before StopRecording is treated as a failure that stops all the
             // others.
-            stopMaximum = stoppedAt is null;
-            if (stopMaximum && failure is null)
+            stoppedUnexpectedly = stoppedAt is null;
+            if (stoppedUnexpectedly && failure is null)
                 failure = new InvalidOperationException("An audio source stopped unexpectedly.");
             if (starting)
                 return;
             finish = stopped.All(value => value);
         }
-        if (stopMaximum)
+        if (stoppedUnexpectedly)
             StopRecording();
         if (finish)
             QueueFinish();
@@ -171,7 +171,7 @@ internal sealed class TimelineWaveIn : IWaveIn
                     DataAvailable?.Invoke(this, new WaveInEventArgs(pcm, pcm.Length));
                 }
             }
-            catch (Exception converted) { exception ??= converted; }
+            catch (Exception finishException) { exception ??= finishException; }
         }
         // Raised outside the lock so subscribers may call back into this object.
         RecordingStopped?.Invoke(this, new StoppedEventArgs(exception));
