@@ -13,7 +13,7 @@ internal sealed class PcmAudioTimeline
     public PcmAudioTimeline(int sourceCount, TimeSpan maximumDuration)
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(sourceCount, 1);
-        sums = new int[checked((int)Math.Ceiling(maximumDuration.TotalSeconds * 16_000))];
+        sums = new int[checked((int)Math.Ceiling(maximumDuration.TotalSeconds * WindowsAudioCaptureService.SampleRate))];
         nextFrames = new int[sourceCount];
         received = new bool[sourceCount];
     }
@@ -66,5 +66,5 @@ internal sealed class PcmAudioTimeline
     public void Clear() => Array.Clear(sums);
 
     private static int ToFrame(TimeSpan time) =>
-        (int)Math.Clamp(time.TotalSeconds * 16_000, 0d, int.MaxValue);
+        (int)Math.Clamp(time.TotalSeconds * WindowsAudioCaptureService.SampleRate, 0d, int.MaxValue);
 }

@@ -45,7 +45,7 @@ internal sealed class TimelineWaveIn : IWaveIn
     }
 
     /// <inheritdoc />
-    public WaveFormat WaveFormat { get; set; } = new(16_000, 16, 1);
+    public WaveFormat WaveFormat { get; set; } = new(WindowsAudioCaptureService.SampleRate, WindowsAudioCaptureService.BitsPerSample, WindowsAudioCaptureService.Channels);
 
     /// <inheritdoc />
     public event EventHandler<WaveInEventArgs>? DataAvailable;

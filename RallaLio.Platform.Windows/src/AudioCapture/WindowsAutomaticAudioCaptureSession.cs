@@ -66,7 +66,7 @@ internal sealed class WindowsAutomaticAudioCaptureSession : IAutomaticAudioCaptu
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            capture.WaveFormat = new WaveFormat(SampleRate, 16, 1);
+            capture.WaveFormat = new WaveFormat(SampleRate, WindowsAudioCaptureService.BitsPerSample, WindowsAudioCaptureService.Channels);
             capture.DataAvailable += OnDataAvailable;
             capture.RecordingStopped += OnRecordingStopped;
             started = clock.GetTimestamp();
