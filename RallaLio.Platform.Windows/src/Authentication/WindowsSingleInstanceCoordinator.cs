@@ -107,8 +107,8 @@ public sealed class WindowsSingleInstanceCoordinator : IApplicationActivationCoo
         lock (gate)
         {
             if (disposed) return;
-            if (activationHandler is not null) Deliver(activationHandler, activation!);
-            else if (pending.Count < MaximumPendingActivations) pending.Enqueue(activation!);
+            if (activationHandler is not null) Deliver(activationHandler, activation);
+            else if (pending.Count < MaximumPendingActivations) pending.Enqueue(activation);
         }
     }
 
