@@ -114,8 +114,8 @@ public partial class ShellView
         // The session row and the answer-language item are the first commit's compiled template
         // builders; they get the parent stack their resource lookups expect.
         var xaml = new XamlContext(this);
-        SessionsList!.ItemTemplate = new FuncDataTemplate<SessionListItem>((_, _) => (Control)XamlClosure_6.Build_3(xaml));
-        AnswerLanguageComboBox!.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)XamlClosure_6.Build_8(xaml));
+        SessionsList!.ItemTemplate = new FuncDataTemplate<SessionListItem>((_, _) => (Control)TemplateBuilders.BuildSessionRow(xaml));
+        AnswerLanguageComboBox!.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)TemplateBuilders.BuildAnswerLanguageItem(xaml));
         LanguageComboBox!.ItemTemplate = AnswerLanguageComboBox.ItemTemplate;
         SkillPackComboBox!.ItemTemplate = new FuncDataTemplate<string>((_, _) =>
         {

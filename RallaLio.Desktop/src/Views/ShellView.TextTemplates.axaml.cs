@@ -11,62 +11,62 @@ namespace RallaLio.Desktop.Views
 {
     public partial class ShellView : UserControl
     {
-        private partial class XamlClosure_6
+        private partial class TemplateBuilders
         {
             /// <summary>
-            /// Build_4 and Build_5 are identical: a single-line prompt card text, trimmed with an
-            /// ellipsis instead of wrapping.
+            /// BuildCurrentCardText and BuildCurrentCardTextCopy are identical: a single-line prompt
+            /// card text, trimmed with an ellipsis instead of wrapping.
             /// </summary>
-            public static object Build_4(IServiceProvider e)
+            public static object BuildCurrentCardText(IServiceProvider context)
             {
-                var parent = new TextBlock();
-                parent.Bind(TextBlock.TextProperty, ProvideBinding(e, nameof(ShellViewModel.CurrentCardText), model => model.CurrentCardText));
-                parent.TextTrimming = TextTrimming.CharacterEllipsis;
-                return parent;
+                var textBlock = new TextBlock();
+                textBlock.Bind(TextBlock.TextProperty, ProvideBinding(context, nameof(ShellViewModel.CurrentCardText), model => model.CurrentCardText));
+                textBlock.TextTrimming = TextTrimming.CharacterEllipsis;
+                return textBlock;
             }
-            public static object Build_5(IServiceProvider e)
+            public static object BuildCurrentCardTextCopy(IServiceProvider context)
             {
-                var parent = new TextBlock();
-                parent.Bind(TextBlock.TextProperty, ProvideBinding(e, nameof(ShellViewModel.CurrentCardText), model => model.CurrentCardText));
-                parent.TextTrimming = TextTrimming.CharacterEllipsis;
-                return parent;
+                var textBlock = new TextBlock();
+                textBlock.Bind(TextBlock.TextProperty, ProvideBinding(context, nameof(ShellViewModel.CurrentCardText), model => model.CurrentCardText));
+                textBlock.TextTrimming = TextTrimming.CharacterEllipsis;
+                return textBlock;
             }
-            public static object Build_6(IServiceProvider e)
+            public static object BuildTelemetryText(IServiceProvider context)
             {
-                var parent = new TextBlock();
-                parent.Bind(TextBlock.TextProperty, ProvideBinding(e, nameof(ShellViewModel.TelemetryText), model => model.TelemetryText));
-                parent.TextTrimming = TextTrimming.CharacterEllipsis;
-                return parent;
+                var textBlock = new TextBlock();
+                textBlock.Bind(TextBlock.TextProperty, ProvideBinding(context, nameof(ShellViewModel.TelemetryText), model => model.TelemetryText));
+                textBlock.TextTrimming = TextTrimming.CharacterEllipsis;
+                return textBlock;
             }
-            public static object Build_7(IServiceProvider e)
+            public static object BuildDevelopmentTraceText(IServiceProvider context)
             {
-                var parent = new TextBlock();
+                var textBlock = new TextBlock();
                 // The trace line has no trimming, unlike the card and telemetry lines.
-                parent.Bind(TextBlock.TextProperty, ProvideBinding(e, nameof(ShellViewModel.DevelopmentTraceText), model => model.DevelopmentTraceText));
-                return parent;
+                textBlock.Bind(TextBlock.TextProperty, ProvideBinding(context, nameof(ShellViewModel.DevelopmentTraceText), model => model.DevelopmentTraceText));
+                return textBlock;
             }
-            public static object Build_8(IServiceProvider e)
+            public static object BuildAnswerLanguageItem(IServiceProvider context)
             {
-                var parent = new TextBlock();
+                var textBlock = new TextBlock();
                 var choice = new ChoiceExtension
                 {
-                    Value = new CompiledBindingExtension().ProvideValue(e),
+                    Value = new CompiledBindingExtension().ProvideValue(context),
                     Kind = "AnswerLanguage"
                 };
                 // ChoiceExtension may return a binding or a plain value. A binding keeps the text
                 // updated; anything else is set once, and null leaves the text null.
-                var value = choice.ProvideValue(e);
+                var value = choice.ProvideValue(context);
                 if (value is BindingBase binding)
-                    parent.Bind(TextBlock.TextProperty, binding);
+                    textBlock.Bind(TextBlock.TextProperty, binding);
                 else
-                    parent.Text = value?.ToString();
-                return parent;
+                    textBlock.Text = value?.ToString();
+                return textBlock;
             }
-            public static object Build_9(IServiceProvider e)
+            public static object BuildAccountText(IServiceProvider context)
             {
-                var parent = new TextBlock();
-                parent.Bind(TextBlock.TextProperty, ProvideBinding(e, nameof(ShellViewModel.AccountText), model => model.AccountText));
-                return parent;
+                var textBlock = new TextBlock();
+                textBlock.Bind(TextBlock.TextProperty, ProvideBinding(context, nameof(ShellViewModel.AccountText), model => model.AccountText));
+                return textBlock;
             }
 
             /// <summary>
@@ -75,12 +75,12 @@ namespace RallaLio.Desktop.Views
             /// ShellViewModel when the binding is read. No setter is passed, so the binding is
             /// one-way.
             /// </summary>
-            private static BindingBase ProvideBinding(IServiceProvider e, string name, Func<ShellViewModel, object?> getter)
+            private static BindingBase ProvideBinding(IServiceProvider context, string name, Func<ShellViewModel, object?> getter)
             {
                 var path = new CompiledBindingPathBuilder()
                     .Property(new ClrPropertyInfo(name, target => getter((ShellViewModel)target), null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                     .Build();
-                return new CompiledBindingExtension(path).ProvideValue(e);
+                return new CompiledBindingExtension(path).ProvideValue(context);
             }
         }
     }

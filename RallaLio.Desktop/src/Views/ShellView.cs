@@ -15,13 +15,13 @@ namespace RallaLio.Desktop.Views;
 
 public partial class ShellView : UserControl
 {
-    private partial class XamlClosure_6
+    private partial class TemplateBuilders
     {
         /// <summary>
         /// Builds one row of the session list. The row's DataContext is the session item, which
         /// supplies Title, Vacancy and DateText.
         /// </summary>
-        public static object Build_3(IServiceProvider e)
+        public static object BuildSessionRow(IServiceProvider context)
         {
             var card = new Border
             {
@@ -51,7 +51,7 @@ public partial class ShellView : UserControl
             var iconHost = new Border
             {
                 VerticalAlignment = VerticalAlignment.Center,
-                Child = CreateIcon(e, "SessionCodeIconGeometry", 24.0, "AccentBrush")
+                Child = CreateIcon(context, "SessionCodeIconGeometry", 24.0, "AccentBrush")
             };
             iconHost.Classes.Add("sessionRowIcon");
             header.Children.Add(iconHost);
@@ -111,7 +111,7 @@ public partial class ShellView : UserControl
             openButton.Bind(Button.CommandProperty, CreateParentCommandBinding("OpenSessionCommand"));
             // An empty binding passes the row's own DataContext, the session item, to the command.
             openButton.Bind(Button.CommandParameterProperty, new Binding());
-            SetTranslated(openButton, AutomationProperties.NameProperty, "Открыть сессию", e);
+            SetTranslated(openButton, AutomationProperties.NameProperty, "Открыть сессию", context);
             actions.Children.Add(openButton);
 
             var openContent = new StackPanel
@@ -121,13 +121,13 @@ public partial class ShellView : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             openButton.Content = openContent;
-            openContent.Children.Add(CreateIcon(e, "ExternalLinkIconGeometry", 17.0, "TextMutedBrush"));
+            openContent.Children.Add(CreateIcon(context, "ExternalLinkIconGeometry", 17.0, "TextMutedBrush"));
 
             var openText = new TextBlock
             {
                 VerticalAlignment = VerticalAlignment.Center
             };
-            SetTranslated(openText, TextBlock.TextProperty, "Открыть", e);
+            SetTranslated(openText, TextBlock.TextProperty, "Открыть", context);
             openContent.Children.Add(openText);
 
             var deleteButton = new Button();
@@ -136,15 +136,15 @@ public partial class ShellView : UserControl
             deleteButton.Bind(Button.CommandParameterProperty, new Binding());
             // The delete button shows only an icon, so the tooltip and the automation name are its
             // only labels.
-            SetTranslated(deleteButton, ToolTip.TipProperty, "Удалить сессию", e);
-            SetTranslated(deleteButton, AutomationProperties.NameProperty, "Удалить сессию", e);
-            deleteButton.Content = CreateIcon(e, "TrashIconGeometry", 17.0, "TextTertiaryBrush");
+            SetTranslated(deleteButton, ToolTip.TipProperty, "Удалить сессию", context);
+            SetTranslated(deleteButton, AutomationProperties.NameProperty, "Удалить сессию", context);
+            deleteButton.Content = CreateIcon(context, "TrashIconGeometry", 17.0, "TextTertiaryBrush");
             actions.Children.Add(deleteButton);
 
             return card;
         }
 
-        private static ShapePath CreateIcon(IServiceProvider e, string geometryKey, double size, string strokeKey)
+        private static ShapePath CreateIcon(IServiceProvider context, string geometryKey, double size, string strokeKey)
         {
             var icon = new ShapePath
             {
@@ -155,10 +155,10 @@ public partial class ShellView : UserControl
                 Stretch = Stretch.Uniform
             };
             // If the resource is not a Geometry, Data becomes null and the icon draws nothing.
-            icon.Data = new StaticResourceExtension(geometryKey).ProvideValue(e) as Geometry;
+            icon.Data = new StaticResourceExtension(geometryKey).ProvideValue(context) as Geometry;
             icon.Fill = new ImmutableSolidColorBrush(16777215u);
             // A dynamic resource lets the stroke follow theme changes while the row is alive.
-            BindingBase stroke = new DynamicResourceExtension(strokeKey).ProvideValue(e);
+            BindingBase stroke = new DynamicResourceExtension(strokeKey).ProvideValue(context);
             icon.Bind(Shape.StrokeProperty, stroke);
             icon.StrokeThickness = 1.7;
             icon.StrokeLineCap = PenLineCap.Round;
@@ -181,9 +181,9 @@ public partial class ShellView : UserControl
             };
         }
 
-        private static void SetTranslated(AvaloniaObject target, AvaloniaProperty property, string text, IServiceProvider e)
+        private static void SetTranslated(AvaloniaObject target, AvaloniaProperty property, string text, IServiceProvider context)
         {
-            object value = new TrExtension { Text = text }.ProvideValue(e);
+            object value = new TrExtension { Text = text }.ProvideValue(context);
             // The translation can come back either as a binding, which updates when the language
             // changes, or as a fixed value. Both cases are applied.
             if (value is BindingBase binding)
