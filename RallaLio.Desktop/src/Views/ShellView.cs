@@ -156,7 +156,7 @@ public partial class ShellView : UserControl
             };
             // If the resource is not a Geometry, Data becomes null and the icon draws nothing.
             icon.Data = new StaticResourceExtension(geometryKey).ProvideValue(context) as Geometry;
-            icon.Fill = new ImmutableSolidColorBrush(16777215u);
+            icon.Fill = new ImmutableSolidColorBrush(Colors.Transparent);
             // A dynamic resource lets the stroke follow theme changes while the row is alive.
             BindingBase stroke = new DynamicResourceExtension(strokeKey).ProvideValue(context);
             icon.Bind(Shape.StrokeProperty, stroke);
