@@ -25,7 +25,6 @@ using TextBox = Avalonia.Controls.TextBox;
 using MenuItem = Avalonia.Controls.MenuItem;
 using ScrollViewer = Avalonia.Controls.ScrollViewer;
 using Key = Avalonia.Input.Key;
-using Timer = Avalonia.Threading.DispatcherTimer;
 using Application = Avalonia.Application;
 using Avalonia;
 using Avalonia.VisualTree;
@@ -223,7 +222,7 @@ namespace RallaLio.Desktop.Views {
         private async void HandleCopyMessageClick(object? sender, RoutedEventArgs eventArgs)
         {
             eventArgs.Handled = true;
-            if (sender is not Button { CommandParameter: ChatMessage message })
+            if (sender is not Button { CommandParameter: ChatMessage message } button)
             {
                 return;
             }
@@ -244,8 +243,7 @@ namespace RallaLio.Desktop.Views {
                 }
             }
 
-            // The cast is valid because the pattern check above already proved sender is a Button.
-            SetCopyMessageHint((Button)sender, copied
+            SetCopyMessageHint(button, copied
                 ? UiText.Get("Скопировано")
                 : UiText.Get("Не удалось скопировать ответ"));
         }
@@ -650,7 +648,7 @@ namespace RallaLio.Desktop.Views {
                 handledEventsToo: false);
             // The timer is created stopped. UpdateAnswerPresentationObservation starts it only
             // while ActivationV2Enabled is true.
-            answerPresentationTimer = new Timer(
+            answerPresentationTimer = new DispatcherTimer(
                 TimeSpan.FromMilliseconds(250), DispatcherPriority.Background, (_, _) => ObserveAnswerPresentations());
             answerPresentationTimer.Stop();
         }

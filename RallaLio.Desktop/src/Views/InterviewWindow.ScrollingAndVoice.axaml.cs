@@ -383,7 +383,7 @@ public partial class InterviewWindow : Window
 
     private void HandleVoiceShortcutKeyUp(object? sender, KeyEventArgs args)
     {
-        if (base.DataContext is ShellViewModel viewModel
+        if (DataContext is ShellViewModel viewModel
             && ShortcutGesture.TryParse(viewModel.ToggleVoiceRecordingShortcut, out var key, out _)
             && args.Key == key) isVoiceShortcutHeld = false;
     }
@@ -399,7 +399,7 @@ public partial class InterviewWindow : Window
             return false;
         // The hotkey acts only for the view model, session and chat it was registered under. The
         // message is still consumed otherwise, so it never falls through.
-        if (base.DataContext is ShellViewModel viewModel
+        if (DataContext is ShellViewModel viewModel
             && ReferenceEquals(viewModel, voiceHotkeyOwner)
             && viewModel.ActiveSessionId == voiceHotkeySessionId
             && viewModel.ActiveChatId == voiceHotkeyChatId)
@@ -429,7 +429,7 @@ public partial class InterviewWindow : Window
         UnregisterGlobalVoiceHotkey();
         voiceHotkeyWarning = null;
         if (handle != nint.Zero
-            && base.DataContext is ShellViewModel viewModel
+            && DataContext is ShellViewModel viewModel
             && viewModel.Capabilities.GlobalHotkeys
             && viewModel.Capabilities.AudioCapture)
         {
