@@ -682,15 +682,10 @@ public sealed partial class ChatViewModel : LocalizedObservableObject, IDisposab
     {
         if (!CanCapture()) return;
         var cancellationToken = productModuleToken;
-        ChatStateOwner owner;
-        if (ActiveSessionId is null || CaptureActiveChatOwner() is not { } currentOwner)
+        if (ActiveSessionId is null || CaptureActiveChatOwner() is not { } owner)
         {
             ErrorMessage = UiText.Get("Сначала откройте чат в активной сессии.");
             return;
-        }
-        else
-        {
-            owner = currentOwner;
         }
         analytics?.Track(AnalyticsEventFactory.Simple(
             AnalyticsEventName.ScreenshotStarted,
