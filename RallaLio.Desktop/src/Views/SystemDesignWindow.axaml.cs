@@ -194,7 +194,7 @@ public partial class SystemDesignWindow : Window
         };
         // Rebuilds every visible string when the UI language changes while the dialog is open;
         // SetLanguage raises a change with no property name.
-        void HandleText(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
+        void HandleLanguageChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
         {
             if (args.PropertyName is null or ""
                 or nameof(RallaLio.Desktop.Shared.Localization.UiText.LanguageCode))
@@ -207,7 +207,7 @@ public partial class SystemDesignWindow : Window
             }
         }
 
-        RallaLio.Desktop.Shared.Localization.UiText.Current.PropertyChanged += HandleText;
+        RallaLio.Desktop.Shared.Localization.UiText.Current.PropertyChanged += HandleLanguageChanged;
         try
         {
             if (await dialog.ShowDialog<bool>(this))
@@ -219,7 +219,7 @@ public partial class SystemDesignWindow : Window
         {
             // Unsubscribed in finally so the shared localization object keeps no reference to this
             // dialog, even if the delete throws.
-            RallaLio.Desktop.Shared.Localization.UiText.Current.PropertyChanged -= HandleText;
+            RallaLio.Desktop.Shared.Localization.UiText.Current.PropertyChanged -= HandleLanguageChanged;
         }
     }
 
