@@ -155,9 +155,7 @@ public static partial class Program
         Message = "Application is stopping")]
     private static partial void LogApplicationStopping(ILogger logger);
 
-    // ── Avalonia App 构建 ──
-
-    /// <summary>Avalonia 入口使用（AppBuilder）。</summary>
+    /// <summary>Used as the Avalonia entry point (AppBuilder).</summary>
     public static AppBuilder BuildAvaloniaApp(
         Func<IServiceProvider>? services = null,
         IApplicationActivationCoordinator? activationCoordinator = null) =>
