@@ -10,13 +10,14 @@ public static class SystemDesignAutoLayout
 
     /// <summary>
     /// The result replaces the whole stored layout: positions of removed nodes are dropped. With
-    /// replaceAll the positions already stored are kept and only unplaced nodes get a cell below
-    /// them; without it every node is laid out anew. Coordinates stay within ±coordinateAbsMax.
+    /// keepStoredPositions the positions already stored are kept and only unplaced nodes get a
+    /// cell below them; without it every node is laid out anew. Coordinates stay within
+    /// ±coordinateAbsMax.
     /// </summary>
-    public static DesignLayout Arrange(DesignContent content, DesignLayout current, bool replaceAll, double coordinateAbsMax)
+    public static DesignLayout Arrange(DesignContent content, DesignLayout current, bool keepStoredPositions, double coordinateAbsMax)
     {
         var ids = content.Nodes.Select(node => node.Id).ToHashSet(StringComparer.Ordinal);
-        var kept = replaceAll
+        var kept = keepStoredPositions
             ? current.Nodes.Where(position => ids.Contains(position.NodeId)).GroupBy(position => position.NodeId).Select(group => group.First()).ToList()
             : [];
         var placed = kept.Select(position => position.NodeId).ToHashSet(StringComparer.Ordinal);

@@ -405,7 +405,7 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
         try
         {
             Error = null;
-            var layout = SystemDesignAutoLayout.Arrange(content, Layout, replaceAll: false, store.Capabilities.Limits.CoordinateAbsMax);
+            var layout = SystemDesignAutoLayout.Arrange(content, Layout, keepStoredPositions: false, store.Capabilities.Limits.CoordinateAbsMax);
             SystemDesignValidation.Validate(content, layout, store.Capabilities);
             // Skips the store update when arranging produced the same positions. LayoutArranged
             // still fires.
@@ -523,7 +523,7 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
         {
             Error = null;
             var updated = DetachInvalidDetailReferences(change(content));
-            var layout = SystemDesignAutoLayout.Arrange(updated, Layout, replaceAll: true, store.Capabilities.Limits.CoordinateAbsMax);
+            var layout = SystemDesignAutoLayout.Arrange(updated, Layout, keepStoredPositions: true, store.Capabilities.Limits.CoordinateAbsMax);
             SystemDesignValidation.Validate(updated, layout, store.Capabilities);
             store.UpdateContent(updated);
             // The layout is written only when it differs, which avoids a second store update for a
@@ -795,7 +795,7 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
         placingNodes = true;
         try
         {
-            var layout = SystemDesignAutoLayout.Arrange(content, Layout, replaceAll: true, store.Capabilities.Limits.CoordinateAbsMax);
+            var layout = SystemDesignAutoLayout.Arrange(content, Layout, keepStoredPositions: true, store.Capabilities.Limits.CoordinateAbsMax);
             SystemDesignValidation.Validate(content, layout, store.Capabilities);
             store.UpdateLayout(layout);
         }
