@@ -358,7 +358,7 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
                                       .ToDictionary(position => position.NodeId, StringComparer.Ordinal);
         // Positions for unknown node ids are ignored. With none left, the layout stays untouched.
         if (draggedParents.Count == 0) return;
-        var updatedParents = new Dictionary<string, DesignPosition>(draggedParents, StringComparer.Ordinal);
+        var updatedPositions = new Dictionary<string, DesignPosition>(draggedParents, StringComparer.Ordinal);
         foreach (var node in nodes.Values)
         {
             if (draggedParents.ContainsKey(node.Id)) continue;
@@ -373,13 +373,13 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
                 // to (180, 100).
                 if (draggedParents.TryGetValue(parentId, out var start))
                 {
-                    var old = store.Content.Nodes.ToList().FindIndex(candidate => candidate.Id == parentId);
+                    var parentIndex = store.Content.Nodes.ToList().FindIndex(candidate => candidate.Id == parentId);
                     // Nodes without a stored position fall back to a grid of 4 columns, 220 wide
                     // and 120 tall, by index. Example: index 5 gives (220, 120).
-                    var oldStart = Layout.Nodes.FirstOrDefault(position => position.NodeId == parentId) ?? new DesignPosition(parentId, old % 4 * 220, old / 4 * 120);
-                    var child = store.Content.Nodes.ToList().FindIndex(candidate => candidate.Id == node.Id);
-                    var oldChild = Layout.Nodes.FirstOrDefault(position => position.NodeId == node.Id) ?? new DesignPosition(node.Id, child % 4 * 220, child / 4 * 120);
-                    updatedParents[node.Id] = oldChild with { X = oldChild.X + start.X - oldStart.X, Y = oldChild.Y + start.Y - oldStart.Y };
+                    var oldStart = Layout.Nodes.FirstOrDefault(position => position.NodeId == parentId) ?? new DesignPosition(parentId, parentIndex % 4 * 220, parentIndex / 4 * 120);
+                    var childIndex = store.Content.Nodes.ToList().FindIndex(candidate => candidate.Id == node.Id);
+                    var oldChild = Layout.Nodes.FirstOrDefault(position => position.NodeId == node.Id) ?? new DesignPosition(node.Id, childIndex % 4 * 220, childIndex / 4 * 120);
+                    updatedPositions[node.Id] = oldChild with { X = oldChild.X + start.X - oldStart.X, Y = oldChild.Y + start.Y - oldStart.Y };
                     break;
                 }
                 parentId = nodes[parentId].ParentId;
@@ -387,7 +387,7 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
         }
         // Coordinates are clamped to ±CoordinateAbsMax. Example: with a max of 10000, X = 12000
         // becomes 10000.
-        var updates = updatedParents.Values.Select(position => position with
+        var updates = updatedPositions.Values.Select(position => position with
         {
             X = Math.Clamp(position.X, -maximum, maximum),
             Y = Math.Clamp(position.Y, -maximum, maximum)
