@@ -644,10 +644,9 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
     private Task PreviewRevisionAsync(DesignRevision revision) => revision is null ? Task.CompletedTask : RunAsync(async () =>
     {
         await autosave.FlushAsync(lifetime.Token);
-        var full = await store.GetRevisionAsync(revision.ContentRevision, lifetime.Token);
         // Previewing replaces the shown graph without touching the store. Edits stay disabled
         // until EndPreview or restore.
-        previewRevision = full;
+        previewRevision = await store.GetRevisionAsync(revision.ContentRevision, lifetime.Token);
         NotifyState();
     });
 
