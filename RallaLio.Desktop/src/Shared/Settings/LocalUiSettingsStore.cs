@@ -114,11 +114,10 @@ public sealed class LocalUiSettingsStore
     private LocalUiSettings CreateFirstRunDefaults()
     {
         // Packaged builds set the initial UI/answer language in the executable.
-        var localized = defaultInterfaceLanguage;
         return CreateDefaults(OperatingSystem.IsMacOS()) with
         {
-            InterfaceLanguage = localized,
-            AnswerLanguage = localized
+            InterfaceLanguage = defaultInterfaceLanguage,
+            AnswerLanguage = defaultInterfaceLanguage
         };
     }
 
