@@ -29,7 +29,7 @@ public sealed partial class AuthenticationViewModel : LocalizedObservableObject,
     private readonly ClientErrorPresenter errors;
     private readonly ILogger logger;
     private readonly ISocialAuthService? socialAuth;
-    private readonly string? CurrentVersion;
+    private readonly string? currentVersion;
     private bool hasAttemptedSessionRestore;
     private Task? sessionRestoreTask;
     private bool isDisposed;
@@ -85,7 +85,7 @@ public sealed partial class AuthenticationViewModel : LocalizedObservableObject,
         this.socialAuth = (platformCapabilities ?? PlatformCapabilities.Windows).BrowserAuthentication
             ? socialAuth
             : null;
-        CurrentVersion = currentVersion;
+        this.currentVersion = currentVersion;
         socialAuthClock = timeProvider ?? TimeProvider.System;
         context.PropertyChanged += HandleContextChanged;
         backendApiClient.SessionExpired += HandleSessionExpired;
@@ -562,7 +562,7 @@ public sealed partial class AuthenticationViewModel : LocalizedObservableObject,
         {
             await socialAuth!.BeginAsync(
                 provider.Id,
-                CurrentVersion,
+                currentVersion,
                 cancellationToken);
             // Skipped if the browser callback already started the exchange, so the "finishing"
             // message is not replaced by the earlier "complete in browser" one.
