@@ -622,13 +622,13 @@ public sealed partial class AuthenticationViewModel : LocalizedObservableObject,
         var owner = context.AuthenticationRevision;
         if (Dispatcher.UIThread.CheckAccess())
         {
-            showExchange();
+            ShowExchange();
             return;
         }
 
-        Dispatcher.UIThread.Post(showExchange);
+        Dispatcher.UIThread.Post(ShowExchange);
 
-        void showExchange()
+        void ShowExchange()
         {
             // Обновление фиксируется на потоке интерфейса: поздний обратный
             // вызов предыдущей сессии не может заменить уведомление новой попытки.
