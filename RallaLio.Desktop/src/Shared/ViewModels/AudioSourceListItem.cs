@@ -8,10 +8,10 @@ namespace RallaLio.Desktop.Shared.ViewModels;
 /// </summary>
 public sealed class AudioSourceListItem : LocalizedObservableObject
 {
-    public AudioSourceListItem(AudioCaptureSource Source, string DisplayName)
+    public AudioSourceListItem(AudioCaptureSource source, string displayName)
     {
-        this.Source = Source;
-        this.DisplayName = DisplayName;
+        Source = source;
+        DisplayName = displayName;
     }
 
     public AudioCaptureSource Source { get; }

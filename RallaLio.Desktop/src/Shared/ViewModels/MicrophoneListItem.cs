@@ -5,8 +5,8 @@ namespace RallaLio.Desktop.Shared.ViewModels;
 /// </summary>
 public sealed class MicrophoneListItem : AudioDeviceListItem
 {
-    public MicrophoneListItem(string Id, string DisplayName, bool isDefault = false, bool isFallbackName = false)
-        : base(Id, DisplayName, isDefault, isFallbackName)
+    public MicrophoneListItem(string id, string displayName, bool isDefault = false, bool isFallbackName = false)
+        : base(id, displayName, isDefault, isFallbackName)
     {
     }
 }

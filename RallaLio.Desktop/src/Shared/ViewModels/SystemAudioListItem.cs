@@ -5,8 +5,8 @@ namespace RallaLio.Desktop.Shared.ViewModels;
 /// </summary>
 public sealed class SystemAudioListItem : AudioDeviceListItem
 {
-    public SystemAudioListItem(string Id, string DisplayName, bool isDefault = false, bool isFallbackName = false)
-        : base(Id, DisplayName, isDefault, isFallbackName)
+    public SystemAudioListItem(string id, string displayName, bool isDefault = false, bool isFallbackName = false)
+        : base(id, displayName, isDefault, isFallbackName)
     {
     }
 }
