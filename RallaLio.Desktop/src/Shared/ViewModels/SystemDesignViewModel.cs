@@ -358,7 +358,7 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
                                       .ToDictionary(position => position.NodeId, StringComparer.Ordinal);
         // Positions for unknown node ids are ignored. With none left, the layout stays untouched.
         if (draggedParents.Count == 0) return;
-        var updatedParents = new Dictionary<string, DesignPosition>(draggedParents, StringComparer.Ordinal);
+        var updatedPositions = new Dictionary<string, DesignPosition>(draggedParents, StringComparer.Ordinal);
         foreach (var node in nodes.Values)
         {
             if (draggedParents.ContainsKey(node.Id)) continue;
@@ -373,13 +373,13 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
                 // to (180, 100).
                 if (draggedParents.TryGetValue(parentId, out var start))
                 {
-                    var old = store.Content.Nodes.ToList().FindIndex(candidate => candidate.Id == parentId);
+                    var parentIndex = store.Content.Nodes.ToList().FindIndex(candidate => candidate.Id == parentId);
                     // Nodes without a stored position fall back to a grid of 4 columns, 220 wide
                     // and 120 tall, by index. Example: index 5 gives (220, 120).
-                    var oldStart = Layout.Nodes.FirstOrDefault(position => position.NodeId == parentId) ?? new DesignPosition(parentId, old % 4 * 220, old / 4 * 120);
-                    var child = store.Content.Nodes.ToList().FindIndex(candidate => candidate.Id == node.Id);
-                    var oldChild = Layout.Nodes.FirstOrDefault(position => position.NodeId == node.Id) ?? new DesignPosition(node.Id, child % 4 * 220, child / 4 * 120);
-                    updatedParents[node.Id] = oldChild with { X = oldChild.X + start.X - oldStart.X, Y = oldChild.Y + start.Y - oldStart.Y };
+                    var oldStart = Layout.Nodes.FirstOrDefault(position => position.NodeId == parentId) ?? new DesignPosition(parentId, parentIndex % 4 * 220, parentIndex / 4 * 120);
+                    var childIndex = store.Content.Nodes.ToList().FindIndex(candidate => candidate.Id == node.Id);
+                    var oldChild = Layout.Nodes.FirstOrDefault(position => position.NodeId == node.Id) ?? new DesignPosition(node.Id, childIndex % 4 * 220, childIndex / 4 * 120);
+                    updatedPositions[node.Id] = oldChild with { X = oldChild.X + start.X - oldStart.X, Y = oldChild.Y + start.Y - oldStart.Y };
                     break;
                 }
                 parentId = nodes[parentId].ParentId;
@@ -387,7 +387,7 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
         }
         // Coordinates are clamped to ±CoordinateAbsMax. Example: with a max of 10000, X = 12000
         // becomes 10000.
-        var updates = updatedParents.Values.Select(position => position with
+        var updates = updatedPositions.Values.Select(position => position with
         {
             X = Math.Clamp(position.X, -maximum, maximum),
             Y = Math.Clamp(position.Y, -maximum, maximum)
@@ -405,7 +405,7 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
         try
         {
             Error = null;
-            var layout = SystemDesignAutoLayout.Arrange(content, Layout, replaceAll: false, store.Capabilities.Limits.CoordinateAbsMax);
+            var layout = SystemDesignAutoLayout.Arrange(content, Layout, keepStoredPositions: false, store.Capabilities.Limits.CoordinateAbsMax);
             SystemDesignValidation.Validate(content, layout, store.Capabilities);
             // Skips the store update when arranging produced the same positions. LayoutArranged
             // still fires.
@@ -523,7 +523,7 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
         {
             Error = null;
             var updated = DetachInvalidDetailReferences(change(content));
-            var layout = SystemDesignAutoLayout.Arrange(updated, Layout, replaceAll: true, store.Capabilities.Limits.CoordinateAbsMax);
+            var layout = SystemDesignAutoLayout.Arrange(updated, Layout, keepStoredPositions: true, store.Capabilities.Limits.CoordinateAbsMax);
             SystemDesignValidation.Validate(updated, layout, store.Capabilities);
             store.UpdateContent(updated);
             // The layout is written only when it differs, which avoids a second store update for a
@@ -644,10 +644,9 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
     private Task PreviewRevisionAsync(DesignRevision revision) => revision is null ? Task.CompletedTask : RunAsync(async () =>
     {
         await autosave.FlushAsync(lifetime.Token);
-        var full = await store.GetRevisionAsync(revision.ContentRevision, lifetime.Token);
         // Previewing replaces the shown graph without touching the store. Edits stay disabled
         // until EndPreview or restore.
-        previewRevision = full;
+        previewRevision = await store.GetRevisionAsync(revision.ContentRevision, lifetime.Token);
         NotifyState();
     });
 
@@ -795,7 +794,7 @@ public sealed partial class SystemDesignViewModel : LocalizedObservableObject, I
         placingNodes = true;
         try
         {
-            var layout = SystemDesignAutoLayout.Arrange(content, Layout, replaceAll: true, store.Capabilities.Limits.CoordinateAbsMax);
+            var layout = SystemDesignAutoLayout.Arrange(content, Layout, keepStoredPositions: true, store.Capabilities.Limits.CoordinateAbsMax);
             SystemDesignValidation.Validate(content, layout, store.Capabilities);
             store.UpdateLayout(layout);
         }
