@@ -9,8 +9,8 @@ using RallaLio.Desktop.Shared.ViewModels;
 namespace RallaLio.Desktop.Views;
 
 /// <summary>
-/// ShellView.axaml is kept out of the Avalonia name generator because ShellView.axaml.cs holds the
-/// first commit's InitializeComponent; its named controls are declared here.
+/// ShellView.axaml is kept out of the Avalonia name generator because ShellView.axaml.cs holds its
+/// own InitializeComponent; its named controls are declared here.
 /// </summary>
 public partial class ShellView
 {
@@ -111,8 +111,8 @@ public partial class ShellView
     public ShellView()
     {
         InitializeComponent();
-        // The session row and the answer-language item are the first commit's compiled template
-        // builders; they get the parent stack their resource lookups expect.
+        // The session row and the answer-language item come from the compiled template builders;
+        // they get the parent stack their resource lookups expect.
         var xaml = new XamlContext(this);
         SessionsList!.ItemTemplate = new FuncDataTemplate<SessionListItem>((_, _) => (Control)TemplateBuilders.BuildSessionRow(xaml));
         AnswerLanguageComboBox!.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)TemplateBuilders.BuildAnswerLanguageItem(xaml));
